@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Xamarin.Forms;
+
+namespace BoxMovies
+{
+    class MyControl
+    {
+        public static string Win1251ToUTF8(string source)
+        {
+            Encoding utf8 = Encoding.GetEncoding("utf-8");
+            Encoding win1251 = Encoding.GetEncoding(1251);
+
+            byte[] utf8Bytes = win1251.GetBytes(source);
+            byte[] win1251Bytes = Encoding.Convert(win1251, utf8, utf8Bytes);
+            source = win1251.GetString(win1251Bytes);
+
+            return source;
+        }
+
+        public static string uniqueKeyForDictionary(Dictionary<string, byte[]> dic, string name)
+        {
+            int i = 0;
+            var key = name + i;
+            void createKey()
+            {
+                if (dic.ContainsKey(key))
+                {
+                    key = name + (i += 1);
+                    createKey();
+                }
+            }
+            createKey();
+            return key;
+
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace BoxMovies
+{
+    class SettingTemp
+    {
+        public static int SelectSiteAddEdit;
+        public static int SelectSiteImgAddEdit;
+    }
+}
