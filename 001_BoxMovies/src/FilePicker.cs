@@ -4,14 +4,8 @@ using System.Runtime.CompilerServices;
 using System.IO;
 using Xamarin.Forms;
 
-using Android.App;
-using Android.Content;
 
-using Android.Provider;
-using Android.Graphics;
 
-using Android.Media;
-using static Xamarin.Essentials.Platform;
 using Xamarin.Essentials;
 
 namespace BoxMovies

@@ -4,7 +4,6 @@ namespace BoxMovies.Droid
 {
 	
 	
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "12.2.4.160")]
 	public partial class Resource
 	{
 		

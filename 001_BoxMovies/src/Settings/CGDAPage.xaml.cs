@@ -1,5 +1,3 @@
-using Android.Graphics;
-using BoxMovies.Movie;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Text.RegularExpressions;
-using BoxMovies.Content.Base;
 using System;
 
 namespace BoxMovies.Settings

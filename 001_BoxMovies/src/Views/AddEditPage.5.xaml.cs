@@ -10,15 +10,8 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
-using Android;
 using SQLite;
 
-using Android.Content;
-using Android.Content.PM;
-using Android.Runtime;
-using Android.Views;
-using Android.Widget;
-using Android.OS;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,6 +1,3 @@
-using BoxMovies.Classes;
-using BoxMovies.Data;
-using BoxMovies.Model;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Design;
 using Xamarin.Forms;

@@ -1,4 +1,3 @@
-using BoxMovies.Models;
 using System;
 using System.Linq;
 using System.Net;

@@ -1,5 +1,3 @@
-using Android.Content;
-using BoxMovies.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

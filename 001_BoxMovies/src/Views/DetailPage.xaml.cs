@@ -8,7 +8,6 @@ using Xamarin.Forms;
 using SQLite;
 using System.Timers;
 using Xamarin.Forms.Xaml;
-using static BoxMovies.GlobalClass;
 using System.Threading;
 
 namespace BoxMovies.Views

@@ -1,4 +1,3 @@
-using BoxMovies.Models;
 using System;
 using System.Collections.ObjectModel;
 using System.Net;

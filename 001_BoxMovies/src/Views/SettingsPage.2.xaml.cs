@@ -1,5 +1,3 @@
-using BoxMovies.Models;
-using BoxMovies.Services;
 using System;
 using System.Net.Http;
 using Xamarin.Essentials;
@@ -8,15 +6,9 @@ using Xamarin.Forms.Xaml;
 
 namespace BoxMovies.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
         bool LocationLoader = false, IdLoader = false;
-        public SettingsPage()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the layout in code. The header row sizes to its content, and the scrolling list
         /// takes the remaining height.

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace BoxMovies
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+            InitializeComponent();
+
+            MainPage = new MainPage();
+        }
+    }
+}
