@@ -22,7 +22,7 @@ namespace BoxMovies
 			return result;
 		}
 
-		public static byte[] Decompress(byte[] input)
+		public static byte[] Decompress(this byte[] input)
 		{
 			if (input == null)
 			{
@@ -53,7 +53,7 @@ namespace BoxMovies
 			return new int[] { originalImage.Width, originalImage.Height };
 		}
 
-		public static (byte[], float, float) ResizeImage(byte[] imageData, float width, float height)
+		public static (byte[] img, float width, float height) ResizeImage(this byte[] imageData, float width, float height)
 		{
 			return Task.Run(() =>
 			{

@@ -22,7 +22,7 @@ namespace BoxMovies
 		public static int SelectFilmID = 0;
 		public static CookieContainer cookies;
 
-		public static (string, HttpWebResponse) ReadUrlPage(string urlPage, Encoding enc)
+		public static (string html, HttpWebResponse resp) ReadUrlPage(string urlPage, Encoding enc)
 		{
 			string html = "";
 			HttpWebResponse response = null;
