@@ -13,7 +13,6 @@ using Xamarin.Forms.Xaml;
 namespace BoxMovies.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Views\\AddEditPage.xaml")]
     public partial class AddEditPage : ContentPage
     {
         Timer timerRating;
@@ -33,57 +32,13 @@ namespace BoxMovies.Views
         bool fav;
 
         public static ObservableCollection<Frame> frame { get; set; }
-        public static double widhFrame;
-
-        public static Dictionary<string, byte[]> framesDict;
 
         List<string[]> dataSeries;
 
-        Label lbStatus;
-        ActivityIndicator aiStatus;
-        Label lbTitle;
-        Image imgCover;
-        ActivityIndicator aiCoverLoad;
-        Picker pSiteData;
-        Button btnLoad;
-        BoxView bvName;
-        Entry enName;
-        Entry enAltName;
-        Picker pickerYear;
-        DatePicker dpDate;
-        BoxView bvRating;
-        Label RatingIcon;
-        Label lbRating;
-        Label lbView;
-        Label lbFav;
-        Slider slRating;
-        Editor enDesc;
-        ActivityIndicator aiStatusImgLoad;
-        CheckBox CheckAllFrame;
-        Picker pSiteFrame;
-        CollectionView cvFrames;
-        Entry enRatingK;
-        Entry enUrlK;
-        Entry enRatingI;
-        Entry enUrlI;
-        Label lbDuration;
-        Entry enDuration;
-        Entry enUrlTrailer;
-        Entry enPremWorld;
-        Entry enPremRu;
-        Entry enBudget;
-        Entry enSborWorld;
-        Entry enSborUsa;
-        Entry enSborRu;
-        Picker pickerLocate;
-        Picker pickerResolution;
-        Picker pickerQuality;
-        Editor enCountry;
-        Editor enGenry;
-        Editor enDirected;
-        Editor enActors;
-        Editor enTags;
-        Button btnAddSave;
+        string filmID;
+        string urlCoverSmall;
+        System.Net.WebClient client;
+        string htmlFilm;
 
         public AddEditPage(string _type)
         {
@@ -98,6 +53,7 @@ namespace BoxMovies.Views
             InitializeComponent();
 
             NavigationPage.SetHasNavigationBar(this, false);
+            cvFrames.ItemTemplate = CreateThumbTemplate();
 
 
             // The last chosen sites are restored before the Elapsed handler is wired. Setting

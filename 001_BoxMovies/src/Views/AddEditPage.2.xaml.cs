@@ -68,10 +68,10 @@ namespace BoxMovies.Views
                                 // The shown width is capped at 110 units. At density 2, a 300 px
                                 // wide preview gives 150, so 110 is used; a 180 px wide one gives
                                 // 90.
-                                if ((imgData.Width / density) > 110)
+                                if ((imgData.width / density) > 110)
                                     imgCover.WidthRequest = 110;
                                 else
-                                    imgCover.WidthRequest = (imgData.Width / density);
+                                    imgCover.WidthRequest = (imgData.width / density);
 
                                 // The full compressed image, not the preview, is stored under
                                 // "cover". This is the entry that later becomes the thumbnail and
@@ -87,70 +87,6 @@ namespace BoxMovies.Views
                     aiCoverLoad.IsRunning = false;
                     LoadImageFilm(html);
                 };
-            }
-        }
-
-        /// <summary>
-        /// Загружает описание фильма и после проверяет настройку загрузки кадров.
-        /// </summary>
-        private void LoadImageFilm(string html)
-        {
-            // Text fields are written on the main thread, because this method is also called from
-            // the download completion handler.
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                enDesc.Text = MyControl.clearHtmlForAttribute(html, "description");
-                lbRating.Text = MyControl.clearHtmlForAttribute(html, "rating");
-            });
-
-            // The frames page address is taken from html for the selected site. Each site adds its
-            // own path suffix before the download. A site not listed here loads no frames.
-            switch (pSiteData.SelectedItem.ToString())
-            {
-                case "kinorium.com":
-                    Task.Factory.StartNew(() =>
-                    {
-                        var Html = Data.SiteCodeDownload(MyLinq.sOneValue("kinorium.com", html));
-                        // "noInternet" is the marker that the download failed. Only the progress
-                        // is stopped, and framesDict is left as it is.
-                        if (Html == "noInternet")
-                            Device.BeginInvokeOnMainThread(() => LoadProgress(false));
-                        else
-                            MyControl.ParseKinoriumFrames(Html, out framesDict);
-                    });
-                    break;
-                case "kinopoisk.ru":
-                    Task.Factory.StartNew(() =>
-                    {
-                        var Html = Data.SiteCodeDownload(MyLinq.sOneValue("kinopoisk.ru", html) + "cadr/");
-                        if (Html == "noInternet")
-                            Device.BeginInvokeOnMainThread(() => LoadProgress(false));
-                        else
-                            MyControl.ParseKinoPoickFrame(Html, out framesDict);
-                    });
-                    break;
-                case "imdb.com":
-                    Task.Factory.StartNew(() =>
-                    {
-                        var Html = Data.SiteCodeDownload(MyLinq.sOneValue("imdb.com", html) + "mediaindex");
-                        if (Html == "noInternet")
-                            Device.BeginInvokeOnMainThread(() => LoadProgress(false));
-                        else
-                            MyControl.ParseKinoIMDBFrames(Html, out framesDict);
-                    });
-                    break;
-                case "kinonews.ru":
-                    Task.Factory.StartNew(() =>
-                    {
-                        // The kinonews address has "kino_" swapped for "movie_" and "frames.php"
-                        // appended to reach the frames page.
-                        var Html = Data.SiteCodeDownload(MyLinq.sOneValue("kinonews.ru", html).Replace("kino_", "movie_") + "frames.php");
-                        if (Html == "noInternet")
-                            Device.BeginInvokeOnMainThread(() => LoadProgress(false));
-                        else
-                            MyControl.ParseKinoNewsFrames(Html, out framesDict);
-                    });
-                    break;
             }
         }
 
@@ -279,10 +215,10 @@ namespace BoxMovies.Views
         {
             var file = await FilePicker.OpenFile("image/*");
 
-            if (file.image != null)
+            if (file.dataArray != null)
             {
                 // Сохраняется стрим
-                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.image));
+                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.dataArray));
 
                 // Picking a new cover replaces the existing one instead of adding a second entry.
                 if (framesDict.ContainsKey("cover"))
@@ -296,10 +232,10 @@ namespace BoxMovies.Views
 
                 imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.img));
 
-                if ((imgData.Width / density) > 110)
+                if ((imgData.width / density) > 110)
                     imgCover.WidthRequest = 110;
                 else
-                    imgCover.WidthRequest = (imgData.Width / density);
+                    imgCover.WidthRequest = (imgData.width / density);
             }
         }
 
@@ -310,7 +246,7 @@ namespace BoxMovies.Views
         {
             var file = await FilePicker.OpenFile("image/*");
 
-            if (file.image != null)
+            if (file.dataArray != null)
             {
                 if (frame == null)
                 {
@@ -318,7 +254,7 @@ namespace BoxMovies.Views
                     cvFrames.BindingContext = frame;
                 }
 
-                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.image));
+                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.dataArray));
                 // A generated key is used so that a picked frame never collides with keys already
                 // in framesDict.
                 string fileKey = MyControl.uniqueKeyForDictionary(framesDict, "frame");
@@ -329,8 +265,8 @@ namespace BoxMovies.Views
                 // Landscape frames get the common width widhFrame. Portrait frames use their own
                 // scaled width, so they are not stretched.
                 double width = widhFrame;
-                if (imgData.Height > imgData.Width)
-                    width = (imgData.Width / density);
+                if (imgData.height > imgData.width)
+                    width = (imgData.width / density);
 
 
                 var imgThumb = new Frame

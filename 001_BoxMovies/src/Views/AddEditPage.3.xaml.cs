@@ -13,7 +13,6 @@ using static BoxMovies.Views.DetailPage;
 
 namespace BoxMovies.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddEditPage : ContentPage
     {
         private void LoadInfoFilmFromBase()
@@ -41,7 +40,9 @@ namespace BoxMovies.Views
                     Kinopoisk = film.Kinopoisk;
                 enRatingK.Text = Kinopoisk;
                 enUrlTrailer.Text = film.TrailerUrl;
+                view = film.Viewed;
                 ShowView(film.Viewed);
+                fav = film.Favorites;
                 ShowFav(film.Favorites);
                 string rating = film.Rating;
                 ShowRating(rating);
@@ -156,21 +157,21 @@ namespace BoxMovies.Views
                             if (img.Key == "cover")  // обложка
                             {
                                 var imgData = Byte.ResizeImage(img.Value, 0, 150 * (float)density);
-                                imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.DataByte));
+                                imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.img));
                                 continue;
                             }
                             var tupleData = Byte.ResizeImage(img.Value, 0, 100 * (float)density);
                             double WidhImgFrame = widhFrame;
-                            if (tupleData.Hello > tupleData.Word)
+                            if (tupleData.height > tupleData.width)
                             {
-                                WidhImgFrame = (tupleData.Word / density);
+                                WidhImgFrame = (tupleData.width / density);
                             }
                             var Img = new Frame
                             {
                                 CheckVisible = true,
                                 Width = WidhImgFrame,
                                 Key = img.Key,
-                                ImgThumb = ImageSource.FromStream(() => new MemoryStream(tupleData.DataByte))
+                                ImgThumb = ImageSource.FromStream(() => new MemoryStream(tupleData.img))
                             };
                             frame.Add(Img);
                         }

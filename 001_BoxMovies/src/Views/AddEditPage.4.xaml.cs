@@ -60,7 +60,7 @@ namespace BoxMovies.Views
         /// Data.SelectFilmID. It mirrors each link and each new name into the DetailPage caches.
         /// Any table name other than the five handled here does nothing.
         /// </summary>
-        static void AddWords(string nameTable, string words, ref SaveContext scope)
+        static void LinkCountries(string nameTable, string words, ref SQLite.SQLiteConnection db)
         {
             // Each comma-separated piece becomes one word after trimming. An empty string still
             // yields a single empty word, which goes through the same lookup and insert.
@@ -75,15 +75,15 @@ namespace BoxMovies.Views
                     // word matches any single character. SQLite's LIKE also ignores ASCII case, so
                     // "drama" finds an existing "Drama" row and reuses its id instead of
                     // inserting.
-                    Countries fl = scope.db.Query<Countries>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                    Countries fl = db.Query<Countries>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                     if (fl == null)
                     {
                         Countries _new = new Countries { Name = word };
-                        scope.db.Insert(_new);
+                        db.Insert(_new);
                         // last_insert_rowid() returns the rowid of the most recent insert on this
                         // connection, so it must run straight after Insert with nothing else
                         // inserting in between.
-                        id = scope.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                        id = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                     }
                     else
                         id = fl.id;
@@ -91,7 +91,7 @@ namespace BoxMovies.Views
                     // A link row is inserted on every pass, so a word repeated in the list gives
                     // one link per occurrence.
                     LinksCountries lcountries = new LinksCountries { FilmID = Data.SelectFilmID, CountriesID = id };
-                    scope.db.Insert(lcountries);
+                    db.Insert(lcountries);
                     DetailPage.dbLinksCountries.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     // The in-memory lookup compares names exactly and case-sensitively, unlike the
                     // LIKE query above. A name the database matched by case or wildcard can still
@@ -101,72 +101,72 @@ namespace BoxMovies.Views
                 }
                 else if (nameTable == "Genres")
                 {
-                    Genres fg = scope.db.Query<Genres>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                    Genres fg = db.Query<Genres>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                     if (fg == null)
                     {
                         Genres genry = new Genres { Name = word };
-                        scope.db.Insert(genry);
-                        id = scope.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                        db.Insert(genry);
+                        id = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                     }
                     else
                         id = fg.id;
 
                     LinksGenres directed = new LinksGenres { FilmID = Data.SelectFilmID, GenresID = id };
-                    scope.db.Insert(directed);
+                    db.Insert(directed);
                     DetailPage.dbLinksGenres.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     if (DetailPage.dbGenres.FirstOrDefault(i => i.Name == word) == null)
                         DetailPage.dbGenres.Add(new DetailPage.WordData() { Name = word, id = id });
                 }
                 else if (nameTable == "Directed")
                 {
-                    Directed fdi = scope.db.Query<Directed>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                    Directed fdi = db.Query<Directed>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                     if (fdi == null)
                     {
                         Directed directed = new Directed { Name = word };
-                        scope.db.Insert(directed);
-                        id = scope.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                        db.Insert(directed);
+                        id = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                     }
                     else
                         id = fdi.id;
 
                     LinksDirected lcountries = new LinksDirected { FilmID = Data.SelectFilmID, DirectedID = id };
-                    scope.db.Insert(lcountries);
+                    db.Insert(lcountries);
                     DetailPage.dbLinksDirected.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     if (DetailPage.dbDirected.FirstOrDefault(i => i.Name == word) == null)
                         DetailPage.dbDirected.Add(new DetailPage.WordData() { Name = word, id = id });
                 }
                 else if (nameTable == "Actors")
                 {
-                    Actors fac = scope.db.Query<Actors>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                    Actors fac = db.Query<Actors>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                     if (fac == null)
                     {
                         Actors actors = new Actors { Name = word };
-                        scope.db.Insert(actors);
-                        id = scope.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                        db.Insert(actors);
+                        id = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                     }
                     else
                         id = fac.id;
 
                     LinksActors lActors = new LinksActors { FilmID = Data.SelectFilmID, ActorsID = id };
-                    scope.db.Insert(lActors);
+                    db.Insert(lActors);
                     DetailPage.dbLinksActors.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     if (DetailPage.dbActors.FirstOrDefault(i => i.Name == word) == null)
                         DetailPage.dbActors.Add(new DetailPage.ActorsData() { Name = word, id = id });
                 }
                 else if (nameTable == "Tags")
                 {
-                    Tags fta = scope.db.Query<Tags>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                    Tags fta = db.Query<Tags>(string.Format("SELECT * FROM {0} WHERE Name LIKE ?", nameTable), word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                     if (fta == null)
                     {
                         Tags tags = new Tags { Name = word };
-                        scope.db.Insert(tags);
-                        id = scope.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                        db.Insert(tags);
+                        id = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                     }
                     else
                         id = fta.id;
 
                     LinksTags lTags = new LinksTags { FilmID = Data.SelectFilmID, TagsID = id };
-                    scope.db.Insert(lTags);
+                    db.Insert(lTags);
                     DetailPage.dbLinksTags.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     if (DetailPage.dbTags.FirstOrDefault(i => i.Name == word) == null)
                         DetailPage.dbTags.Add(new DetailPage.WordData() { Name = word, id = id });
@@ -175,6 +175,15 @@ namespace BoxMovies.Views
         }
 
         #endregion
+        void LoadInfoFilmFromKinopoisk(string urlFilm) => new FilmInfoLoader { page = this, urlFilm = urlFilm }.LoadWithCaptcha();
+        void LoadInfoFilmFromImdb(string urlFilm) => new FilmInfoLoader { page = this, urlFilm = urlFilm }.Load();
+        void LoadInfoFilmFromKinoNews(string urlFilm) => new FilmInfoLoader { page = this, urlFilm = urlFilm }.Load1251();
+        void LoadInfoFilmFromKinorium(string urlFilm) => new FilmInfoLoader { page = this, urlFilm = urlFilm }.LoadFilmWithCaptcha();
+        void staffIMDb() => new FilmPageLoader { page = this, html = htmlFilm }.LoadImdbActors();
+        void staffKinoNews() => new FilmPageLoader { page = this, html = htmlFilm }.LoadKinonewsActors();
+        void staffKinorium() => new FilmPageLoader { page = this, html = htmlFilm }.LoadCastActors();
+        void Client_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e) => new FilmPageLoader { page = this, html = htmlFilm }.OnCoverDownloaded(sender, e);
+
         /// <summary>
         /// Holds the page and URL for one background fetch. Failure and captcha callbacks are
         /// created lazily and cached in the public fields.
@@ -394,35 +403,27 @@ namespace BoxMovies.Views
                 }
             }
             /// <summary>
-            /// Derives a name from the film URL, reads the image size, passes the bytes to
-            /// ResizeWDModule.Touch, then points the cover image and thumbnail width at the result.
+            /// The cover steps of LoadCover: compresses the image, shows a 150-unit high preview at
+            /// most 110 units wide, stores the bytes under "cover", then goes on to the frames.
             /// </summary>
             internal async Task SaveCover(byte[] data)
             {
-                string sss = Data.UrlFilm;
-                int n1 = sss.IndexOf("/", 10);
-                int n2 = sss.IndexOf("/", n1 + 1);
-                string nazvanie = string.Empty;
-                // With no slash after that segment, IndexOf returns -1 and the name runs to the
-                // end of the URL.
-                if (n2 > n1)
-                    nazvanie = sss.Substring(n1 + 1, n2 - n1 - 1);
-                else
-                    nazvanie = sss.Substring(n1 + 1);
-
-                using (var inStream = new MemoryStream(data))
+                await Task.Factory.StartNew(() =>
                 {
-                    // SKCodec reads the image header, so the width and height are known without
-                    // decoding the full bitmap.
-                    SKCodec codec = SKCodec.Create(inStream);
-                    SKImageInfo bmpInfo = codec.Info;
-                    inStream.Dispose();
-                    ResizeWDModule.Touch(nazvanie, data, bmpInfo.Width, bmpInfo.Height, 200, page.tsPhotoImageView.ActualHeight, 100);
-                    page.imgCover.Source = Data.SetImgSource("cover");
-                    page.tsPhotoImageView.WidthRequest = Data.GetWidthThumb();
-                    page.imgCover.Source = Data.SetImgSource(nazvanie);
-                    page.aiCoverLoad.IsRunning = false;
-                }
+                    var cover = Byte.CompressImageByte(data);
+                    var imgData = Byte.ResizeImage(cover, 0, 150 * (float)page.density);
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        if ((imgData.width / page.density) > 110)
+                            page.imgCover.WidthRequest = 110;
+                        else
+                            page.imgCover.WidthRequest = (imgData.width / page.density);
+                        framesDict.Add("cover", cover);
+                        page.imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.img));
+                    });
+                });
+                page.aiCoverLoad.IsRunning = false;
+                page.LoadImageFilm(html);
             }
         }
     }

@@ -21,165 +21,9 @@ namespace BoxMovies.Views
 {
     public partial class AddEditPage : ContentPage
     {
-        async void ImgCover_LoadData(string html)
+        void staffKinopoisk()
         {
-            // The year lookup and the actor fetch run on a worker task that is not awaited, so the
-            // blocking page read in LoadActors does not hold up the cover download below.
-            Task.Factory.StartNew(() =>
-            {
-                // The lookahead anchors the search at the datePublished block, and the lazy
-                // [\d\D]+? takes the first four digits after it. For example, '<div
-                // itemprop="datePublished">12 May 1999' gives "1999".
-                var year = Regex.Match(html, @"(?=<div itemprop=""datePublished"")[\d\D]+?(\d{4})").Groups[1].ToString();
-                // Actors are fetched only when the parsed year is one of the entries in Abouts.
-                // Otherwise the actors field is left as it is.
-                if(Abouts.FirstOrDefault(i=>i==year)!=null)
-                {
-                    LoadActors(year);
-                }
-            });
-
-            // This pattern has two alternatives. Group 1 is the watch-button href and group 2 is
-            // the poster image src. Only matches from the second alternative lead to a download.
-            var regHref = Regex.Match(html, @"class=""watchBtn"" href=""(.+?)""|(?=<div class=""poster-link""><a)[\d\D]+?<img src=""(.+?)""");
-
-            // The loop runs only when the first match came from the poster alternative. A
-            // watch-button match skips cover loading entirely.
-            if (regHref.Groups[1].Captures.Count == 0)
-            {
-                while (regHref.Success)
-                {
-                    byte[] data = null;
-                    if (regHref.Groups[2].ToString().Trim().Length > 0)
-                    {
-                        string resize_url = regHref.Groups[2].ToString().Trim();
-                        string str = "images-na";
-                        int index = resize_url.IndexOf(str);
-                        if(index>-1)
-                        {
-                            // The URL is rewritten only when exactly six characters follow
-                            // "images-na". One character is kept and the size suffix is appended.
-                            // For example, "images-na/abcde" becomes "images-na/UX200.jpg".
-                            if(resize_url.Length-(index+str.Length)==6)
-                            {
-                                resize_url = resize_url.Remove(index + str.Length + 1);
-                                resize_url += "UX200.jpg";
-                            }
-                        }
-                        WebClient client = new WebClient();
-                        var downloadTask = client.DownloadDataTaskAsync(new Uri(resize_url));
-                        // Reading Result blocks the current thread until the whole image has
-                        // downloaded.
-                        data = downloadTask.Result;
-                    }
-                    if (data != null)
-                    {
-                        // The target height of 150 device-independent units is converted to
-                        // pixels. At density 2 the thumbnail is 300 px tall.
-                        var imgData = Byte.ResizeImage(data, 0, 150 * (float)density);
-                        Device.BeginInvokeOnMainThread(() =>
-                        {
-                            // The width is capped at 110 units. A 260 px wide thumbnail at density
-                            // 2 is 130 units, so it shows at 110.
-                            if ((imgData.width / density) > 110)
-                                imgCover.WidthRequest = 110;
-                            else
-                                imgCover.WidthRequest = (imgData.width / density);
-                            // The full downloaded bytes are stored under "cover", not the resized
-                            // thumbnail.
-                            framesDict.Add("cover", data);
-                            // FromStream may call the factory more than once, so each call wraps
-                            // the thumbnail bytes in a new stream.
-                            imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.Item1));
-                        });
-                    }
-                    regHref = regHref.NextMatch();
-                    resetReaderWebResponse();
-                }
-            }
-
-            async Task LoadCover(byte[] data)
-            {
-                await Task.Factory.StartNew(() =>
-                {
-                    var imgData = Byte.ResizeImage(data, 0, 150 * (float)density);
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        if ((imgData.width / density) > 110)
-                            imgCover.WidthRequest = 110;
-                        else
-                            imgCover.WidthRequest = (imgData.width / density);
-                        framesDict.Add("cover", data);
-                        imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.Item1));
-                    });
-                });
-                // The cover spinner stops only after the resize task has finished. Frame loading
-                // then starts from the same page html.
-                aiCoverLoad.IsRunning = false;
-                LoadImageFilm(html);
-            }
-
-            void WebClient_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
-            {
-                if (e.Error != null)
-                {
-                    WebClient client = new WebClient();
-                    client.DownloadDataAsync(new Uri(urlCoverSmall));
-                    client.DownloadDataCompleted += WebClient_DownloadDataCompleted;
-                }
-                else
-                {
-                    LoadCover(e.Result.ToArray());
-                }
-            }
-        }
-        void LoadActors(string year)
-        {
-            // The title id is the text between "title/" and the next slash of the film URL. For
-            // example, ".../title/tt0133093/" gives "tt0133093".
-            string thirdUrl = "http://m.imdb.com/title/" + Regex.Match(Data.UrlFilm, @"title/(.+?)/").Groups[1].ToString().Trim();
-            var result = Data.ReadUrlPage(thirdUrl, Encoding.GetEncoding("utf-8"));
-            if (result.resp != null)
-            {
-                // The regex work and the Entry update both run on the UI thread, after the page
-                // has been read on the calling thread.
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
-                {
-                    var actors = "";
-                    // The inner match cuts the page down to the cast table. The outer match then
-                    // walks the name links inside it.
-                    var actorsMatch = Regex.Match(
-                        Regex.Match(result.html, @"odd(.+?)</tbody>", RegexOptions.Singleline).Groups[1].ToString(),
-                        @"<div class=""name""><a.+?>(.+?)</a>"); int counter = 0;
-                    while (actorsMatch.Groups[1].Success)
-                    {
-                        counter++;
-                        // A limit of zero means no limit. The counter is raised before the check,
-                        // so a limit of 3 keeps three names and breaks on the fourth.
-                        if (counter > SettingApp.loadAllActors_count && SettingApp.loadAllActors_count != 0) break;
-                        string actor = WebUtility.HtmlDecode(actorsMatch.Groups[1].ToString().Trim());
-                        // Only the first character is upper-cased and the rest keeps its case.
-                        actor = actor.Substring(0, 1).ToUpper() + (actor.Length > 1 ? actor.Substring(1) : "");
-                        // "..." entries from the list are dropped.
-                        if (actor != "...") actors += actor + ", ";
-                        actorsMatch = actorsMatch.NextMatch();
-                    }
-                    // Each name adds ", ". Trim removes the final space and TrimEnd removes the
-                    // final comma, so "A, B, " becomes "A, B".
-                    enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
-                });
-                // Returning here keeps the clearing below from overwriting the list just queued.
-                return;
-            }
-            // If the page could not be read, the actors field is emptied.
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
-            {
-                enActors.Text = "";
-            });
-        }
-        void LoadCast(string year)
-        {
-            // This uses the cast page for filmID. The year argument is not used by the request.
+            // This uses the cast page for filmID.
             string thirdUrl = "https://www.kinopoisk.ru/film/" + filmID + "/cast/";
             var result = Data.ReadUrlPage(thirdUrl, Encoding.GetEncoding("utf-8"));
             if (result.resp != null)
@@ -210,12 +54,16 @@ namespace BoxMovies.Views
                 enActors.Text = "";
             });
         }
-        void LoadActorsKinoPlease(string year)
+        partial class FilmPageLoader
         {
-            var result = Data.ReadUrlPage(Data.UrlFilm + "cast/", Encoding.GetEncoding("utf-8"));
-            if(result.resp!=null)
+            /// <summary>
+            /// Fills the actors field from the IMDb full credits page.
+            /// </summary>
+            class ImdbCreditsHandler
             {
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                public FilmPageLoader loader;
+                public (string html, HttpWebResponse resp) result;
+                internal void Apply()
                 {
                     var actors = "";
                     var actorsMatch = Regex.Match(
@@ -233,22 +81,17 @@ namespace BoxMovies.Views
                         actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
-                });
-                return;
+                    loader.page.enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                }
             }
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            /// <summary>
+            /// Fills the actors field from the kinonews persons page.
+            /// </summary>
+            class KinonewsCreditsHandler
             {
-                enActors.Text = "";
-            });
-        }
-        void LoadActorsAFisha(string year)
-        {
-            // This page is decoded as code page 1251, not UTF-8.
-            var result = Data.ReadUrlPage(Data.UrlFilm + "actors/", Encoding.GetEncoding(1251));
-            if (result.resp != null)
-            {
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                public FilmPageLoader loader;
+                public (string html, HttpWebResponse resp) result;
+                internal void Apply()
                 {
                     var actors = "";
                     var actorsMatch = Regex.Match(
@@ -265,21 +108,17 @@ namespace BoxMovies.Views
                         actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
-                });
-                return;
+                    loader.page.enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                }
             }
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            /// <summary>
+            /// Fills the actors field from the kinorium cast page.
+            /// </summary>
+            class CastPageHandler
             {
-                enActors.Text = "";
-            });
-        }
-        void LoadActorsIvi(string year)
-        {
-            var result = Data.ReadUrlPage(Data.UrlFilm + "cast", Encoding.GetEncoding("utf-8"));
-            if (result.resp != null)
-            {
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                public FilmPageLoader loader;
+                public (string html, HttpWebResponse resp) result;
+                internal void Apply()
                 {
                     var actors = "";
                     var actorsMatch = Regex.Match(
@@ -296,14 +135,9 @@ namespace BoxMovies.Views
                         if (actor != "...") actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
-                });
-                return;
+                    loader.page.enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                }
             }
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
-            {
-                enActors.Text = "";
-            });
         }
 
         async void LoadImageFilm(string html)
@@ -315,6 +149,23 @@ namespace BoxMovies.Views
                 LoadProgress(true);
                 aiStatusImgLoad.IsRunning = true;
             });
+
+            // The frames page is read on a worker thread for the site the film came from.
+            switch (pSiteData.SelectedItem.ToString())
+            {
+                case "kinorium.com":
+                    Task.Factory.StartNew(threadKinoPoisk);
+                    break;
+                case "kinopoisk.ru":
+                    Task.Factory.StartNew(threadKinoPleace);
+                    break;
+                case "imdb.com":
+                    Task.Factory.StartNew(threadImdb);
+                    break;
+                case "kinonews.ru":
+                    Task.Factory.StartNew(threadKinonews);
+                    break;
+            }
 
             #region Load kinopoisk
             void threadKinoPoisk()
@@ -544,7 +395,7 @@ namespace BoxMovies.Views
                                     bind.Load = false;
                                     // Key ties the on-screen frame to its bytes in framesDict.
                                     bind.Key = key;
-                                    bind.ImgThumb = ImageSource.FromStream(() => new MemoryStream(imgData.Item1));
+                                    bind.ImgThumb = ImageSource.FromStream(() => new MemoryStream(imgData.img));
                                     #endregion
                                 });
                             });
@@ -571,7 +422,7 @@ namespace BoxMovies.Views
         /// words is split on commas and each part is trimmed. Only the five table names below do
         /// anything; any other name writes nothing.
         /// </summary>
-        void SaveDb_bd(string nameTable, string words, ref DetailsSQLite.bd a)
+        void qeury(string nameTable, string words, ref SQLiteConnection db, ref int lastAddID)
         {
             foreach (var iter in words.Split(','))
             {
@@ -581,17 +432,17 @@ namespace BoxMovies.Views
                 {
                     case "Countries":
                         var temdCountries =
-                            a.db.Query<Countries>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                            db.Query<Countries>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                         if (temdCountries == null)
                         {
                             Countries temdCountries_n = new Countries
                             {
                                 Name = word
                             };
-                            a.db.Insert(temdCountries_n);
+                            db.Insert(temdCountries_n);
                             // last_insert_rowid returns the rowid of the row just inserted on this
                             // connection, which is used as the new id.
-                            nameIndificate = a.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
                         else nameIndificate = temdCountries.id;
                         // A link row is inserted even when the word already existed, so the film
@@ -601,7 +452,7 @@ namespace BoxMovies.Views
                             FilmID = lastAddID,
                             CountriesID = nameIndificate
                         };
-                        a.db.Insert(linksCountries);
+                        db.Insert(linksCountries);
                         // The in-memory link list is kept in step with the table, so DetailPage
                         // does not need to reload.
                         DetailPage.dbLinksCountries.Add(new DetailPage.LinkData
@@ -620,15 +471,15 @@ namespace BoxMovies.Views
                         break;
                     case "Genres":
                         var temdGenres =
-                            a.db.Query<Genres>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                            db.Query<Genres>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                         if (temdGenres == null)
                         {
                             Genres temdGenres_n = new Genres
                             {
                                 Name = word
                             };
-                            a.db.Insert(temdGenres_n);
-                            nameIndificate = a.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(temdGenres_n);
+                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
                         else nameIndificate = temdGenres.id;
                         LinksGenres linksGenres = new LinksGenres
@@ -636,7 +487,7 @@ namespace BoxMovies.Views
                             FilmID = lastAddID,
                             GenresID = nameIndificate
                         };
-                        a.db.Insert(linksGenres);
+                        db.Insert(linksGenres);
                         DetailPage.dbLinksGenres.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
@@ -651,15 +502,15 @@ namespace BoxMovies.Views
                         break;
                     case "Directed":
                         var temdDirected =
-                            a.db.Query<Directed>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                            db.Query<Directed>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                         if (temdDirected == null)
                         {
                             Directed temdDirected_n = new Directed
                             {
                                 Name = word
                             };
-                            a.db.Insert(temdDirected_n);
-                            nameIndificate = a.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(temdDirected_n);
+                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
                         else nameIndificate = temdDirected.id;
                         LinksDirected linksDirected = new LinksDirected
@@ -667,7 +518,7 @@ namespace BoxMovies.Views
                             FilmID = lastAddID,
                             DirectedID = nameIndificate
                         };
-                        a.db.Insert(linksDirected);
+                        db.Insert(linksDirected);
                         DetailPage.dbLinksDirected.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
@@ -682,15 +533,15 @@ namespace BoxMovies.Views
                         break;
                     case "Actors":
                         var temdActors =
-                            a.db.Query<Actors>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                            db.Query<Actors>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                         if (temdActors == null)
                         {
                             Actors temdActors_n = new Actors
                             {
                                 Name = word
                             };
-                            a.db.Insert(temdActors_n);
-                            nameIndificate = a.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(temdActors_n);
+                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
                         else nameIndificate = temdActors.id;
                         LinksActors linksActors = new LinksActors
@@ -698,7 +549,7 @@ namespace BoxMovies.Views
                             FilmID = lastAddID,
                             ActorsID = nameIndificate
                         };
-                        a.db.Insert(linksActors);
+                        db.Insert(linksActors);
                         DetailPage.dbLinksActors.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
@@ -713,15 +564,15 @@ namespace BoxMovies.Views
                         break;
                     case "Tags":
                         var temdTags =
-                            a.db.Query<Tags>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
+                            db.Query<Tags>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
                         if (temdTags == null)
                         {
                             Tags temdTags_n = new Tags
                             {
                                 Name = word
                             };
-                            a.db.Insert(temdTags_n);
-                            nameIndificate = a.db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(temdTags_n);
+                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
                         else nameIndificate = temdTags.id;
                         LinksTags linkstags = new LinksTags
@@ -729,7 +580,7 @@ namespace BoxMovies.Views
                             FilmID = lastAddID,
                             TagsID = nameIndificate
                         };
-                        a.db.Insert(linkstags);
+                        db.Insert(linkstags);
                         DetailPage.dbLinksTags.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
@@ -744,12 +595,6 @@ namespace BoxMovies.Views
                         break;
                 }
             }
-        }
-        Stream ImageSourceFunc_coverThumbByte()
-        {
-            // A new stream is returned on each call, so the image source can read the cover bytes
-            // again.
-            return new MemoryStream(coverThumbByte);
         }
     }
 }

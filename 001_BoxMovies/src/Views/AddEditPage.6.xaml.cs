@@ -1,20 +1,10 @@
-using System.Collections.ObjectModel;
-using System.ComponentModel.Design;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace BoxMovies.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddEditPage : ContentPage
     {
-        //items for cteation screen 
-        CollectionMovies newMovie;
-        ObservableCollection<Generals> genre;
-        ObservableCollection<Generals> video;
-
-        public static AddEditPage ThisPage;
-
         DataTemplate CreateThumbTemplate()
         {
             // The factory runs once per realised item, so each cell gets its own controls and its

@@ -9,7 +9,6 @@ using static BoxMovies.Data;
 
 namespace BoxMovies.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddEditPage : ContentPage
     {
 		/// <summary>
@@ -20,6 +19,7 @@ namespace BoxMovies.Views
 		void Complite(string html)
         {
 			string urlSite = pSiteData.SelectedItem.ToString();
+			htmlFilm = html;
 
 			switch (urlSite)
 			{
@@ -197,7 +197,7 @@ namespace BoxMovies.Views
                     string premWorld = Regex.Match(html, "Премьера в мире</div><.+?><a.+?>(.+?)</a>").Groups[1].ToString().Trim();
                     enPremWorld.Text = premWorld;
 
-                    string premRu = Regex.Match(html, "Премьера в Росcии</div><.+?><a.+?>(.+?)</a>").Groups[1].ToString().Trim();
+                    string premRu = Regex.Match(html, "Премьера в России</div><.+?><a.+?>(.+?)</a>").Groups[1].ToString().Trim();
                     enPremRu.Text = premRu;
 
                     string budget = Regex.Match(html, "Бюджет</div><div.+?>(.+?)</div>", RegexOptions.Singleline).Groups[1].ToString().Trim();
