@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace BoxMovies.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DetailPage : ContentPage
     {
         /// <summary>
