@@ -158,8 +158,8 @@ namespace BoxMovies.Views
                 if (!string.IsNullOrEmpty(urlFilmToI) && urlFilmToI.Contains("imdb.com"))
                 {
                     // The desktop IMDb address is turned into the mobile one, for example
-                    // imdb.com/title/... becomes m.imdb.com/title/....
-                    Launcher.OpenAsync(new Uri(urlFilmToI.Replace("imdb.com", "m.imdb.com")));
+                    // www.imdb.com/title/... becomes m.imdb.com/title/....
+                    Launcher.OpenAsync(new Uri(urlFilmToI.Replace("www.imdb.com", "imdb.com").Replace("imdb.com", "m.imdb.com")));
                 }
                 else
                 {

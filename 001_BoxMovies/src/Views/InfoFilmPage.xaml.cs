@@ -54,6 +54,7 @@ namespace BoxMovies.Views {
             if (count == 0) count = 1;
             widhFrame = widhScreen / count - (count * 2);
 
+            cvImages.ItemTemplate = CreateImagesTemplate();
             cvImages.IsVisible = false;
 
             gridPanel.IsVisible = false;
@@ -167,6 +168,7 @@ namespace BoxMovies.Views {
 
                 premQ = prem1 + premQ + prem2;
 
+                txtPrem.IsVisible = true;
                 if (String.IsNullOrEmpty(premQ))
                     txtPrem.IsVisible = false;
 
@@ -174,6 +176,7 @@ namespace BoxMovies.Views {
 
                 //Butget
                 txtButget.Text = film.Butget;
+                txtButget.IsVisible = true;
                 if (String.IsNullOrEmpty(film.Butget))
                     txtButget.IsVisible = false;
 
@@ -200,6 +203,7 @@ namespace BoxMovies.Views {
                 string txtSbory = feesOne + feesTwo + feesThree;
 
                 txtFees.Text = txtSbory;
+                txtFees.IsVisible = true;
                 if (String.IsNullOrEmpty(txtSbory))
                     txtFees.IsVisible = false;
 
@@ -212,6 +216,7 @@ namespace BoxMovies.Views {
                 }
 
                 txtCountry.Text = txtCountries.Trim().Trim(',');
+                txtCountry.IsVisible = true;
                 if (String.IsNullOrEmpty(txtCountry.Text))
                     txtCountry.IsVisible = false;
 
@@ -224,6 +229,7 @@ namespace BoxMovies.Views {
                 }
 
                 txtGenry.Text = txtGenres.Trim().Trim(',');
+                txtGenry.IsVisible = true;
                 if (String.IsNullOrEmpty(txtGenry.Text))
                     txtGenry.IsVisible = false;
 
@@ -238,6 +244,7 @@ namespace BoxMovies.Views {
 
                 txtDirected = txtDirected.Trim().Trim(',');
                 this.txtDirected.Text = txtDirected;
+                this.txtDirected.IsVisible = true;
                 if (String.IsNullOrEmpty(this.txtDirected.Text))
                     this.txtDirected.IsVisible = false;
 
@@ -251,6 +258,7 @@ namespace BoxMovies.Views {
 
                 txtActors = txtActors.Trim().Trim(',');
                 this.txtActors.Text = txtActors;
+                this.txtActors.IsVisible = true;
                 if (String.IsNullOrEmpty(this.txtActors.Text))
                     this.txtActors.IsVisible = false;
 
@@ -264,6 +272,7 @@ namespace BoxMovies.Views {
 
                 txtTags = txtTags.Trim().Trim(',');
                 this.txtTags.Text = txtTags;
+                this.txtTags.IsVisible = true;
                 if (String.IsNullOrEmpty(this.txtTags.Text))
                     this.txtTags.IsVisible = false;
 
@@ -327,23 +336,23 @@ namespace BoxMovies.Views {
                         ms.Dispose();
 
                         foreach (KeyValuePair<string, byte[]> item in framesDict) {
-                            // imgData = (imgByte, widht, heigh)
+                            // imgData = (img, width, height)
                             if (item.Key == "cover") {
                                 var imgData = item.Value.ResizeImage(0, 150 * (float)density);
-                                if (imgData.imgByte != null) {
-                                    imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.imgByte));
+                                if (imgData.img != null) {
+                                    imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.img));
                                 }
                             } else {
                                 var imgData = item.Value.ResizeImage(0, 100 * (float)density);
-                                if (imgData.imgByte != null) {
+                                if (imgData.img != null) {
                                     double w = widhFrame;
-                                    if (imgData.heigh > imgData.widht)
-                                        w = imgData.widht / density;
+                                    if (imgData.height > imgData.width)
+                                        w = imgData.width / density;
 
                                     Frame xFrame = new Frame() {
                                         Width = w,
                                         Key = item.Key,
-                                         ImgThumb = ImageSource.FromStream(() => new MemoryStream(imgData.imgByte))
+                                         ImgThumb = ImageSource.FromStream(() => new MemoryStream(imgData.img))
                                     };
 
                                     frame.Add(xFrame);
@@ -454,6 +463,8 @@ namespace BoxMovies.Views {
                         DetailPage.dbDirected.Remove(aa.FirstOrDefault());
                     }
                 }
+
+                DetailPage.dbLinksDirected.Where(i => i.FilmID == Data.SelectFilmID).ToList().All(i => DetailPage.dbLinksDirected.Remove(i));
 
                 db.Execute("DELETE FROM LinksActors WHERE FilmID=?", Data.SelectFilmID);
                 db.Execute("DELETE FROM LinksCountries WHERE FilmID=?", Data.SelectFilmID);
