@@ -30,8 +30,9 @@ namespace Android.OS
             drive = new DriveInfo(Path.GetFullPath(path));
         }
 
-        public long AvailableBytes => drive.AvailableFreeSpace;
-        public long TotalBytes => drive.TotalSize;
+        // Sizes in 4 KiB blocks, as an ext4 data partition reports them.
+        public int BlockSize => 4096;
+        public int AvailableBlocks => (int)System.Math.Min(int.MaxValue, drive.AvailableFreeSpace / BlockSize);
     }
 }
 
