@@ -3,7 +3,8 @@
 //   CONNECT host:443 is answered with TLS under a certificate for that host, signed by a CA made at start;
 //   plain-http requests (absolute-URI form, as a proxy gets them, or origin form with Host) are served too.
 // Usage: dotnet run --project stubs/Sites -- [port] [ca.pem path]
-//   port 0 (the default) picks a free one. Ready line: "PROXY 127.0.0.1:PORT CA /path/ca.pem".
+//   port 0 (the default) picks a free one; the CA goes to $TMPDIR/boxmovies-sites-PID/ca.pem unless a path is
+//   given. Ready line on standard output: "PROXY 127.0.0.1:PORT CA /path/ca.pem". SITES_LOG=1 logs requests.
 // The app reaches it as a phone behind a proxy: HTTPS_PROXY=HTTP_PROXY=http://127.0.0.1:PORT, SSL_CERT_FILE=ca.pem.
 using System;
 using System.Collections.Concurrent;
@@ -37,7 +38,7 @@ namespace BoxMovies.Sites
             int chosen = proxy.Start(port);
             Console.WriteLine("PROXY 127.0.0.1:" + chosen + " CA " + caPath);
             Console.Out.Flush();
-            // Runs until stdin closes or the process is ended (tests end it by its id).
+            // Runs until the process is ended (Ctrl+C, or a test ends it by its id).
             var quit = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; quit.Set(); };
             AppDomain.CurrentDomain.ProcessExit += (s, e) => quit.Set();
@@ -249,10 +250,12 @@ namespace BoxMovies.Sites
         }
 
         static readonly object logLock = new object();
-        public static bool Quiet = Environment.GetEnvironmentVariable("SITES_QUIET") == "1";
+        // SITES_LOG=1 prints one line per request on standard error (off by default, so a caller that
+        // redirects standard error without reading it never blocks the proxy).
+        public static bool Verbose = Environment.GetEnvironmentVariable("SITES_LOG") == "1";
         static void Log(string line)
         {
-            if (Quiet) return;
+            if (!Verbose) return;
             lock (logLock) Console.Error.WriteLine("[sites] " + line);
         }
     }
