@@ -73,9 +73,10 @@ namespace Android.StandIn
         // The longest a step waits for the app to settle.
         public TimeSpan StepLimit { get; set; } = TimeSpan.FromSeconds(60);
 
-        // Makes the phone's folders under root (or under a per-user folder): external storage, the data
-        // folder, and the app's private files folder, which is where the app's home (MyDocuments) is.
-        // Variables already set are kept unless root is given.
+        // Makes the phone's folders under root (or under a per-user folder): external storage
+        // (EXTERNAL_STORAGE), the data folder (ANDROID_DATA) and in it the app's folder (HOME) with its
+        // private files (MyDocuments). EXTERNAL_STORAGE and ANDROID_DATA already set are kept unless
+        // root is given.
         public static void Prepare(string root = null, string package = "com.boxmovies.droid")
         {
             bool force = root != null;
@@ -88,9 +89,13 @@ namespace Android.StandIn
             }
             Directory.CreateDirectory(Set("EXTERNAL_STORAGE", Path.Combine(root, "sdcard")));
             var data = Set("ANDROID_DATA", Path.Combine(root, "data"));
-            var files = Path.Combine(data, "data", package, "files");
+            // The app's own folder is its home; its private files folder is what .NET calls MyDocuments
+            // there (as Xamarin.Android does), so Settings.xml lands inside the phone.
+            var app = Path.Combine(data, "data", package);
+            var files = Path.Combine(app, "files");
             Directory.CreateDirectory(files);
-            System.Environment.SetEnvironmentVariable("HOME", files);
+            System.Environment.SetEnvironmentVariable("HOME", app);
+            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
         }
 
         public static Phone Launch<TActivity>(TextWriter echo = null) where TActivity : Activity, new() => Launch(typeof(TActivity), echo);
