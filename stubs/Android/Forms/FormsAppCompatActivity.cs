@@ -201,6 +201,7 @@ namespace Xamarin.Forms.Platform.Android
                     args.Result = true;
                 };
             }
+            if (element is WebView web) WebViews.Attach(web);
             if (element is FlyoutPage flyout)
             {
                 ((IFlyoutPageController)flyout).BackButtonPressed += (sender, args) =>

@@ -227,6 +227,14 @@ namespace Xamarin.Forms.Platform.Android
                 case ItemsView items:
                     VisitItemsRows(items, node, nodes, ref number, rect, childTransparent, opacity);
                     return;
+                case WebView web:
+                    if (!inRow)
+                    {
+                        var links = WebViews.Of(web).Links;
+                        for (int i = 0; i < links.Count; i++)
+                            nodes.Add(new Node { Parent = node, Owner = web, Row = i, Number = node.Number, Text = links[i].text, Item = links[i].href, Rect = rect, InRow = true });
+                    }
+                    return;
             }
             foreach (var child in ((IElementController)view).LogicalChildren)
                 if (child is View childView)
@@ -390,6 +398,7 @@ namespace Xamarin.Forms.Platform.Android
 
         string RowText(Node row, List<Node> nodes)
         {
+            if (row.Owner is WebView) return Escape(row.Text);
             var texts = new List<string>();
             if (row.Cell is TextCell textCell)
             {
@@ -673,6 +682,9 @@ namespace Xamarin.Forms.Platform.Android
             }
             switch (row.Owner)
             {
+                case WebView web:
+                    if (web.IsEnabled) WebViews.Follow(web, (string)row.Item);
+                    return;
                 case ListView list:
                     if (list.IsEnabled) list.NotifyRowTapped(row.Row, row.Cell);
                     return;
