@@ -38,11 +38,12 @@ namespace Xamarin.Forms
                 Device.Info = new AndroidDeviceInfo();
                 Device.SetIdiom(TargetIdiom.Phone);
                 Device.SetFlowDirection(FlowDirection.LeftToRight);
-                Ticker.SetDefault(null);
                 DependencyService.Register<ISystemResourcesProvider, ResourcesProvider>();
                 // Scans the loaded assemblies (the head's among them) for [assembly: Dependency] and the like.
                 Registrar.RegisterAll(new[] { typeof(ExportFontAttribute) });
             }
+            // A new start of the app (a new phone in the same process) gets a ticker of its own.
+            Ticker.SetDefault(null);
             IsInitialized = true;
         }
     }
@@ -141,13 +142,13 @@ namespace Xamarin.Forms.Platform.Android
         const int Frame = 16;
         const int FastFrames = 10000 / Frame;
         readonly Handler handler = new Handler(Looper.MainLooper);
-        bool enabled;
+        volatile bool enabled;
         int frames;
         int generation;
 
         public AndroidTicker()
         {
-            Phone.Current?.AddBusyCheck(() => Volatile.Read(ref enabled) && Volatile.Read(ref frames) < FastFrames);
+            Phone.Current?.AddBusyCheck(() => enabled && Volatile.Read(ref frames) < FastFrames);
         }
 
         protected override void EnableTimer()

@@ -37,9 +37,9 @@ namespace Android.OS
         internal long Now => clock.ElapsedMilliseconds;
 
         // Starts the main thread; `start` runs first on it.
-        internal static Looper StartMain(Action start)
+        internal static Looper StartMain(Action start, Action<Exception> crashed)
         {
-            var looper = new Looper();
+            var looper = new Looper { Crashed = crashed };
             mainLooper = looper;
             var ready = new ManualResetEventSlim();
             looper.SystemThread = new System.Threading.Thread(() =>

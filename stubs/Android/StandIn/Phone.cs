@@ -122,8 +122,7 @@ namespace Android.StandIn
                         phone.activity.PerformCreate(null);
                         phone.activity.PerformStart();
                         phone.activity.PerformResume();
-                    });
-                    phone.looper.Crashed = phone.OnCrash;
+                    }, phone.OnCrash);
                 });
                 return phone;
             }
@@ -234,6 +233,29 @@ namespace Android.StandIn
         }
 
         public void Post(Action action) => new Handler(looper).Post(action);
+
+        // Runs read on the main thread (where the app's objects live) and returns its result, e.g. for a
+        // test to look at the pages: phone.Invoke(() => Application.Current.MainPage).
+        public T Invoke<T>(Func<T> read)
+        {
+            if (Looper.MyLooper() == looper) return read();
+            T result = default;
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Post(() =>
+                {
+                    try { result = read(); }
+                    catch (Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                if (!done.Wait(StepLimit)) throw new TimeoutException("The main thread did not answer");
+            }
+            if (error != null) throw new InvalidOperationException(error.Message, error);
+            return result;
+        }
+
+        public void Invoke(Action action) => Invoke(() => { action(); return true; });
 
         public bool IsGranted(string permission)
         {
