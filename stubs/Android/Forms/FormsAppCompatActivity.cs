@@ -187,11 +187,12 @@ namespace Xamarin.Forms.Platform.Android
                 Enable(element);
         }
 
-        readonly HashSet<Element> enabled = new HashSet<Element>();
+        readonly System.Runtime.CompilerServices.ConditionalWeakTable<Element, object> enabled = new System.Runtime.CompilerServices.ConditionalWeakTable<Element, object>();
 
         void Enable(Element element)
         {
-            if (!enabled.Add(element)) return;
+            if (enabled.TryGetValue(element, out _)) return;
+            enabled.Add(element, null);
             if (element is VisualElement visual)
             {
                 visual.IsPlatformEnabled = true;

@@ -413,6 +413,7 @@ namespace Xamarin.Forms.Platform.Android
                 else if (node.Element is Button button) texts.Add(button.Text);
                 else if (node.Element is CheckBox check) texts.Add(check.IsChecked ? "[x]" : "[ ]");
                 else if (node.Element is Switch toggle) texts.Add(toggle.IsToggled ? "on" : "off");
+                else if (node.Element is Image image && image.Source != null) texts.Add(Source(image.Source));
             }
             if (row.Cell == null && texts.Count == 0 && !(row.Element is View)) texts.Add(row.Item?.ToString());
             return string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t)).Select(Escape));

@@ -34,6 +34,7 @@ namespace Android.StandIn
         static readonly object launchGate = new object();
 
         readonly object outputGate = new object();
+        readonly object stepGate = new object();
         readonly StringBuilder step = new StringBuilder();
         readonly TextWriter echo;
         readonly List<Question> questions = new List<Question>();
@@ -107,6 +108,7 @@ namespace Android.StandIn
             lock (launchGate)
             {
                 if (Current != null && !Current.closed) throw new InvalidOperationException("The phone is already running an app");
+                Current?.Close();
                 System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
                 var phone = new Phone(echo);
                 Current = phone;
@@ -355,6 +357,12 @@ namespace Android.StandIn
 
         // Runs a step and then the app until it is idle; returns what was printed meanwhile.
         string Step(Action action)
+        {
+            lock (stepGate)
+                return StepCore(action);
+        }
+
+        string StepCore(Action action)
         {
             lock (outputGate) step.Clear();
             action();
