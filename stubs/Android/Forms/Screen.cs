@@ -134,6 +134,7 @@ namespace Xamarin.Forms.Platform.Android
 
         List<Node> Scan()
         {
+            fieldNames.Clear();
             var nodes = new List<Node>();
             int number = 0;
             var page = TopPage();
@@ -248,7 +249,7 @@ namespace Xamarin.Forms.Platform.Android
             return false;
         }
 
-        static bool Printable(View view) =>
+        bool Printable(View view) =>
             !(view is Layout) || !string.IsNullOrEmpty(NameOf(view)) || view.GestureRecognizers.Count > 0;
 
         void VisitListRows(ListView list, Node listNode, List<Node> nodes, ref int number, Rectangle rect, bool inputTransparent, double opacity)
@@ -352,18 +353,24 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         // x:Name: XAML keeps it as the StyleId; views made in code are known by the page's field holding them.
-        static string NameOf(Element element)
+        readonly Dictionary<Page, Dictionary<Element, string>> fieldNames = new Dictionary<Page, Dictionary<Element, string>>();
+
+        string NameOf(Element element)
         {
             if (!string.IsNullOrEmpty(element.StyleId)) return element.StyleId;
             for (var e = element.Parent; e != null; e = e.Parent)
             {
                 if (e is Page page)
                 {
-                    for (var type = page.GetType(); type != null && type != typeof(Page) && type.Assembly != typeof(Page).Assembly; type = type.BaseType)
-                        foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (typeof(Element).IsAssignableFrom(field.FieldType) && !field.Name.Contains("<") && field.GetValue(page) == element)
-                                return field.Name;
-                    return null;
+                    if (!fieldNames.TryGetValue(page, out var names))
+                    {
+                        fieldNames[page] = names = new Dictionary<Element, string>(ReferenceEqualityComparer.Instance);
+                        for (var type = page.GetType(); type != null && type.Assembly != typeof(Page).Assembly; type = type.BaseType)
+                            foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                                if (typeof(Element).IsAssignableFrom(field.FieldType) && !field.Name.Contains("<") && field.GetValue(page) is Element value && !names.ContainsKey(value))
+                                    names[value] = field.Name;
+                    }
+                    return names.TryGetValue(element, out var name) ? name : null;
                 }
             }
             return null;

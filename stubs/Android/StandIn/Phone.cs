@@ -112,7 +112,10 @@ namespace Android.StandIn
                 System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
                 var phone = new Phone(echo);
                 Current = phone;
-                phone.poolBaseline = BusyWorkers() - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
+                // The thread-pool work that is not the app's: the least seen over a few samples.
+                int least = int.MaxValue;
+                for (int i = 0; i < 5; i++, Thread.Sleep(2)) least = Math.Min(least, BusyWorkers());
+                phone.poolBaseline = Math.Max(0, least - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0));
                 phone.savedOut = Console.Out;
                 Console.SetOut(new ScreenWriter(phone));
                 phone.Step(() =>
