@@ -119,6 +119,9 @@ namespace Xamarin.Forms.Platform.Android
                 old.SendDisappearing();
                 Detach(old);
             }
+            // A new main page starts a new navigation: the modal pages go.
+            foreach (var modal in modals) Detach(modal);
+            modals.Clear();
             mainPage = page;
             if (page == null) return;
             Attach(page);

@@ -420,8 +420,10 @@ namespace Xamarin.Forms.Platform.Android
                 else if (node.Element is Button button) texts.Add(button.Text);
                 else if (node.Element is CheckBox check) texts.Add(check.IsChecked ? "[x]" : "[ ]");
                 else if (node.Element is Switch toggle) texts.Add(toggle.IsToggled ? "on" : "off");
-                else if (node.Element is Image image && image.Source != null) texts.Add(Source(image.Source));
             }
+            // A row of pictures alone (frames, covers) shows what its images hold.
+            if (texts.All(string.IsNullOrEmpty))
+                texts.AddRange(new[] { row }.Concat(Descendants(row, nodes)).Select(n => n.Element).OfType<Image>().Where(i => i.Source != null).Select(i => Source(i.Source)));
             if (row.Cell == null && texts.Count == 0 && !(row.Element is View)) texts.Add(row.Item?.ToString());
             return string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t)).Select(Escape));
         }
@@ -864,7 +866,12 @@ namespace Xamarin.Forms.Platform.Android
                 Print("Not a distance: " + value);
                 return;
             }
-            for (var e = node.Element; e != null && !(e is Page); e = e.Parent)
+            // The finger lands on the view: its own recognizers and its parents' come first, then those of
+            // the views inside it (a list row's content).
+            var candidates = new List<Element>();
+            for (var e = node.Element; e != null && !(e is Page); e = e.Parent) candidates.Add(e);
+            if (node.Element != null) candidates.AddRange(node.Element.Descendants());
+            foreach (var e in candidates)
             {
                 if (!(e is View view)) continue;
                 var pan = view.GestureRecognizers.OfType<PanGestureRecognizer>().FirstOrDefault();
