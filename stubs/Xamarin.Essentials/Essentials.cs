@@ -6,9 +6,10 @@ namespace Xamarin.Essentials
 {
     public static class VersionTracking
     {
-        // The version of the app's own assembly, as the phone reads it from the package.
+        // The versionName of the installed package's manifest.
         public static string CurrentVersion =>
-            (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0)).ToString(3);
+            (string)System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml")).Root
+                .Attribute(System.Xml.Linq.XName.Get("versionName", "http://schemas.android.com/apk/res/android"));
     }
 
     public readonly struct DisplayInfo

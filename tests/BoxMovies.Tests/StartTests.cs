@@ -1,0 +1,25 @@
+using Xunit;
+
+namespace BoxMovies.Tests
+{
+    public class StartTests : PhoneTest
+    {
+        [Fact]
+        public void EmptyDeviceStartsOnTheNoBaseListAndTheMenuShowsTheBaseFooter()
+        {
+            var list = Do("show");
+            Assert.Contains("PAGE DetailPage", list);
+            Assert.Contains("StackLayout slNoBase", list);
+            Assert.Contains("База фильмов не подключена.", list);
+
+            var menu = Do("tap #2", "show");
+            Assert.Contains("PAGE MasterPage", menu);
+            Assert.Contains("(menu)", menu);
+            Assert.Contains("Label infoOpenBase \"-\"", menu);
+            Assert.Contains("Label infoCountFilms \"0\"", menu);
+
+            Assert.Contains("No such view", Do("tap Нет такого"));
+            Assert.False(phone.IsClosed);
+        }
+    }
+}
