@@ -21,5 +21,17 @@ namespace BoxMovies.Tests
             Assert.Contains("No such view", Do("tap Нет такого"));
             Assert.False(phone.IsClosed);
         }
+
+        [Fact]
+        public void ActiveBaseOpensOnItsFilmList()
+        {
+            var north = new Film("Северный ветер", "2015", "North Wind") { Countries = "Россия", Genres = "драма", Location = "HDD" };
+            MakeBase("Фильмы", north, new Film("Тихая гавань", "2008"));
+
+            var list = Do("show");
+            Assert.Contains("Label lbCountFilms \"2\"", list);
+            Assert.Contains("Северный ветер", list);
+            Assert.Contains("Тихая гавань", list);
+        }
     }
 }
