@@ -325,10 +325,10 @@ namespace BoxMovies.Views
             }
             else
             {
-                // Switching the rating filter off re-filters here only when the slider is already
-                // zero; otherwise setting the slider to zero below raises ValueChanged, which
-                // filters once.
-                if (slRating.Value == 0)
+                // Switching the rating filter off re-filters here only when the slider already
+                // rounds to zero; otherwise setting the slider to zero below raises ValueChanged,
+                // which filters once.
+                if ((int)Math.Round(slRating.Value) == 0)
                     Filter();
 
                 labelRating.IsVisible = true;
