@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BoxMovies.Views;
+using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
 
@@ -25,9 +26,10 @@ namespace BoxMovies.Tests
         }
 
         // White City (A), North Wind (B), Тихая гавань (C, nothing but a year).
-        void MakeThree()
+        void MakeThree(byte[] cover = null)
         {
             var a = Make("Белый город", "2020", "White City", "HD", "DVDRip", "3");
+            a.Movie.CoverThumb = cover;
             a.Location = "DVD"; a.Countries = "Германия"; a.Genres = "Драма, Комедия"; a.Directors = "Иван Петров"; a.Actors = "Мария Белова"; a.Tags = "Море, Дом";
             var b = Make("Северный ветер", "2015", "North Wind", "Full HD", "BDRip", "7", true, true);
             b.Location = "HDD"; b.Countries = "Россия, Германия"; b.Genres = "Драма"; b.Directors = "Иван Петров"; b.Actors = "Анна Смирнова, Олег Иванов"; b.Tags = "Море";
@@ -57,7 +59,9 @@ namespace BoxMovies.Tests
         [Fact]
         public void ListShowsEveryFilmWithItsInfoLineAndTheCount()
         {
-            MakeThree();
+            byte[] jpeg;
+            using (var bitmap = new SKBitmap(45, 63)) jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
+            MakeThree(jpeg);
             var list = Do("show");
             Assert.Contains("Label lbCountFilms \"3\"", list);
             Assert.Contains(" Белый город | White City | 2020 г. / HD / DVDRip / DVD", list);
@@ -65,6 +69,13 @@ namespace BoxMovies.Tests
             Assert.Matches(@"#\d+\.2 Тихая гавань \| 2008 г\.\s*\n", list);
             Assert.DoesNotContain("labelSW", list);
             Assert.Equal("nocover.png", phone.Invoke(() => (DetailPage.films.First(f => f.Name == C).Cover as FileImageSource)?.File));
+            var cover = phone.Invoke(() => DetailPage.films.First(f => f.Name == A).Cover as StreamImageSource);
+            Assert.NotNull(cover);
+            using (var stream = new MemoryStream())
+            {
+                cover.Stream(default).Result.CopyTo(stream);
+                Assert.Equal(jpeg, stream.ToArray());
+            }
         }
 
         [Fact]
@@ -157,7 +168,9 @@ namespace BoxMovies.Tests
         [Fact]
         public void TappingARowOpensItsCardAndTheAddIconOpensTheAddFormOrWithoutABaseTheToast()
         {
-            MakeThree();
+            byte[] jpeg;
+            using (var bitmap = new SKBitmap(45, 63)) jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
+            MakeThree(jpeg);
             var list = Do("show");
             var row = "#" + Regex.Match(list, @"#(\d+) ListView listView_films").Groups[1].Value + ".1";
             var card = Do("tap " + row, "show");
