@@ -11,12 +11,9 @@ namespace BoxMovies.Tests
 {
     public class FilmListTests : PhoneTest
     {
-        // A film as the add form stores it: "" for every text left empty, rating "0" when unrated.
         static Film Make(string name, string year, string alt = "", string resolution = "", string quality = "", string rating = "0", bool viewed = false, bool fav = false)
         {
             var film = new Film(name, year, alt);
-            foreach (var text in typeof(Movies).GetProperties().Where(p => p.PropertyType == typeof(string) && p.GetValue(film.Movie) == null))
-                text.SetValue(film.Movie, "");
             film.Movie.Resolution = resolution;
             film.Movie.VideoQuality = quality;
             film.Movie.Rating = rating;

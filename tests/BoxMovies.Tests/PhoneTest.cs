@@ -103,9 +103,17 @@ namespace BoxMovies.Tests
         public Movies Movie;
         public string Countries, Genres, Directors, Actors, Tags, Location;
 
+        // As the add form stores a film: "" for every text left empty, rating "0" when unrated.
         public Film(string name, string year, string altName = "")
         {
-            Movie = new Movies { Name = name, AltName = altName, Year = year, DateAdd = DateTime.Now };
+            Movie = new Movies();
+            foreach (var text in typeof(Movies).GetProperties().Where(p => p.PropertyType == typeof(string)))
+                text.SetValue(Movie, "");
+            Movie.Name = name;
+            Movie.AltName = altName;
+            Movie.Year = year;
+            Movie.Rating = "0";
+            Movie.DateAdd = DateTime.Now;
         }
     }
 }
