@@ -68,7 +68,9 @@ namespace Xamarin.Forms.Platform.Android
                     WithTarget(rest, node => node.Element is VisualElement, node => SetFocus((VisualElement)node.Element, false));
                     break;
                 case "toggle":
-                    WithTarget(rest, node => node.Element is Switch || node.Element is CheckBox || node.Element is RadioButton, Toggle);
+                    // A list row (#N.i) flips the check box or switch in it.
+                    WithTarget(rest, node => node.Element is Switch || node.Element is CheckBox || node.Element is RadioButton || node.Row >= 0,
+                        node => { var nodes = Scan(); Toggle(node.Row < 0 ? node : Descendants(RowOf(node, nodes), nodes).FirstOrDefault(n => n.Element is Switch || n.Element is CheckBox) ?? node); });
                     break;
                 case "type":
                     WithTargetAndValue(rest, node => node.Element is InputView, Type);
