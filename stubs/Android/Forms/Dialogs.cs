@@ -9,8 +9,14 @@ namespace Xamarin.Forms.Platform.Android
 {
     static class Dialogs
     {
+        // A phone closed after a crash never destroys its activity, so its platform is still
+        // subscribed; the new one takes the dialogs over, or each dialog would be asked twice.
+        static AppPlatform subscribed;
+
         public static void Subscribe(AppPlatform platform)
         {
+            if (subscribed != null) Unsubscribe(subscribed);
+            subscribed = platform;
             MessagingCenter.Subscribe<Page, AlertArguments>(platform, Page.AlertSignalName, (sender, arguments) => Alert(arguments));
             MessagingCenter.Subscribe<Page, PromptArguments>(platform, Page.PromptSignalName, (sender, arguments) => Prompt(arguments));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(platform, Page.ActionSheetSignalName, (sender, arguments) => ActionSheet(arguments));
