@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text.RegularExpressions;
+using BoxMovies.Views;
+using SkiaSharp;
+using SQLite;
+using Xamarin.Forms;
+using Xunit;
+
+namespace BoxMovies.Tests
+{
+    // The film card (InfoFilmPage), opened from the list as a user opens it.
+    public class FilmCardTests : PhoneTest
+    {
+        // A film row as AddEditPage stores it: every text field present, empty when not given.
+        static Film Stored(string name, string year, Action<Movies> set = null)
+        {
+            var film = new Film(name, year);
+            var m = film.Movie;
+            m.Duration = "0"; m.FilePath = ""; m.LinksFilm = ""; m.Description = ""; m.MediaInfo = ""; m.Series = "";
+            m.IMDb = ""; m.Kinopoisk = ""; m.Rating = ""; m.Notes = ""; m.Resolution = ""; m.Source = ""; m.VideoQuality = "";
+            m.TrailerUrl = ""; m.WorldPremiere = ""; m.RusPremiere = ""; m.Butget = ""; m.FeesWorld = ""; m.FeesUsa = ""; m.FeesRus = "";
+            set?.Invoke(m);
+            return film;
+        }
+
+        // Frames as the app stores them: a Dictionary<string, byte[]> of JPEGs, BinaryFormatter, then Byte.Compress.
+        static byte[] Frames(params (string key, int width, int height)[] images)
+        {
+            var frames = new Dictionary<string, byte[]>();
+            foreach (var (key, width, height) in images)
+                using (var bitmap = new SKBitmap(width, height))
+                {
+                    bitmap.Erase(SKColors.SlateGray);
+                    frames[key] = bitmap.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
+                }
+            using (var mem = new MemoryStream())
+            {
+#pragma warning disable SYSLIB0011
+                new BinaryFormatter().Serialize(mem, frames);
+#pragma warning restore SYSLIB0011
+                return BoxMovies.Byte.Compress(mem.ToArray());
+            }
+        }
+
+        // Taps the list row of the film and returns the card as shown.
+        string Open(string name)
+        {
+            var row = Regex.Match(Do("show"), @"(#\d+\.\d+) " + Regex.Escape(name) + " ");
+            Assert.True(row.Success, name + " is not in the list");
+            return Do("tap " + row.Groups[1].Value, "show");
+        }
+
+        // Reads the top modal page on the app's main thread.
+        T Top<T>(Func<Page, T> read) => phone.Invoke(() => read(Application.Current.MainPage.Navigation.ModalStack.Last()));
+
+        static string Hidden(string card, params string[] names) =>
+            string.Join(",", names.Where(n => card.Contains(" " + n + " ") || card.Contains(" " + n + "\n")));
+
+        [Fact]
+        public void CardShowsEveryStoredValueHidesEmptyRowsShowsFramesAndSeries()
+        {
+            var full = Stored("Северный ветер", "2015", m =>
+            {
+                m.AltName = "North Wind"; m.IMDb = "7.5"; m.Kinopoisk = "7.1"; m.Rating = "6"; m.Viewed = true;
+                m.TrailerUrl = "https://video.example/north"; m.Description = "Ветер\u0097  дует   с севера.";
+                m.Resolution = "Full HD"; m.VideoQuality = "BDRip"; m.WorldPremiere = "1 марта 2015"; m.RusPremiere = "5 марта 2015";
+                m.Butget = "$10 000 000"; m.FeesWorld = "$20 000 000"; m.FeesUsa = "$9 000 000"; m.FeesRus = "$1 000 000";
+                m.Series = MyLinq.sTwoValue("Пролог", "s1", "1800000") + MyLinq.sTwoValue("Буря", "s2", "2400000") + MyLinq.sTwoValue("Штиль", "s3", "3600000");
+                m.ImagesFilm = Frames(("cover", 200, 300), ("frame1", 400, 225), ("frame2", 300, 400));
+            });
+            full.Countries = "Россия, Франция"; full.Genres = "драма"; full.Directors = "Иван Петров";
+            full.Actors = "Анна Смирнова, Олег Ким"; full.Tags = "север"; full.Location = "HDD";
+            MakeBase("Фильмы", full, Stored("Тихая гавань", "2008"));
+
+            var card = Open("Северный ветер");
+            Assert.Contains("PAGE InfoFilmPage", card);
+            foreach (var line in new[] {
+                "txtName \"Северный ветер\"", "txtAltName \"North Wind\"", "txtYear \"2015\"", "txtIMDb \"7.5\"", "txtKinopoisk \"7.1\"",
+                "MyRating \"6\"", "LinkTrailer", "txtDescription \"Ветер дует с севера.\"",
+                "txtPrem \"Мир 1 марта 2015 / РФ 5 марта 2015\"", "txtButget \"$10 000 000\"",
+                "txtFees \"Мир $20 000 000 / США $9 000 000 / РФ $1 000 000\"",
+                "txtCountry \"Россия, Франция\"", "txtGenry \"драма\"", "txtDirected \"Иван Петров\"",
+                "txtActors \"Анна Смирнова, Олег Ким\"", "txtTags \"север\"",
+                " / HDD / Full HD / BDRip\"", "txtDuration \"2 ч. 10 мин.\"", "Список серий (всего 3):", "Пролог", "Буря", "Штиль" })
+                Assert.Contains(line, card);
+            Assert.Matches("Image imgCover \\(image\\)", card);
+            Assert.Matches(@"CollectionView cvImages \(2 rows\)", card);
+            Assert.Equal(Color.FromHex("#7AAF2D"), Top(page => ((Label)page.FindByName("MyView")).TextColor));
+
+            Assert.Contains("PAGE ShowFramePage", Do("tap #46.1", "show"));
+            Assert.Equal(2, Top(page => ((CarouselView)page.FindByName("cvImages")).Position));
+            Assert.Contains("PAGE InfoFilmPage", Do("tap #2.2", "show"));
+            Do("tap imgCover");
+            Assert.Equal(0, Top(page => ((CarouselView)page.FindByName("cvImages")).Position));
+            Do("tap #2.0", "tap #1");
+            var empty = Open("Тихая гавань");
+            Assert.Contains("txtName \"Тихая гавань\"", empty);
+            Assert.Equal("", Hidden(empty, "txtPrem", "txtButget", "txtFees", "txtCountry", "txtGenry", "txtDirected", "txtActors", "txtTags",
+                "LinkTrailer", "MyRating", "cvImages", "slSeries", "Премьера:", "Страна:"));
+            Assert.Contains("Image imgCover \"nocover.png\"", empty);
+        }
+    }
+}
