@@ -103,5 +103,58 @@ namespace BoxMovies.Tests
                 "LinkTrailer", "MyRating", "cvImages", "slSeries", "Премьера:", "Страна:"));
             Assert.Contains("Image imgCover \"nocover.png\"", empty);
         }
-    }
+    
+        [Fact]
+        public void ViewedFavouriteAndRatingWriteTheBaseAndTheListRow()
+        {
+            var path = MakeBase("Фильмы", Stored("Северный ветер", "2015"));
+            Open("Северный ветер");
+
+            var card = Do("tap MyView", "tap MyFav", "tap RatingIcon", "slide slRating 7.6", "show");
+            Assert.Contains("MyRating \"8\"", card);
+            Assert.Equal(Color.FromHex("#C13D31"), Top(page => ((Label)page.FindByName("MyFav")).TextColor));
+            using (var db = new SQLiteConnection(path))
+            {
+                var stored = db.Table<Movies>().Single();
+                Assert.Equal((true, true, "8"), (stored.Viewed, stored.Favorites, stored.Rating));
+            }
+            Assert.Equal("True True 8 True True 8", phone.Invoke(() => string.Join(" ", new[] { DetailPage.films, DetailPage.filmsFiler }
+                .Select(list => list.Single()).Select(row => $"{row.View} {row.Fav} {row.Rating}"))));
+
+            Assert.DoesNotContain("slRating", Do("wait 6", "show"));
+        }
+
+        [Fact]
+        public void DeleteAsksThenRemovesTheFilmItsLinksAndOrphanPeople()
+        {
+            var north = Stored("Северный ветер", "2015");
+            north.Countries = "Россия"; north.Genres = "драма"; north.Tags = "север"; north.Location = "HDD";
+            north.Directors = "Иван Петров, Общий Режиссёр"; north.Actors = "Анна Смирнова, Общий Актёр";
+            var south = Stored("Южный ветер", "2016");
+            south.Directors = "Общий Режиссёр"; south.Actors = "Общий Актёр";
+            var path = MakeBase("Фильмы", north, south, Stored("Тихая гавань", "2008"));
+
+            Open("Северный ветер");
+            Assert.Contains("ALERT \"Удаление фильма\"", Do("tap #3", "tap Удалить"));
+            Assert.Contains("PAGE InfoFilmPage", Do("Отмена", "show"));
+            var list = Do("tap Удалить", "Удалить", "show");
+            Assert.Contains("lbCountFilms \"2\"", list);
+            Assert.DoesNotContain("Северный ветер", list);
+
+            using (var db = new SQLiteConnection(path))
+            {
+                Assert.Equal(2, db.Table<Movies>().Count());
+                foreach (var links in new[] { "LinksCountries", "LinksGenres", "LinksDirected", "LinksActors", "LinksTags", "LinksLocated" })
+                    Assert.Equal(0, db.ExecuteScalar<int>($"SELECT count(*) FROM {links} WHERE FilmID = ?", north.Movie.id));
+                Assert.Equal("Общий Актёр", string.Join(",", db.Table<Actors>().Select(a => a.Name)));
+                Assert.Equal("Общий Режиссёр", string.Join(",", db.Table<Directed>().Select(d => d.Name)));
+            }
+
+            // The second film's people are orphans now; the first film's links must not keep them.
+            Open("Южный ветер");
+            Do("tap #3", "tap Удалить", "Удалить");
+            using (var db = new SQLiteConnection(path))
+                Assert.Equal((0, 0), (db.Table<Actors>().Count(), db.Table<Directed>().Count()));
+        }
+}
 }
