@@ -57,7 +57,7 @@ namespace BoxMovies.Tests
         // Reads the top modal page on the app's main thread.
         T Top<T>(Func<Page, T> read) => phone.Invoke(() => read(Application.Current.MainPage.Navigation.ModalStack.Last()));
 
-        static string Hidden(string card, params string[] names) =>
+        static string Shown(string card, params string[] names) =>
             string.Join(",", names.Where(n => card.Contains(" " + n + " ") || card.Contains(" " + n + "\n")));
 
         [Fact]
@@ -99,7 +99,7 @@ namespace BoxMovies.Tests
             Do("tap #2.0", "tap #1");
             var empty = Open("Тихая гавань");
             Assert.Contains("txtName \"Тихая гавань\"", empty);
-            Assert.Equal("", Hidden(empty, "txtPrem", "txtButget", "txtFees", "txtCountry", "txtGenry", "txtDirected", "txtActors", "txtTags",
+            Assert.Equal("", Shown(empty, "txtPrem", "txtButget", "txtFees", "txtCountry", "txtGenry", "txtDirected", "txtActors", "txtTags",
                 "LinkTrailer", "MyRating", "cvImages", "slSeries", "Премьера:", "Страна:"));
             Assert.Contains("Image imgCover \"nocover.png\"", empty);
         }
@@ -155,6 +155,69 @@ namespace BoxMovies.Tests
             Do("tap #3", "tap Удалить", "Удалить");
             using (var db = new SQLiteConnection(path))
                 Assert.Equal((0, 0), (db.Table<Actors>().Count(), db.Table<Directed>().Count()));
+        }
+
+        [Fact]
+        public void EditOpensTheFormAndTheCardShowsTheSavedValues()
+        {
+            var north = Stored("Северный ветер", "2015", m => m.Butget = "$10 000 000");
+            north.Tags = "север";
+            MakeBase("Фильмы", north);
+            Open("Северный ветер");
+
+            Assert.Contains("Entry enName \"Северный ветер\"", Do("tap #3", "tap Изменить", "show"));
+            var card = Do("type enName Южный ветер", "type enBudget ", "type enSborWorld $5 000 000", "type enTags юг", "tap btnAddSave", "show");
+            Assert.Contains("PAGE InfoFilmPage", card);
+            Assert.Contains("txtName \"Южный ветер\"", card);
+            Assert.Contains("txtFees \"Мир $5 000 000\"", card);
+            Assert.Contains("txtTags \"юг\"", card);
+            Assert.Equal("txtFees", Shown(card, "txtButget", "txtFees"));
+        }
+
+        [Fact]
+        public void TappedLinesOfferAnActionSheetAndAChoiceFiltersTheList()
+        {
+            var north = Stored("Северный ветер", "2015", m => { m.Resolution = "Full HD"; m.VideoQuality = "BDRip"; });
+            north.Countries = "Россия, Франция"; north.Genres = "Драма"; north.Directors = "Иван Петров";
+            north.Actors = "Анна Смирнова, Олег Ким"; north.Tags = "север"; north.Location = "HDD";
+            var south = Stored("Южный ветер", "2016");
+            south.Countries = "Франция"; south.Genres = "Комедия"; south.Directors = "Пётр Иванов"; south.Actors = "Олег Ким"; south.Tags = "юг";
+            MakeBase("Фильмы", north, south, Stored("Тихая гавань", "2015"));
+
+            foreach (var (line, choice, rows) in new[] {
+                ("txtCountry", "Франция", "Северный ветер,Южный ветер"), ("txtGenry", "Драма", "Северный ветер"),
+                ("txtDirected", "Иван Петров", "Северный ветер"), ("txtActors", "Олег Ким", "Северный ветер,Южный ветер"),
+                ("txtTags", "север", "Северный ветер"), ("txtYear", "2015", "Северный ветер,Тихая гавань") })
+            {
+                Open("Северный ветер");
+                Assert.Contains("ACTIONS", Do("tap " + line));
+                var list = Do(choice, "show");
+                Assert.Contains("PAGE DetailPage", list);
+                Assert.Equal(rows, string.Join(",", Regex.Matches(list, @"#\d+\.\d+ (.+?) \|").Select(m => m.Groups[1].Value)));
+                Do("tap \uf0b0", "tap Сбросить", "tap \uf00d");
+            }
+
+            Open("Северный ветер");
+            Assert.Contains("PAGE InfoFilmPage", Do("tap txtTags", "Отмена", "show"));
+        }
+
+        [Fact]
+        public void TrailerAndSiteLinksGoOutAsOpenLines()
+        {
+            MakeBase("Фильмы", Stored("Северный ветер", "2015", m =>
+            {
+                m.TrailerUrl = "https://video.example/north";
+                m.LinksFilm = MyLinq.sOneValue("kinopoisk.ru", "https://www.kinopoisk.ru/film/326/") + MyLinq.sOneValue("imdb.com", "https://www.imdb.com/title/tt0133093/");
+            }), Stored("Тихая гавань", "2008"));
+
+            Open("Северный ветер");
+            Assert.Equal("OPEN: https://video.example/north\nOPEN: https://www.kinopoisk.ru/film/326/\nOPEN: https://m.imdb.com/title/tt0133093/\n",
+                Do("tap LinkTrailer", "tap txtKinopoisk", "tap txtIMDb"));
+
+            Do("tap #1");
+            Open("Тихая гавань");
+            Assert.Equal("OPEN: https://www.kinopoisk.ru/index.php?kp_query=Тихая гавань\nOPEN: https://m.imdb.com/find?q=Тихая гавань\n",
+                Do("tap txtKinopoisk", "tap txtIMDb"));
         }
 }
 }
