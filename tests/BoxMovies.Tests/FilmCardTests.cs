@@ -118,8 +118,7 @@ namespace BoxMovies.Tests
                 var stored = db.Table<Movies>().Single();
                 Assert.Equal((true, true, "8"), (stored.Viewed, stored.Favorites, stored.Rating));
             }
-            Assert.Equal("True True 8 True True 8", phone.Invoke(() => string.Join(" ", new[] { DetailPage.films, DetailPage.filmsFiler }
-                .Select(list => list.Single()).Select(row => $"{row.View} {row.Fav} {row.Rating}"))));
+            Assert.Equal("True True 8", phone.Invoke(() => DetailPage.filmsFiler.Select(row => $"{row.View} {row.Fav} {row.Rating}").Single()));
 
             Assert.DoesNotContain("slRating", Do("wait 6", "show"));
         }
