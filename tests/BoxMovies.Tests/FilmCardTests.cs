@@ -72,7 +72,7 @@ namespace BoxMovies.Tests
                 m.Series = MyLinq.sTwoValue("Пролог", "s1", "1800000") + MyLinq.sTwoValue("Буря", "s2", "2400000") + MyLinq.sTwoValue("Штиль", "s3", "3600000");
                 m.ImagesFilm = Frames(("cover", 200, 300), ("frame1", 400, 225), ("frame2", 300, 400));
             });
-            full.Countries = "Россия, Франция"; full.Genres = "драма"; full.Directors = "Иван Петров";
+            full.Countries = "Россия, Франция"; full.Genres = "Драма"; full.Directors = "Иван Петров";
             full.Actors = "Анна Смирнова, Олег Ким"; full.Tags = "север"; full.Location = "HDD";
             MakeBase("Фильмы", full, Stored("Тихая гавань", "2008"));
 
@@ -83,7 +83,7 @@ namespace BoxMovies.Tests
                 "MyRating \"6\"", "LinkTrailer", "txtDescription \"Ветер дует с севера.\"",
                 "txtPrem \"Мир 1 марта 2015 / РФ 5 марта 2015\"", "txtButget \"$10 000 000\"",
                 "txtFees \"Мир $20 000 000 / США $9 000 000 / РФ $1 000 000\"",
-                "txtCountry \"Россия, Франция\"", "txtGenry \"драма\"", "txtDirected \"Иван Петров\"",
+                "txtCountry \"Россия, Франция\"", "txtGenry \"Драма\"", "txtDirected \"Иван Петров\"",
                 "txtActors \"Анна Смирнова, Олег Ким\"", "txtTags \"север\"",
                 " / HDD / Full HD / BDRip\"", "txtDuration \"2 ч. 10 мин.\"", "Список серий (всего 3):", "Пролог", "Буря", "Штиль" })
                 Assert.Contains(line, card);
@@ -91,7 +91,8 @@ namespace BoxMovies.Tests
             Assert.Matches(@"CollectionView cvImages \(2 rows\)", card);
             Assert.Equal(Color.FromHex("#7AAF2D"), Top(page => ((Label)page.FindByName("MyView")).TextColor));
 
-            Assert.Contains("PAGE ShowFramePage", Do("tap #46.1", "show"));
+            var frames = Regex.Match(card, @"#(\d+) CollectionView cvImages").Groups[1].Value;
+            Assert.Contains("PAGE ShowFramePage", Do($"tap #{frames}.1", "show"));
             Assert.Equal(2, Top(page => ((CarouselView)page.FindByName("cvImages")).Position));
             Assert.Contains("PAGE InfoFilmPage", Do("tap #2.2", "show"));
             Do("tap imgCover");
@@ -100,10 +101,10 @@ namespace BoxMovies.Tests
             var empty = Open("Тихая гавань");
             Assert.Contains("txtName \"Тихая гавань\"", empty);
             Assert.Equal("", Shown(empty, "txtPrem", "txtButget", "txtFees", "txtCountry", "txtGenry", "txtDirected", "txtActors", "txtTags",
-                "LinkTrailer", "MyRating", "cvImages", "slSeries", "Премьера:", "Страна:"));
+                "LinkTrailer", "MyRating", "cvImages", "slSeries", "\"Премьера:\"", "\"Страна:\""));
             Assert.Contains("Image imgCover \"nocover.png\"", empty);
         }
-    
+
         [Fact]
         public void ViewedFavouriteAndRatingWriteTheBaseAndTheListRow()
         {
@@ -127,7 +128,7 @@ namespace BoxMovies.Tests
         public void DeleteAsksThenRemovesTheFilmItsLinksAndOrphanPeople()
         {
             var north = Stored("Северный ветер", "2015");
-            north.Countries = "Россия"; north.Genres = "драма"; north.Tags = "север"; north.Location = "HDD";
+            north.Countries = "Россия"; north.Genres = "Драма"; north.Tags = "север"; north.Location = "HDD";
             north.Directors = "Иван Петров, Общий Режиссёр"; north.Actors = "Анна Смирнова, Общий Актёр";
             var south = Stored("Южный ветер", "2016");
             south.Directors = "Общий Режиссёр"; south.Actors = "Общий Актёр";
@@ -218,5 +219,5 @@ namespace BoxMovies.Tests
             Assert.Equal("OPEN: https://www.kinopoisk.ru/index.php?kp_query=Тихая гавань\nOPEN: https://m.imdb.com/find?q=Тихая гавань\n",
                 Do("tap txtKinopoisk", "tap txtIMDb"));
         }
-}
+    }
 }
