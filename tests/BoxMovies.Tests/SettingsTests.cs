@@ -53,7 +53,7 @@ namespace BoxMovies.Tests
         [Fact]
         public void LoadSettingsAreKeptAcrossARestart()
         {
-            Do("tap #2", "tap Настройки", "tap Загрузка данных", "type enCountFrames 5x", "toggle swActors", "type enCountActors 12", "type enCountActors ", "back");
+            Do("tap #2", "tap Настройки", "tap Загрузка данных", "type enCountFrames 5x", "toggle swActors", "type enCountActors 12", "back");
             Assert.Contains("<CountAutoImage>5</CountAutoImage>", SettingsXml);
             phone.Dispose();
             phone = null;
@@ -94,7 +94,7 @@ namespace BoxMovies.Tests
             using (var db = new SQLiteConnection(path))
             {
                 Assert.Equal(0, db.ExecuteScalar<int>("SELECT count(*) FROM Genres WHERE Name = 'Комедия'"));
-                Assert.Equal(new[] { "Трагедия" }, db.QueryScalars<string>("SELECT g.Name FROM LinksGenres l JOIN Genres g ON g.id = l.GenresID"));
+                Assert.Equal(new[] { "Трагедия" }, db.QueryScalars<string>("SELECT g.Name FROM LinksGenres l LEFT JOIN Genres g ON g.id = l.GenresID"));
             }
         }
 
