@@ -17,13 +17,7 @@ namespace BoxMovies.Tests
         static string Picture(string name, int width, int height, SKEncodedImageFormat format)
         {
             var path = Path.Combine(Root, name);
-            using (var bitmap = new SKBitmap(width, height))
-            {
-                bitmap.Erase(SKColors.SteelBlue);
-                using (var image = SKImage.FromBitmap(bitmap))
-                using (var data = image.Encode(format, 90))
-                    File.WriteAllBytes(path, data.ToArray());
-            }
+            File.WriteAllBytes(path, Picture(width, height, format));
             return path;
         }
 
@@ -35,14 +29,6 @@ namespace BoxMovies.Tests
 
         static List<string> Words<TWord, TLink>(SQLiteConnection db, int filmId, string idColumn) =>
             db.QueryScalars<string>($"SELECT w.Name FROM {typeof(TWord).Name} w JOIN {typeof(TLink).Name} l ON l.{idColumn} = w.id WHERE l.FilmID = ? ORDER BY w.Name", filmId);
-
-        // The app writes "" into every text column it leaves empty; the card reads them so.
-        static Film AsStored(Film film)
-        {
-            foreach (var p in typeof(Movies).GetProperties().Where(p => p.PropertyType == typeof(string) && p.GetValue(film.Movie) == null))
-                p.SetValue(film.Movie, "");
-            return film;
-        }
 
         T Top<T>(string name) where T : Element =>
             phone.Invoke(() => Application.Current.MainPage.Navigation.ModalStack.Last().FindByName<T>(name));
@@ -160,7 +146,7 @@ namespace BoxMovies.Tests
             (m.DateAdd, m.Rating, m.Kinopoisk, m.IMDb, m.Duration, m.TrailerUrl, m.LinksFilm) = (new DateTime(2020, 2, 1, 10, 0, 0), "8", "7.5", "7.1", "7500000", "https://t/1", "['kinopoisk.ru':'https://www.kinopoisk.ru/film/7/']");
             (m.WorldPremiere, m.RusPremiere, m.Butget, m.FeesWorld, m.FeesUsa, m.FeesRus) = ("1 мая", "3 мая", "$1", "$2", "$3", "₽4");
             (m.Resolution, m.VideoQuality, m.Description, m.ImagesFilm) = ("Full HD", "BDRip", "Описание", images);
-            var path = MakeBase("Фильмы", AsStored(north), new Film("Тихая гавань", "2008"));
+            var path = MakeBase("Фильмы", north, new Film("Тихая гавань", "2008"));
 
             var form = Do("tap #10.0", "tap \uf142", "tap Изменить", "show");
             foreach (var shown in new[] { "Label lbTitle \"Редактирование фильма\"", "Entry enName \"Северный ветер\"", "Entry enAltName \"North Wind\"", "Picker pickerYear \"2015\"",
@@ -192,7 +178,7 @@ namespace BoxMovies.Tests
         [Fact]
         public void EditKeepsViewedAndFavouriteAndTheirFirstTapTurnsThemOff()
         {
-            var seen = AsStored(new Film("Северный ветер", "2015"));
+            var seen = new Film("Северный ветер", "2015");
             (seen.Movie.Viewed, seen.Movie.Favorites) = (true, true);
             var path = MakeBase("Фильмы", seen);
 

@@ -19,11 +19,9 @@ namespace BoxMovies.Tests
         static Film Stored(string name, string year, Action<Movies> set = null)
         {
             var film = new Film(name, year);
-            var m = film.Movie;
-            m.Duration = "0"; m.FilePath = ""; m.LinksFilm = ""; m.Description = ""; m.MediaInfo = ""; m.Series = "";
-            m.IMDb = ""; m.Kinopoisk = ""; m.Rating = ""; m.Notes = ""; m.Resolution = ""; m.Source = ""; m.VideoQuality = "";
-            m.TrailerUrl = ""; m.WorldPremiere = ""; m.RusPremiere = ""; m.Butget = ""; m.FeesWorld = ""; m.FeesUsa = ""; m.FeesRus = "";
-            set?.Invoke(m);
+            film.Movie.Duration = "0";
+            film.Movie.Rating = "";
+            set?.Invoke(film.Movie);
             return film;
         }
 
@@ -32,16 +30,10 @@ namespace BoxMovies.Tests
         {
             var frames = new Dictionary<string, byte[]>();
             foreach (var (key, width, height) in images)
-                using (var bitmap = new SKBitmap(width, height))
-                {
-                    bitmap.Erase(SKColors.SlateGray);
-                    frames[key] = bitmap.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
-                }
+                frames[key] = Picture(width, height);
             using (var mem = new MemoryStream())
             {
-#pragma warning disable SYSLIB0011
                 new BinaryFormatter().Serialize(mem, frames);
-#pragma warning restore SYSLIB0011
                 return BoxMovies.Byte.Compress(mem.ToArray());
             }
         }

@@ -56,8 +56,7 @@ namespace BoxMovies.Tests
         [Fact]
         public void ListShowsEveryFilmWithItsInfoLineAndTheCount()
         {
-            byte[] jpeg;
-            using (var bitmap = new SKBitmap(45, 63)) jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
+            var jpeg = Picture(45, 63);
             MakeThree(jpeg);
             var list = Do("show");
             Assert.Contains("Label lbCountFilms \"3\"", list);
@@ -165,8 +164,7 @@ namespace BoxMovies.Tests
         [Fact]
         public void TappingARowOpensItsCardAndTheAddIconOpensTheAddFormOrWithoutABaseTheToast()
         {
-            byte[] jpeg;
-            using (var bitmap = new SKBitmap(45, 63)) jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
+            var jpeg = Picture(45, 63);
             MakeThree(jpeg);
             var list = Do("show");
             var row = "#" + Regex.Match(list, @"#(\d+) ListView listView_films").Groups[1].Value + ".1";

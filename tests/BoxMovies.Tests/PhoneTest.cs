@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Android.StandIn;
 using BoxMovies.Droid;
+using SkiaSharp;
 using SQLite;
 using Xunit;
 
@@ -78,6 +79,16 @@ namespace BoxMovies.Tests
                 typeof(TLink).GetProperty("FilmID").SetValue(link, filmId);
                 setWord(link, id);
                 db.Insert(link);
+            }
+        }
+
+        // A one-colour picture of that size.
+        protected static byte[] Picture(int width, int height, SKEncodedImageFormat format = SKEncodedImageFormat.Jpeg)
+        {
+            using (var bitmap = new SKBitmap(width, height))
+            {
+                bitmap.Erase(SKColors.SteelBlue);
+                return bitmap.Encode(format, 90).ToArray();
             }
         }
 
