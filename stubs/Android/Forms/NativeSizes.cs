@@ -20,12 +20,8 @@ namespace Xamarin.Forms.Platform.Android
                         var text = Text(button.Text, button.FontSize, widthConstraint, new Thickness(16, 12), false, 1);
                         return new SizeRequest(new Size(Math.Max(text.Request.Width, 88), Math.Max(text.Request.Height, 48)), new Size(48, 48));
                     }
-                case ImageButton _:
-                    return new SizeRequest(new Size(48, 48));
                 case Entry entry:
                     return Field(string.IsNullOrEmpty(entry.Text) ? entry.Placeholder : entry.Text, entry.FontSize, widthConstraint);
-                case SearchBar search:
-                    return Field(search.Text, search.FontSize, widthConstraint, Math.Min(width, 360));
                 case Editor editor:
                     {
                         var text = Text(string.IsNullOrEmpty(editor.Text) ? editor.Placeholder : editor.Text, editor.FontSize, widthConstraint, new Thickness(4, 12), true, -1);
@@ -35,18 +31,12 @@ namespace Xamarin.Forms.Platform.Android
                     return Field(picker.SelectedItem == null ? picker.Title : picker.ItemsSource != null ? picker.ItemDisplayBinding != null ? picker.Items.ElementAtOrDefault(picker.SelectedIndex) : picker.SelectedItem.ToString() : picker.SelectedItem.ToString(), picker.FontSize, widthConstraint);
                 case DatePicker date:
                     return Field(date.Date.ToString(date.Format), date.FontSize, widthConstraint);
-                case TimePicker time:
-                    return Field(DateTime.Today.Add(time.Time).ToString(time.Format), time.FontSize, widthConstraint);
                 case Switch _:
                     return new SizeRequest(new Size(52, 32));
                 case CheckBox _:
                     return new SizeRequest(new Size(32, 32));
-                case RadioButton radio:
-                    return Text(radio.Content?.ToString(), radio.FontSize, widthConstraint, new Thickness(32, 8, 8, 8), true, -1);
                 case Slider _:
                     return new SizeRequest(new Size(Math.Min(width, 360), 32), new Size(40, 32));
-                case Stepper _:
-                    return new SizeRequest(new Size(100, 40));
                 case ProgressBar _:
                     return new SizeRequest(new Size(Math.Min(width, 360), 4), new Size(40, 4));
                 case ActivityIndicator _:

@@ -69,17 +69,17 @@ namespace Xamarin.Forms.Platform.Android
                     break;
                 case "toggle":
                     // A list row (#N.i) flips the check box or switch in it.
-                    WithTarget(rest, node => node.Element is Switch || node.Element is CheckBox || node.Element is RadioButton || node.Row >= 0,
+                    WithTarget(rest, node => node.Element is Switch || node.Element is CheckBox || node.Row >= 0,
                         node => { var nodes = Scan(); Toggle(node.Row < 0 ? node : Descendants(RowOf(node, nodes), nodes).FirstOrDefault(n => n.Element is Switch || n.Element is CheckBox) ?? node); });
                     break;
                 case "type":
                     WithTargetAndValue(rest, node => node.Element is InputView, Type);
                     break;
                 case "pick":
-                    WithTargetAndValue(rest, node => node.Element is Picker || node.Element is DatePicker || node.Element is TimePicker, Pick);
+                    WithTargetAndValue(rest, node => node.Element is Picker || node.Element is DatePicker, Pick);
                     break;
                 case "slide":
-                    WithTargetAndValue(rest, node => node.Element is Slider || node.Element is Stepper, Slide);
+                    WithTargetAndValue(rest, node => node.Element is Slider, Slide);
                     break;
                 case "swipe":
                     WithTargetAndValue(rest, node => node.Element != null, Swipe);
@@ -473,13 +473,6 @@ namespace Xamarin.Forms.Platform.Android
                 case Button button:
                     text.Append(' ').Append(Quote(button.Text));
                     break;
-                case ImageButton imageButton:
-                    text.Append(' ').Append(Source(imageButton.Source));
-                    break;
-                case SearchBar search:
-                    text.Append(' ').Append(Quote(search.Text));
-                    if (string.IsNullOrEmpty(search.Text) && !string.IsNullOrEmpty(search.Placeholder)) text.Append(" placeholder ").Append(Quote(search.Placeholder));
-                    break;
                 case InputView input:
                     text.Append(' ').Append(Quote(input.Text));
                     if (string.IsNullOrEmpty(input.Text) && !string.IsNullOrEmpty(input.Placeholder)) text.Append(" placeholder ").Append(Quote(input.Placeholder));
@@ -495,23 +488,14 @@ namespace Xamarin.Forms.Platform.Android
                 case DatePicker date:
                     text.Append(' ').Append(Quote(date.Date.ToString(string.IsNullOrEmpty(date.Format) ? "d" : date.Format)));
                     break;
-                case TimePicker time:
-                    text.Append(' ').Append(Quote(DateTime.Today.Add(time.Time).ToString(string.IsNullOrEmpty(time.Format) ? "t" : time.Format)));
-                    break;
                 case Switch toggle:
                     text.Append(toggle.IsToggled ? " on" : " off");
                     break;
                 case CheckBox check:
                     text.Append(check.IsChecked ? " checked" : " unchecked");
                     break;
-                case RadioButton radio:
-                    text.Append(' ').Append(Quote(radio.Content?.ToString())).Append(radio.IsChecked ? " checked" : " unchecked");
-                    break;
                 case Slider slider:
                     text.Append(' ').Append(Number(slider.Value)).Append(" (").Append(Number(slider.Minimum)).Append("..").Append(Number(slider.Maximum)).Append(')');
-                    break;
-                case Stepper stepper:
-                    text.Append(' ').Append(Number(stepper.Value));
                     break;
                 case ProgressBar progress:
                     text.Append(' ').Append(Number(progress.Progress));
@@ -594,10 +578,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 case Label label: return NativeSizes.LabelText(label);
                 case Button button: return button.Text;
-                case SearchBar search: return string.IsNullOrEmpty(search.Text) ? search.Placeholder : search.Text;
                 case InputView input: return string.IsNullOrEmpty(input.Text) ? input.Placeholder : input.Text;
                 case Picker picker: return picker.SelectedIndex >= 0 ? picker.Items.ElementAtOrDefault(picker.SelectedIndex) : picker.Title;
-                case RadioButton radio: return radio.Content?.ToString();
             }
             return null;
         }
@@ -622,7 +604,6 @@ namespace Xamarin.Forms.Platform.Android
             switch (view)
             {
                 case Button _:
-                case ImageButton _:
                     var button = (IButtonController)view;
                     button.SendPressed();
                     button.SendReleased();
@@ -631,12 +612,10 @@ namespace Xamarin.Forms.Platform.Android
                 case InputView _:
                 case Picker _:
                 case DatePicker _:
-                case TimePicker _:
                     SetFocus(view, true);
                     return;
                 case Switch _:
                 case CheckBox _:
-                case RadioButton _:
                     Toggle(node);
                     return;
             }
@@ -758,9 +737,6 @@ namespace Xamarin.Forms.Platform.Android
                 case Editor editor:
                     SetFocus(editor, false);
                     break;
-                case SearchBar search:
-                    ((ISearchBarController)search).OnSearchButtonPressed();
-                    break;
             }
         }
 
@@ -775,9 +751,6 @@ namespace Xamarin.Forms.Platform.Android
                     break;
                 case CheckBox check:
                     check.SetValueFromRenderer(CheckBox.IsCheckedProperty, !check.IsChecked);
-                    break;
-                case RadioButton radio:
-                    radio.SetValueFromRenderer(RadioButton.IsCheckedProperty, true);
                     break;
             }
         }
@@ -821,18 +794,6 @@ namespace Xamarin.Forms.Platform.Android
                         SetFocus(date, false);
                         break;
                     }
-                case TimePicker time:
-                    {
-                        if (!TimeSpan.TryParse(value, CultureInfo.InvariantCulture, out var span))
-                        {
-                            Print("Not a time: " + value);
-                            return;
-                        }
-                        SetFocus(time, true);
-                        time.SetValueFromRenderer(TimePicker.TimeProperty, span);
-                        SetFocus(time, false);
-                        break;
-                    }
             }
         }
 
@@ -850,9 +811,6 @@ namespace Xamarin.Forms.Platform.Android
                     controller.SendDragStarted();
                     slider.SetValueFromRenderer(Slider.ValueProperty, Math.Max(slider.Minimum, Math.Min(slider.Maximum, number)));
                     controller.SendDragCompleted();
-                    break;
-                case Stepper stepper when stepper.IsEnabled:
-                    stepper.SetValueFromRenderer(Stepper.ValueProperty, Math.Max(stepper.Minimum, Math.Min(stepper.Maximum, number)));
                     break;
             }
         }
