@@ -61,7 +61,7 @@ namespace BoxMovies.Tests
                 m.TrailerUrl = "https://video.example/north"; m.Description = "Ветер\u0097  дует   с севера.";
                 m.Resolution = "Full HD"; m.VideoQuality = "BDRip"; m.WorldPremiere = "1 марта 2015"; m.RusPremiere = "5 марта 2015";
                 m.Butget = "$10 000 000"; m.FeesWorld = "$20 000 000"; m.FeesUsa = "$9 000 000"; m.FeesRus = "$1 000 000";
-                m.Series = MyLinq.sTwoValue("Пролог", "s1", "1800000") + MyLinq.sTwoValue("Буря", "s2", "2400000") + MyLinq.sTwoValue("Штиль", "s3", "3600000");
+                m.Series = MyLinq.sTwoValue("Пролог", "s1", "7800000");
                 m.ImagesFilm = Frames(("cover", 200, 300), ("frame1", 400, 225), ("frame2", 300, 400));
             });
             full.Countries = "Россия, Франция"; full.Genres = "Драма"; full.Directors = "Иван Петров";
@@ -77,7 +77,7 @@ namespace BoxMovies.Tests
                 "txtFees \"Мир $20 000 000 / США $9 000 000 / РФ $1 000 000\"",
                 "txtCountry \"Россия, Франция\"", "txtGenry \"Драма\"", "txtDirected \"Иван Петров\"",
                 "txtActors \"Анна Смирнова, Олег Ким\"", "txtTags \"север\"",
-                " / HDD / Full HD / BDRip\"", "txtDuration \"2 ч. 10 мин.\"", "Список серий (всего 3):", "Пролог", "Буря", "Штиль" })
+                " / HDD / Full HD / BDRip\"", "txtDuration \"2 ч. 10 мин.\"", "Список серий (всего 1):", "Пролог" })
                 Assert.Contains(line, card);
             Assert.Matches("Image imgCover \\(image\\)", card);
             Assert.Matches(@"CollectionView cvImages \(2 rows\)", card);

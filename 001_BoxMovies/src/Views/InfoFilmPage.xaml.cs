@@ -369,7 +369,7 @@ namespace BoxMovies.Views {
         }
 
         private void ShowSeriesBlock(int count) {
-            int rows = (int)Math.Round((double)count / 2);
+            int rows = (int)Math.Round((double)count / 2, MidpointRounding.AwayFromZero);
             if (rows > 8) rows = 8;
 
             Label ypr = new Label() {
