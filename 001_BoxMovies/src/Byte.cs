@@ -49,8 +49,9 @@ namespace BoxMovies
 		{
 			BitmapFactory.Options options = new BitmapFactory.Options { InPurgeable = true };
 			Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length, options);
-
-			return new int[] { originalImage.Width, originalImage.Height };
+			var size = new int[] { originalImage.Width, originalImage.Height };
+			originalImage.Recycle();
+			return size;
 		}
 
 		public static (byte[] img, float width, float height) ResizeImage(this byte[] imageData, float width, float height)

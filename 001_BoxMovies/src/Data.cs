@@ -54,7 +54,7 @@ namespace BoxMovies
 			myWebHeaderCollection.Add("Upgrade-Insecure-Requests", "1");
 			myWebHeaderCollection.Add("Cache-Control", "max-age=0");
 
-			requestGetPage.BeginGetResponse(result =>
+			var asyncResult = requestGetPage.BeginGetResponse(result =>
 			{
 				try
 				{
@@ -69,6 +69,10 @@ namespace BoxMovies
 				taskHtmlPage.Start();
 			}, requestGetPage);//end GetResponse
 
+			// Timeout bounds only synchronous requests, so the wait for this one is bounded here: an
+			// aborted request ends in the callback with no response.
+			if (!asyncResult.AsyncWaitHandle.WaitOne(requestGetPage.Timeout))
+				requestGetPage.Abort();
 			return taskHtmlPage.Result;
 		}
 

@@ -84,9 +84,9 @@ namespace BoxMovies
 
 
 
-                // Exact, case-sensitive match against full paths, so "films" and "Films" count as
-                // different names here.
-                if (Directory.GetFiles(SettingApp.localPath).FirstOrDefault(i => i == namePath) != null)
+                // Case-insensitive match against full paths, as the device's storage ignores case:
+                // "films" and "Films" name the same file.
+                if (Directory.GetFiles(SettingApp.localPath).FirstOrDefault(i => string.Equals(i, namePath, StringComparison.OrdinalIgnoreCase)) != null)
                 {
                     await DisplayAlert("Ошибка", "База с таким названием уже есть, укажите другое.", "OK");
                     return;

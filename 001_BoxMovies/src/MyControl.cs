@@ -14,7 +14,7 @@ namespace BoxMovies
 
             byte[] utf8Bytes = win1251.GetBytes(source);
             byte[] win1251Bytes = Encoding.Convert(win1251, utf8, utf8Bytes);
-            source = win1251.GetString(win1251Bytes);
+            source = utf8.GetString(win1251Bytes);
 
             return source;
         }

@@ -146,6 +146,7 @@ namespace BoxMovies.Tests
             (m.DateAdd, m.Rating, m.Kinopoisk, m.IMDb, m.Duration, m.TrailerUrl, m.LinksFilm) = (new DateTime(2020, 2, 1, 10, 0, 0), "8", "7.5", "7.1", "7500000", "https://t/1", "['kinopoisk.ru':'https://www.kinopoisk.ru/film/7/']");
             (m.WorldPremiere, m.RusPremiere, m.Butget, m.FeesWorld, m.FeesUsa, m.FeesRus) = ("1 мая", "3 мая", "$1", "$2", "$3", "₽4");
             (m.Resolution, m.VideoQuality, m.Description, m.ImagesFilm) = ("Full HD", "BDRip", "Описание", images);
+            (m.FilePath, m.DateFile) = ("/sdcard/Movies/north.mkv", new DateTime(2019, 5, 6));
             var path = MakeBase("Фильмы", north, new Film("Тихая гавань", "2008"));
 
             var form = Do("tap #10.0", "tap \uf142", "tap Изменить", "show");
@@ -165,6 +166,7 @@ namespace BoxMovies.Tests
             {
                 var film = db.Table<Movies>().Single(f => f.id == m.id);
                 Assert.Equal(("Южный ветер", "North Wind", "8", "WEB-DL", "7500000"), (film.Name, film.AltName, film.Rating, film.VideoQuality, film.Duration));
+                Assert.Equal(("/sdcard/Movies/north.mkv", new DateTime(2019, 5, 6)), (film.FilePath, film.DateFile));
                 Assert.Equal(frames.Keys, Frames(film.ImagesFilm).Keys);
                 Assert.NotNull(film.CoverThumb);
                 Assert.Equal(new[] { "Драма", "Комедия" }, Words<Genres, LinksGenres>(db, film.id, "GenresID"));

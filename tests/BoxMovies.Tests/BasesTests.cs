@@ -38,6 +38,9 @@ namespace BoxMovies.Tests
 
             Assert.Contains("База с таким названием уже есть, укажите другое.", Do("tap #2", "tap Создать базу", "Фильмы"));
             Do("OK");
+            // The phone's storage ignores case, so this name is the same file.
+            Assert.Contains("База с таким названием уже есть, укажите другое.", Do("tap #2", "tap Создать базу", "фильмы"));
+            Do("OK");
             Assert.Single(Directory.GetFiles(Bases));
         }
 
@@ -84,6 +87,7 @@ namespace BoxMovies.Tests
             Do("tap #2", "tap Открыть базу", "tap #10", "Новая");
             Assert.True(File.Exists(Path.Combine(Bases, "Новая.bm3")));
             Assert.Contains("\\uf00c | Новая | Размер", Do("show"));
+            Assert.Contains("База с таким названием уже есть, укажите другое.", Do("tap #10", "новая"));
         }
 
         [Fact]
@@ -102,11 +106,14 @@ namespace BoxMovies.Tests
             Assert.Contains("<ActiveBasePath></ActiveBasePath>", SettingsXml);
             Assert.Contains("(1 rows)", Do("show"));
 
+            // The local base is made active; deleting it clears the active base in the saved settings too.
+            Do("tap #5.0", "tap Открыть", "tap #2", "tap Открыть базу");
             Assert.Contains("Вы действительно хотите удалить эту базу с устройства?", Do("tap #5.0", "tap Удалить"));
             Do("Отмена");
             Assert.True(File.Exists(local));
             var page = Do("tap Удалить", "Удалить", "show");
             Assert.False(File.Exists(local));
+            Assert.Contains("<ActiveBasePath></ActiveBasePath>", SettingsXml);
             Assert.Contains("Список баз BoxMovies пуст.", page);
         }
 

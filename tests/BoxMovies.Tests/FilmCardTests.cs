@@ -208,7 +208,9 @@ namespace BoxMovies.Tests
 
             Do("tap #1");
             Open("Тихая гавань");
-            Assert.Equal("OPEN: https://www.kinopoisk.ru/index.php?kp_query=Тихая гавань\nOPEN: https://m.imdb.com/find?q=Тихая гавань\n",
+            // The name goes into the query escaped, as a name holding '&' or '#' would otherwise cut it.
+            var query = Uri.EscapeDataString("Тихая гавань");
+            Assert.Equal($"OPEN: https://www.kinopoisk.ru/index.php?kp_query={query}\nOPEN: https://m.imdb.com/find?q={query}\n",
                 Do("tap txtKinopoisk", "tap txtIMDb"));
         }
     }

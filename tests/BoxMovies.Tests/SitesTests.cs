@@ -66,6 +66,14 @@ namespace BoxMovies.Tests
             Assert.Contains("CollectionView cvFrames (3 rows)", form);
         }
 
+        [Fact]
+        public void AKinonewsPageWithoutCountriesOrGenresLeavesThemEmptyAndFillsTheRest()
+        {
+            MakeBase("Фильмы");
+            var form = Do(Search("kinonews.ru", "Лунная").Concat(new[] { "tap #4.0", "show" }).ToArray());
+            Assert.Equal(("Лунная станция", "", "", "Виктор Ланской"), (Value(form, "enName"), Value(form, "enCountry"), Value(form, "enGenry"), Value(form, "enDirected")));
+        }
+
         [Theory]
         [InlineData("kinopoisk.ru", "Мария Крылова")]
         [InlineData("imdb.com", "Maria Krylova")]
@@ -109,6 +117,8 @@ namespace BoxMovies.Tests
         public void KinopoiskCaptchaOpensInTheWebViewAndPassingItCompletesTheSearch()
         {
             MakeBase("Фильмы");
+            // A cookie the site set earlier with a comma in its value, which System.Net can't hold.
+            Android.Webkit.CookieManager.Instance.SetCookie("https://www.kinopoisk.ru/", "yp=1,2");
             var captcha = Do("tap #9", "pick pSiteData kinopoisk.ru", "type enName Северный", "tap btnLoad", "show");
             Assert.Contains("PAGE YaCaphaPage", captcha);
             Assert.Contains("WebView wv \"https://www.kinopoisk.ru/showcaptcha?", captcha);

@@ -93,6 +93,7 @@ namespace BoxMovies.Settings
                     {
                         OptimizeError(ex.Message);
                         OptimizeComlite();
+                        return;
                     }
                 }
 

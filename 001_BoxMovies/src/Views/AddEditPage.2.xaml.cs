@@ -38,13 +38,15 @@ namespace BoxMovies.Views
                 client.DownloadDataCompleted += async (o, e) =>
                 {
                     //Если тип прочтенного содержимого не картинка - выходим
-                    var ty = client.ResponseHeaders["Content-Type"];
+                    var ty = client.ResponseHeaders?["Content-Type"];
+                    client.Dispose();
                     // A response with a non-image Content-Type is not decoded as a cover; the flow
                     // moves straight on to the description and frames. A missing header does not
                     // stop decoding.
                     if (ty != null)
                         if (!ty.StartsWith("image", StringComparison.OrdinalIgnoreCase))
                         {
+                            aiCoverLoad.IsRunning = false;
                             LoadImageFilm(html);
                             return;
                         }
@@ -75,8 +77,8 @@ namespace BoxMovies.Views
 
                                 // The full compressed image, not the preview, is stored under
                                 // "cover". This is the entry that later becomes the thumbnail and
-                                // is serialized with the frames.
-                                framesDict.Add("cover", data);
+                                // is serialized with the frames; it replaces a cover picked meanwhile.
+                                framesDict["cover"] = data;
 
                                 imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.img));
                             });
@@ -214,6 +216,7 @@ namespace BoxMovies.Views
         async void AddCover_Tapped(object sender, EventArgs e)
         {
             var file = await FilePicker.OpenFile("image/*");
+            using var pickedStream = file.dataArray;
 
             if (file.dataArray != null)
             {
@@ -245,6 +248,7 @@ namespace BoxMovies.Views
         async void ButtonAddFrame_Clicked(object sender, EventArgs e)
         {
             var file = await FilePicker.OpenFile("image/*");
+            using var pickedStream = file.dataArray;
 
             if (file.dataArray != null)
             {
@@ -469,7 +473,7 @@ namespace BoxMovies.Views
                 var cover = framesDict.FirstOrDefault(i => i.Key == "cover");               
                 if (cover.Value != null)
                 {
-                    var bitmap = SKBitmap.Decode(cover.Value);
+                    using var bitmap = SKBitmap.Decode(cover.Value);
                     int width = bitmap.Width;
                     int height = bitmap.Height;
 
@@ -491,7 +495,8 @@ namespace BoxMovies.Views
                         maxWidh = width / (height / maxHeight);
                     }
 
-                    var data = bitmap.Resize(new SKImageInfo((int)maxWidh, (int)maxHeight), SKBitmapResizeMethod.Lanczos3).Encode(SKEncodedImageFormat.Png, 100);
+                    using var resized = bitmap.Resize(new SKImageInfo((int)maxWidh, (int)maxHeight), SKBitmapResizeMethod.Lanczos3);
+                    using var data = resized.Encode(SKEncodedImageFormat.Png, 100);
                     using (MemoryStream memStream1 = new MemoryStream())
                     {
                         data.SaveTo(memStream1);

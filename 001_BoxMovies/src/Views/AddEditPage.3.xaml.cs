@@ -148,7 +148,7 @@ namespace BoxMovies.Views
                     cvFrames.BindingContext = frame;
                     using (var mem = new MemoryStream(bytes))
                     {
-                        BinaryFormatter binFormatter = new BinaryFormatter();
+                        BinaryFormatter binFormatter = new BinaryFormatter { Binder = new FramesBinder() };
                         framesDict = (Dictionary<string, byte[]>)binFormatter.Deserialize(mem);
                         mem.Close();
                         mem.Dispose();
@@ -242,8 +242,8 @@ namespace BoxMovies.Views
                         }
                     }
                     var scInfo = new SkiaSharp.SKImageInfo((int)width, (int)Hello);
-                    using (var resizedBitmap = SkiaSharp.SKBitmap.Decode(image.Value)
-                            .Resize(scInfo, SkiaSharp.SKBitmapResizeMethod.Lanczos3))
+                    using (var decodedBitmap = SkiaSharp.SKBitmap.Decode(image.Value))
+                    using (var resizedBitmap = decodedBitmap.Resize(scInfo, SkiaSharp.SKBitmapResizeMethod.Lanczos3))
                     using (var croppedBitmap = resizedBitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
                     {
                         using (MemoryStream mem = new MemoryStream())
@@ -313,7 +313,7 @@ namespace BoxMovies.Views
                 film.WorldPremiere = PremWorld;
                 film.RusPremiere = PremRu;
                 film.DateAdd = Convert.ToDateTime(dpDate.Date.ToShortDateString() + " " + DateTime.Now.ToLongTimeString());
-                film.DateFile = new DateTime(0);
+                film.DateFile = film.DateFile;
                 film.Butget = Budget;
                 film.FeesWorld = SborWorld;
                 film.FeesUsa = SborUsa;
@@ -326,7 +326,7 @@ namespace BoxMovies.Views
                 film.Rating = rating;
                 film.Viewed = view;
                 film.Favorites = fav;
-                film.FilePath = "";
+                film.FilePath = film.FilePath;
                 film.Series = film.Series;
                 film.MediaInfo = film.MediaInfo;
                 film.CoverThumb = coverThumbByte;
@@ -401,7 +401,7 @@ namespace BoxMovies.Views
                     film_1.Info = Info;
                     film_1.Name = enName.Text;
                     film_1.AltName = AltName;
-                    film_1.Cover = ImageSource.FromStream(() => new MemoryStream(coverThumbByte));
+                    film_1.Cover = coverThumbByte == null ? ImageSource.FromFile("nocover.png") : ImageSource.FromStream(() => new MemoryStream(coverThumbByte));
                 }
             }
             finally

@@ -62,12 +62,14 @@ namespace BoxMovies.Views
         /// </summary>
         static void LinkCountries(string nameTable, string words, ref SQLite.SQLiteConnection db)
         {
-            // Each comma-separated piece becomes one word after trimming. An empty string still
-            // yields a single empty word, which goes through the same lookup and insert.
+            // Each comma-separated piece becomes one word after trimming; empty pieces, as a
+            // trailing comma leaves, are skipped.
             string[] arrayWords = words.Split(',');
             foreach (string d in arrayWords)
             {
                 string word = d.Trim();
+                if (word.Length == 0)
+                    continue;
                 int id;
                 if (nameTable == "Countries")
                 {
@@ -418,7 +420,7 @@ namespace BoxMovies.Views
                             page.imgCover.WidthRequest = 110;
                         else
                             page.imgCover.WidthRequest = (imgData.width / page.density);
-                        framesDict.Add("cover", cover);
+                        framesDict["cover"] = cover;
                         page.imgCover.Source = ImageSource.FromStream(() => new MemoryStream(imgData.img));
                     });
                 });

@@ -371,6 +371,7 @@ namespace BoxMovies.Views
                     client.DownloadDataAsync(new Uri(urlImg));
                     client.DownloadDataCompleted += async (o, e) =>
                     {
+                        client.Dispose();
                         if (e.Error == null)
                         {
                             await Task.Factory.StartNew(() =>
@@ -419,14 +420,16 @@ namespace BoxMovies.Views
         }
 
         /// <summary>
-        /// words is split on commas and each part is trimmed. Only the five table names below do
-        /// anything; any other name writes nothing.
+        /// words is split on commas and each part is trimmed; empty parts are skipped. Only the five
+        /// table names below do anything; any other name writes nothing.
         /// </summary>
         void qeury(string nameTable, string words, ref SQLiteConnection db, ref int lastAddID)
         {
             foreach (var iter in words.Split(','))
             {
                 var word = iter.Trim();
+                if (word.Length == 0)
+                    continue;
                 int nameIndificate;
                 switch (nameTable)
                 {

@@ -403,12 +403,14 @@ namespace BoxMovies.Views
 
                     // On this site the lists are plain comma-separated text. The capture stops at
                     // "</td>", at a trailing ", ...", or at "[", and the result is then split on
-                    // commas.
+                    // commas. A missing list or a trailing comma gives empty items, which are
+                    // skipped.
                     string[] Countrys = Regex.Match(html, "<td>Страна:</td><td>(.+?)(</td>|,\\s\\.\\.\\.|\\[)").Groups[1].ToString().Split(',');
                     string Countrys1 = "";
                     foreach (string item in Countrys)
                     {
                         string Countrys2 = item.Trim();
+                        if (Countrys2.Length == 0) continue;
                         Countrys2 = Countrys2.Substring(0, 1).ToUpper() + (Countrys2.Length > 1 ? Countrys2.Substring(1) : "");
 
                         if (Countrys2 != "...")
@@ -423,6 +425,7 @@ namespace BoxMovies.Views
                     foreach (string item in generi)
                     {
                         string generi2 = item.Trim();
+                        if (generi2.Length == 0) continue;
                         generi2 = generi2.Substring(0, 1).ToUpper() + (generi2.Length > 1 ? generi2.Substring(1) : "");
 
                         if (generi2 != "...")
@@ -436,6 +439,7 @@ namespace BoxMovies.Views
                     foreach (string item in Directed)
                     {
                         string Directed2 = item.Trim();
+                        if (Directed2.Length == 0) continue;
                         Directed2 = Directed2.Substring(0, 1).ToUpper() + (Directed2.Length > 1 ? Directed2.Substring(1) : "");
 
                         if (Directed2 != "...")
@@ -456,6 +460,7 @@ namespace BoxMovies.Views
 						foreach (string item in Actors)
 						{
 							string Actors2 = item.Trim();
+							if (Actors2.Length == 0) continue;
 							Actors2 = Actors2.Substring(0, 1).ToUpper() + (Actors2.Length > 1 ? Actors2.Substring(1) : "");
 							Actors1 += Actors2 + ", ";
 						}
@@ -657,6 +662,12 @@ namespace BoxMovies.Views
                     // (src) is kept in urlCoverSmall as the small cover address.
                     string img = Regex.Match(html, "src='(.+?)' data-photo='(.+?)'").Groups[2].ToString().Trim();
                     urlCoverSmall = Regex.Match(html, "src='(.+?)' data-photo='(.+?)'").Groups[1].ToString().Trim();
+                    // A page without the cover gets the placeholder, as LoadCover gives an empty address.
+                    if (img.Length == 0)
+                    {
+                        LoadCover(img, html);
+                        break;
+                    }
                     client = new WebClient();
                     client.DownloadDataAsync(new Uri(img));
                     client.DownloadDataCompleted += Client_DownloadDataCompleted;

@@ -529,12 +529,12 @@ namespace BoxMovies.Views
 
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            // Scrolling to the first film needs a non-empty collection; with none, the tap does
+            // Scrolling to the first film shown needs a non-empty list; with none, the tap does
             // nothing.
-            if (films != null && films.Count > 0)
+            if (filmsFiler != null && filmsFiler.Count > 0)
             {
                 timerScrollButton.Stop();
-                listView_films.ScrollTo(films.FirstOrDefault(), ScrollToPosition.Start, false);
+                listView_films.ScrollTo(filmsFiler.FirstOrDefault(), ScrollToPosition.Start, false);
                 await gridScrollUp.FadeTo(0, 1000);
                 gridScrollUp.IsVisible = false;
             }

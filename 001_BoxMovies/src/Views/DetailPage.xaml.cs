@@ -334,7 +334,7 @@ namespace BoxMovies.Views
 
                     // filter is empty, so every row of Movies is read.
                     var filter = "";
-                    foreach (var film in db.Query<Movies>("SELECT id, Name, AltName, Year, FilePath, DateAdd, DateFile, IMDb, Kinopoisk, Favorites, Viewed, Rating, Resolution, Source, VideoQuality, CoverThumb FROM Movies" + filter))
+                    foreach (var film in db.Query<Movies>("SELECT id, Name, AltName, Year, FilePath, DateAdd, DateFile, IMDb, Kinopoisk, Favorites, Viewed, Rating, Resolution, Source, VideoQuality, Series, CoverThumb FROM Movies" + filter))
                     {
                         ImageSource cover;
                         // CoverThumb holds the image bytes. The stream factory builds a new

@@ -148,7 +148,7 @@ namespace BoxMovies.Views
                 else
                 {
                     // Переход на сайт КиноПоиск с названием фильма
-                    Launcher.OpenAsync(new Uri("https://www.kinopoisk.ru/index.php?kp_query=" + nameFilm));
+                    Launcher.OpenAsync(new Uri("https://www.kinopoisk.ru/index.php?kp_query=" + Uri.EscapeDataString(nameFilm)));
                 }
             }
 
@@ -164,7 +164,7 @@ namespace BoxMovies.Views
                 else
                 {
                     // Переход на сайт IMDB с названием фильма
-                    Launcher.OpenAsync(new Uri("https://m.imdb.com/find?q=" + nameFilm));
+                    Launcher.OpenAsync(new Uri("https://m.imdb.com/find?q=" + Uri.EscapeDataString(nameFilm)));
                 }
             }
         }

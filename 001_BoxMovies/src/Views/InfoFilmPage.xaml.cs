@@ -329,7 +329,7 @@ namespace BoxMovies.Views {
                     cvImages.BindingContext = frame;
 
                     using (MemoryStream ms = new MemoryStream(images)) {
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter { Binder = new FramesBinder() };
                         framesDict = (Dictionary<string, byte[]>)bf.Deserialize(ms);
 
                         ms.Close();

@@ -282,8 +282,9 @@ namespace BoxMovies.Views
                 };
                 client.DownloadDataCompleted += async (o, e) =>
                 {
+                    client.Dispose();
                     //прерывание в обработке при смене страницы (вспомогательный метод для progressChanged)
-                    if (e.Cancelled) { client.Dispose(); return; };
+                    if (e.Cancelled) { return; };
                     if (e.Error == null)
                     {
                         //Предварительное задание bind

@@ -51,6 +51,7 @@ namespace BoxMovies.Views
             // mix with the new ones.
             films = new ObservableCollection<Film>();
             lvFilms.BindingContext = films;
+            var searchFilms = films;
             ai.IsRunning = true;
             // Cleared before each search so that closing the page without tapping a film leaves no
             // link behind.
@@ -62,7 +63,7 @@ namespace BoxMovies.Views
                     // Navigation is sent back through BeginInvokeOnMainThread.
                     Task.Factory.StartNew(() =>
                     {
-                        var result = Data.ReadUrlPage("https://www.kinopoisk.ru/s/type/film/list/1/find/" + enSearch.Text, System.Text.Encoding.GetEncoding("utf-8"));
+                        var result = Data.ReadUrlPage("https://www.kinopoisk.ru/s/type/film/list/1/find/" + Uri.EscapeDataString(enSearch.Text), System.Text.Encoding.GetEncoding("utf-8"));
                         // A null response means the site could not be reached; the indicator is
                         // stopped and a three-second message is shown, and lbInfo stays hidden
                         // because Complite is never called.
@@ -98,7 +99,7 @@ namespace BoxMovies.Views
                                     await Navigation.PushModalAsync(page);
                                 }
                                 else
-                                    Complite(result.Item1);
+                                    Complite(result.Item1, searchFilms);
                             });
                     });
                     break;
@@ -106,14 +107,14 @@ namespace BoxMovies.Views
                 case "imdb.com":
                     Task.Factory.StartNew(() =>
                     {
-                        var result = Data.ReadUrlPage("https://www.imdb.com/find?s=tt&q=" + enSearch.Text, System.Text.Encoding.GetEncoding("utf-8"));
+                        var result = Data.ReadUrlPage("https://www.imdb.com/find?s=tt&q=" + Uri.EscapeDataString(enSearch.Text), System.Text.Encoding.GetEncoding("utf-8"));
                         if (result.Item2 == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
                                 ai.IsRunning = false;
                                 Xamarin.Forms.DependencyService.Get<IOsAndroid>().ShowMessage("Не удалось подключится к сайту.", 3000);
                             });
-                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1));
+                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1, searchFilms));
                     });
                     break;
 
@@ -123,8 +124,7 @@ namespace BoxMovies.Views
                     Task.Factory.StartNew(() =>
                     {
                         // This site is read as Windows-1251, so the query is URL-encoded in that
-                        // code page as well; the other sites append the raw entry text to a UTF-8
-                        // request.
+                        // code page as well; the other sites escape the entry text as UTF-8.
                         var Name = System.Web.HttpUtility.UrlEncode(enSearch.Text, System.Text.Encoding.GetEncoding(1251));
                         var result = Data.ReadUrlPage("https://www.kinonews.ru/search.php?pattern=" + Name, System.Text.Encoding.GetEncoding(1251));
                         if (result.Item2 == null)
@@ -133,7 +133,7 @@ namespace BoxMovies.Views
                                 ai.IsRunning = false;
                                 Xamarin.Forms.DependencyService.Get<IOsAndroid>().ShowMessage("Не удалось подключится к сайту.", 3000);
                             });
-                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1));
+                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1, searchFilms));
                     });
                     break;
 
@@ -142,14 +142,14 @@ namespace BoxMovies.Views
                 case "kinorium.com (постеры)":
                     Task.Factory.StartNew(() =>
                     {
-                        var result = Data.ReadUrlPage("https://ru.kinorium.com/search/?q=" + enSearch.Text, System.Text.Encoding.GetEncoding("utf-8"));
+                        var result = Data.ReadUrlPage("https://ru.kinorium.com/search/?q=" + Uri.EscapeDataString(enSearch.Text), System.Text.Encoding.GetEncoding("utf-8"));
                         if (result.Item2 == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
                                 ai.IsRunning = false;
                                 Xamarin.Forms.DependencyService.Get<IOsAndroid>().ShowMessage("Не удалось подключится к сайту.", 3000);
                             });
-                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1));
+                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1, searchFilms));
                     });
                     break;
             }
@@ -161,8 +161,12 @@ namespace BoxMovies.Views
         /// leaves its field as an empty string instead of failing, and the list stops at the first
         /// block that does not match.
         /// </summary>
-        private void Complite(string pageHtml)
+        private void Complite(string pageHtml, ObservableCollection<Film> searchFilms)
         {
+            // A search started again while this one loaded has bound a new list: this page is
+            // dropped, so its films never join the new results.
+            if (searchFilms != films)
+                return;
             ai.IsRunning = false;
             string sitecimenaname = site;
             switch (sitecimenaname)

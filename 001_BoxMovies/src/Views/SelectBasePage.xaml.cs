@@ -158,6 +158,8 @@ namespace BoxMovies.Views
                 }
             }
             (string fullName, string name, Stream stream) file = await FilePicker.OpenFile("application/octet-stream");
+            // The picked file's stream is closed when this method ends, whatever it did with it.
+            using var pickedStream = file.stream;
             // A cancelled pick yields a null stream and nothing happens; non-.bm3 files are also
             // ignored silently.
             if (file.stream != null)
@@ -277,6 +279,7 @@ namespace BoxMovies.Views
                 File.Delete(items.Path);
                 baseFile.Remove(items);
                 updateOpen(items.Path);
+                SettingApp.Save();
             }
             if (baseFile != null && baseFile.Count == 0)
             {
@@ -285,7 +288,7 @@ namespace BoxMovies.Views
         }
 
         /// <summary>
-        /// Swipe left more than 50 px hides Open to reveal Delete; swipe right more than 50 px
+        /// Swipe right more than 50 px slides Open away to reveal Delete; swipe left more than 50 px
         /// brings Open back. The BtnOpenTr checks stop a swipe that is already at its end position
         /// from restarting the animation.
         /// </summary>
@@ -382,9 +385,8 @@ namespace BoxMovies.Views
                 // The prompt text is used directly as the file name, so the name is limited to
                 // what the file system accepts.
                 string path = Path.Combine(SettingApp.localPath, $"{name}.bm3");
-                // Exact string match against listed paths; case differences are not treated as the
-                // same name.
-                if (Directory.GetFiles(SettingApp.localPath).FirstOrDefault(i => i == path) != null)
+                // Case-insensitive match against listed paths, as the device's storage ignores case.
+                if (Directory.GetFiles(SettingApp.localPath).FirstOrDefault(i => string.Equals(i, path, StringComparison.OrdinalIgnoreCase)) != null)
                 {
                     await DisplayAlert("Ошибка", "База с таким названием уже есть, укажите другое.", "OK");
                     return;
