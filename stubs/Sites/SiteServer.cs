@@ -352,7 +352,7 @@ namespace BoxMovies.Sites
                 {
                     case "frames": return Response.Html(KnImages(f, "кадры", f.Frames, "960x540"), Cp1251);
                     case "posters": return Response.Html(KnImages(f, "постеры", f.Posters, "600x900"), Cp1251);
-                    // The app reads the persons page as utf-8 (AddEditPage.LoadKinonewsActors), so it is served so.
+                    // The app reads the persons page as utf-8 (AddEditPage.FilmPageLoader.LoadKinonewsActors), so it is served so.
                     case "persons": return Response.Html(KnPersons(f), Utf8);
                     default: return Response.Html(KnFilm(f), Cp1251);
                 }

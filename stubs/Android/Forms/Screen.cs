@@ -1,5 +1,5 @@
 // The stand-in phone's screen and touch (the device console): `show` prints the page on top as a line per
-// visible view, the other lines are touches on the views (see PLAN.md section 3). Runs on the main thread.
+// visible view, the other lines are touches on the views (the README lists them). Runs on the main thread.
 using System;
 using System.Collections;
 using System.Collections.Generic;
