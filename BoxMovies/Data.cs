@@ -16,7 +16,7 @@ namespace BoxMovies
 			return VersionTracking.CurrentVersion;
 		}
 
-		public static bool capthaOK = false;
+		public static bool captchaOK = false;
 		public static string UserAgent = @"Mozilla/5.0 (Windows NT 10.0; WOW64; rv:53.0) Gecko/20100101 Firefox/53.0";
 		public static string UrlFilm = "";
 		public static int SelectFilmID = 0;

@@ -12,27 +12,27 @@ namespace BoxMovies
 {
     public class DataPicker : IData
     {
-        public void GetResult(string path, Stream DataArray)
+        public void GetResult(string path, Stream stream)
         {
-            FilePicker.GetResult(path, DataArray);
+            FilePicker.GetResult(path, stream);
         }
     }
 
     public static class FilePicker
     {
-        static Stream DataArray = null;
+        static Stream PickedStream = null;
 
 
-        static Task<(string filePath, string fileName, Stream dataArray)> task = null;
+        static Task<(string filePath, string fileName, Stream stream)> task = null;
 
-        public static Task<(string filePath, string fileName, Stream dataArray)> OpenFile(string mime)
+        public static Task<(string filePath, string fileName, Stream stream)> OpenFile(string mime)
         {
             DependencyService.Get<IOsAndroid>().OpenFilePicker(mime);
 
-            task = new Task<(string filePath, string fileName, Stream dataArray)>(() =>
+            task = new Task<(string filePath, string fileName, Stream stream)>(() =>
             {
                 string fileName = System.IO.Path.GetFileName(FilePath);
-                return (FilePath, fileName, DataArray);
+                return (FilePath, fileName, PickedStream);
             });
 
             return task;
@@ -42,7 +42,7 @@ namespace BoxMovies
         public static void GetResult(string path, Stream sm)
         {
             FilePath = path;
-            DataArray = sm;
+            PickedStream = sm;
             task.Start();
         }
     }

@@ -456,7 +456,7 @@ namespace BoxMovies.Settings
                 // character matches. The row actually inserted keeps the original result text.
                 string insName = result.Replace("'", "_").Replace("[", "_").Replace("]", "_");
 
-                int idSellect = 0;
+                int newId = 0;
 
                 switch (picker.SelectedIndex)
                 {
@@ -474,9 +474,9 @@ namespace BoxMovies.Settings
 
                             // last_insert_rowid is read on the same connection right after Insert,
                             // so it returns this row's id.
-                            idSellect = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
 
-                            addItemAndVisible(result, "", idSellect);
+                            addItemAndVisible(result, "", newId);
                         }
                         break;
 
@@ -489,9 +489,9 @@ namespace BoxMovies.Settings
                             conn.Insert(newGenres);
 
 
-                            idSellect = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
 
-                            addItemAndVisible(result, "", idSellect);
+                            addItemAndVisible(result, "", newId);
                         }
                         break;
                     case 2:
@@ -503,9 +503,9 @@ namespace BoxMovies.Settings
                             conn.Insert(newDirected);
 
 
-                            idSellect = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
 
-                            addItemAndVisible(result, "", idSellect);
+                            addItemAndVisible(result, "", newId);
                         }
                         break;
                     case 3:
@@ -517,9 +517,9 @@ namespace BoxMovies.Settings
                             conn.Insert(newActors);
 
 
-                            idSellect = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
 
-                            addItemAndVisible(result, "", idSellect);
+                            addItemAndVisible(result, "", newId);
                         }
                         break;
                     case 4:
@@ -532,9 +532,9 @@ namespace BoxMovies.Settings
                             conn.Insert(newTags);
 
 
-                            idSellect = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
 
-                            addItemAndVisible(result, "", idSellect);
+                            addItemAndVisible(result, "", newId);
                         }
                         break;
                     case 5:
@@ -546,9 +546,9 @@ namespace BoxMovies.Settings
                             conn.Insert(upNew);
 
 
-                            idSellect = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
 
-                            addItemAndVisible(result, "", idSellect);
+                            addItemAndVisible(result, "", newId);
                         }
                         break;
                 }

@@ -92,16 +92,16 @@ namespace BoxMovies.Settings
                     catch (Exception ex)
                     {
                         OptimizeError(ex.Message);
-                        OptimizeComlite();
+                        OptimizeComplete();
                         return;
                     }
                 }
 
-                OptimizeComlite();
+                OptimizeComplete();
             });
         }
 
-        void OptimizeComlite()
+        void OptimizeComplete()
         {
 
             Device.BeginInvokeOnMainThread(async () =>

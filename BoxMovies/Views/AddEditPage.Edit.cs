@@ -161,7 +161,7 @@ namespace BoxMovies.Views
                                 continue;
                             }
                             var tupleData = Byte.ResizeImage(img.Value, 0, 100 * (float)density);
-                            double WidhImgFrame = widhFrame;
+                            double WidhImgFrame = frameWidth;
                             if (tupleData.height > tupleData.width)
                             {
                                 WidhImgFrame = (tupleData.width / density);
@@ -353,15 +353,15 @@ namespace BoxMovies.Views
                 foreach (var i in dbLinksLocated.Where(i => i.FilmID == Data.SelectFilmID).ToList())
                     dbLinksLocated.Remove(i);
                 if (!string.IsNullOrEmpty(enCountry.Text))
-                    LinkCountries("Countries", enCountry.Text, ref db);
+                    LinkWordsToFilm("Countries", enCountry.Text, ref db);
                 if (!string.IsNullOrEmpty(enGenry.Text))
-                    LinkCountries("Genres", enGenry.Text, ref db);
+                    LinkWordsToFilm("Genres", enGenry.Text, ref db);
                 if (!string.IsNullOrEmpty(enDirected.Text))
-                    LinkCountries("Directed", enDirected.Text, ref db);
+                    LinkWordsToFilm("Directed", enDirected.Text, ref db);
                 if (!string.IsNullOrEmpty(enActors.Text))
-                    LinkCountries("Actors", enActors.Text, ref db);
+                    LinkWordsToFilm("Actors", enActors.Text, ref db);
                 if (!string.IsNullOrEmpty(enTags.Text))
-                    LinkCountries("Tags", enTags.Text, ref db);
+                    LinkWordsToFilm("Tags", enTags.Text, ref db);
                 if (pickerLocate.SelectedIndex != -1)
                 {
                     var located = dbLocated.Where(i => i.Name == pickerLocate.SelectedItem.ToString()).FirstOrDefault();
@@ -410,7 +410,7 @@ namespace BoxMovies.Views
                     db.Dispose();
             }
             DependencyService.Get<IOsAndroid>().ShowMessage("Изменения фильма успешно сохранены.", 3000);
-            InfoFilmPage.editAply = true;
+            InfoFilmPage.editApplied = true;
             await Navigation.PopModalAsync();
         }
     }

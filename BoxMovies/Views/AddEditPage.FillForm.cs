@@ -16,7 +16,7 @@ namespace BoxMovies.Views
 		/// chosen in pSiteData. A pattern that finds nothing yields an empty Groups[1] string, so
 		/// that field is either cleared or, where a length check guards it, left as it was.
 		/// </summary>
-		void Complite(string html)
+		void FillFormFromPage(string html)
         {
 			string urlSite = pSiteData.SelectedItem.ToString();
 			htmlFilm = html;

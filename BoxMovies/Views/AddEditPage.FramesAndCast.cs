@@ -154,10 +154,10 @@ namespace BoxMovies.Views
             switch (pSiteData.SelectedItem.ToString())
             {
                 case "kinorium.com":
-                    Task.Factory.StartNew(threadKinoPoisk);
+                    Task.Factory.StartNew(threadKinorium);
                     break;
                 case "kinopoisk.ru":
-                    Task.Factory.StartNew(threadKinoPleace);
+                    Task.Factory.StartNew(threadKinopoisk);
                     break;
                 case "imdb.com":
                     Task.Factory.StartNew(threadImdb);
@@ -167,8 +167,8 @@ namespace BoxMovies.Views
                     break;
             }
 
-            #region Load kinopoisk
-            void threadKinoPoisk()
+            #region Load kinorium
+            void threadKinorium()
             {
                 string url = Data.UrlFilm + "gallery/";
                 var result = Data.ReadUrlPage(url, Encoding.GetEncoding("utf-8"));
@@ -194,12 +194,12 @@ namespace BoxMovies.Views
                         counter++;
                     }
                     #endregion
-                    LoadFrameKinoPoisk(list);
+                    LoadFrames(list);
                 });
             }
             #endregion
-            #region Load kinopleace
-            void threadKinoPleace()
+            #region Load kinopoisk
+            void threadKinopoisk()
             {
                 string url = "https://www.kinopoisk.ru";
                 // The greedy ".+" takes the last "series/" or "film/" segment, and slashes are
@@ -229,7 +229,7 @@ namespace BoxMovies.Views
                             counter++;
                         }
                         #endregion
-                        LoadFrameKinoPoisk(list);
+                        LoadFrames(list);
                     });
                     return;
                 }
@@ -277,7 +277,7 @@ namespace BoxMovies.Views
                             counter++;
                         }
                         #endregion
-                        LoadFrameKinoPoisk(list);
+                        LoadFrames(list);
                     });
                     return;
                 }
@@ -327,7 +327,7 @@ namespace BoxMovies.Views
                             counter++;
                         }
                         #endregion
-                        LoadFrameKinoPoisk(list);
+                        LoadFrames(list);
                     });
                     return;
                 }
@@ -339,7 +339,7 @@ namespace BoxMovies.Views
             }
             #endregion
 
-            void LoadFrameKinoPoisk(List<string> list)
+            void LoadFrames(List<string> list)
             {
                 // For an empty list, no download completion will ever fire. The indicators must be
                 // stopped here.
@@ -356,14 +356,14 @@ namespace BoxMovies.Views
                 // count is the number of downloads still pending. Each completion, failed or not,
                 // lowers it, and the indicators stop when it reaches zero.
                 var count = list.Count;
-                void threadLoadFrameKinoPoisk(string urlImg)
+                void threadLoadFrame(string urlImg)
                 {
                     // A placeholder frame in loading state is shown at once, so the layout keeps
                     // one slot per URL in list order.
                     var bind = new Frame();
                     bind.Load = true;
                     bind.CheckVisible = false;
-                    bind.Width = widhFrame;
+                    bind.Width = frameWidth;
                     frame.Add(bind);
                     ChangeFrame();
 
@@ -388,7 +388,7 @@ namespace BoxMovies.Views
                                     string key = MyControl.uniqueKeyForDictionary(framesDict, "frame");
                                     framesDict.Add(key, data);
                                     // Portrait frames are narrowed to their thumbnail width.
-                                    // Landscape frames keep widhFrame.
+                                    // Landscape frames keep frameWidth.
                                     if (imgData.height > imgData.width)
                                         bind.Width = (imgData.width / density);
                                     bind.Check = false;
@@ -414,7 +414,7 @@ namespace BoxMovies.Views
                 }
                 foreach (var urlImg in list)
                 {
-                    threadLoadFrameKinoPoisk(urlImg);
+                    threadLoadFrame(urlImg);
                 }
             }
         }
@@ -423,7 +423,7 @@ namespace BoxMovies.Views
         /// words is split on commas and each part is trimmed; empty parts are skipped. Only the five
         /// table names below do anything; any other name writes nothing.
         /// </summary>
-        void qeury(string nameTable, string words, ref SQLiteConnection db, ref int lastAddID)
+        void LinkWordsToNewFilm(string nameTable, string words, ref SQLiteConnection db, ref int lastAddID)
         {
             foreach (var iter in words.Split(','))
             {

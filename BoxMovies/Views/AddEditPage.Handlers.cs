@@ -216,12 +216,12 @@ namespace BoxMovies.Views
         async void AddCover_Tapped(object sender, EventArgs e)
         {
             var file = await FilePicker.OpenFile("image/*");
-            using var pickedStream = file.dataArray;
+            using var pickedStream = file.stream;
 
-            if (file.dataArray != null)
+            if (file.stream != null)
             {
                 // Сохраняется стрим
-                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.dataArray));
+                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.stream));
 
                 // Picking a new cover replaces the existing one instead of adding a second entry.
                 if (framesDict.ContainsKey("cover"))
@@ -248,9 +248,9 @@ namespace BoxMovies.Views
         async void ButtonAddFrame_Clicked(object sender, EventArgs e)
         {
             var file = await FilePicker.OpenFile("image/*");
-            using var pickedStream = file.dataArray;
+            using var pickedStream = file.stream;
 
-            if (file.dataArray != null)
+            if (file.stream != null)
             {
                 if (frame == null)
                 {
@@ -258,7 +258,7 @@ namespace BoxMovies.Views
                     cvFrames.BindingContext = frame;
                 }
 
-                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.dataArray));
+                var imgByte = Byte.CompressImageByte(Byte.StreamToByte(file.stream));
                 // A generated key is used so that a picked frame never collides with keys already
                 // in framesDict.
                 string fileKey = MyControl.uniqueKeyForDictionary(framesDict, "frame");
@@ -266,9 +266,9 @@ namespace BoxMovies.Views
 
                 // Ресайз картики
                 var imgData = Byte.ResizeImage(imgByte, 0, 100 * (float)density);
-                // Landscape frames get the common width widhFrame. Portrait frames use their own
+                // Landscape frames get the common width frameWidth. Portrait frames use their own
                 // scaled width, so they are not stretched.
-                double width = widhFrame;
+                double width = frameWidth;
                 if (imgData.height > imgData.width)
                     width = (imgData.width / density);
 
@@ -609,15 +609,15 @@ namespace BoxMovies.Views
 
                 // Много значений (Страна, жанры и тд)
                 if (!string.IsNullOrEmpty(enCountry.Text))
-                    qeury("Countries", enCountry.Text, ref db, ref lastAddID);
+                    LinkWordsToNewFilm("Countries", enCountry.Text, ref db, ref lastAddID);
                 if (!string.IsNullOrEmpty(enGenry.Text))
-                    qeury("Genres", enGenry.Text, ref db, ref lastAddID);
+                    LinkWordsToNewFilm("Genres", enGenry.Text, ref db, ref lastAddID);
                 if (!string.IsNullOrEmpty(enDirected.Text))
-                    qeury("Directed", enDirected.Text, ref db, ref lastAddID);
+                    LinkWordsToNewFilm("Directed", enDirected.Text, ref db, ref lastAddID);
                 if (!string.IsNullOrEmpty(enActors.Text))
-                    qeury("Actors", enActors.Text, ref db, ref lastAddID);
+                    LinkWordsToNewFilm("Actors", enActors.Text, ref db, ref lastAddID);
                 if (!string.IsNullOrEmpty(enTags.Text))
-                    qeury("Tags", enTags.Text, ref db, ref lastAddID);
+                    LinkWordsToNewFilm("Tags", enTags.Text, ref db, ref lastAddID);
 
 
                 // расположение

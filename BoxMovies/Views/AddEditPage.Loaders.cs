@@ -22,7 +22,7 @@ namespace BoxMovies.Views
         /// Static, so the value is shared by every instance of the page and lasts across
         /// navigations.
         /// </summary>
-        public static double widhFrame = 0;
+        public static double frameWidth = 0;
         /// <summary>
         /// Static byte cache keyed by string, shared by every page instance.
         /// </summary>
@@ -60,7 +60,7 @@ namespace BoxMovies.Views
         /// Data.SelectFilmID. It mirrors each link and each new name into the DetailPage caches.
         /// Any table name other than the five handled here does nothing.
         /// </summary>
-        static void LinkCountries(string nameTable, string words, ref SQLite.SQLiteConnection db)
+        static void LinkWordsToFilm(string nameTable, string words, ref SQLite.SQLiteConnection db)
         {
             // Each comma-separated piece becomes one word after trimming; empty pieces, as a
             // trailing comma leaves, are skipped.
@@ -201,33 +201,33 @@ namespace BoxMovies.Views
             public EventHandler filmCaptchaClosed;
             public Action filmLoadFailed;
             /// <summary>
-            /// Fetches urlFilm as UTF-8 and sends the HTML to Complite. If a captcha redirect comes
+            /// Fetches urlFilm as UTF-8 and sends the HTML to FillFormFromPage. If a captcha redirect comes
             /// back, the captcha page is shown first.
             /// </summary>
             internal void LoadWithCaptcha()
             {
                 var result = Data.ReadUrlPage(urlFilm, Encoding.GetEncoding("utf-8"));
-                if (result.Item2 != null)
+                if (result.resp != null)
                 {
                     // ReadUrlPage runs on the calling thread. Every UI change after it is
                     // marshalled to the main thread.
                     Device.BeginInvokeOnMainThread(async () => {
                         // A captcha challenge shows up as a redirect, so it is detected by the
                         // final response path rather than by the page content.
-                        if (result.Item2.ResponseUri.AbsolutePath == "/showcaptcha")
+                        if (result.resp.ResponseUri.AbsolutePath == "/showcaptcha")
                         {
                             page.LoadProgress(false);
                             // The flag is cleared before the captcha page opens, so closing that
                             // page without solving it does not start a reload.
-                            Data.capthaOK = false;
-                            YaCaphaPage yr = new YaCaphaPage(result.Item2.ResponseUri.AbsoluteUri);
+                            Data.captchaOK = false;
+                            YaCaphaPage yr = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
                             // The handler delegate is created once and kept, so each captcha page
                             // is wired to the same instance.
                             yr.Disappearing += captchaClosed ?? (captchaClosed = OnCaptchaClosed);
                             await page.Navigation.PushModalAsync(yr);
                         }
                         else
-                            page.Complite(result.Item1);
+                            page.FillFormFromPage(result.html);
                     });
                 }
                 else
@@ -237,7 +237,7 @@ namespace BoxMovies.Views
             {
                 // After a solved captcha the whole load restarts from Data.UrlFilm. It is not
                 // resumed from urlFilm.
-                if (Data.capthaOK)
+                if (Data.captchaOK)
                     page.LoadInfoFilm(Data.UrlFilm);
             }
             internal void OnLoadFailed()
@@ -247,14 +247,14 @@ namespace BoxMovies.Views
             }
             /// <summary>
             /// Same as LoadWithCaptcha but with no captcha check: any response goes straight to
-            /// Complite.
+            /// FillFormFromPage.
             /// </summary>
             internal void Load()
             {
                 var result = Data.ReadUrlPage(urlFilm, Encoding.GetEncoding("utf-8"));
-                if (result.Item2 != null)
+                if (result.resp != null)
                 {
-                    Device.BeginInvokeOnMainThread(() => { page.Complite(result.Item1); });
+                    Device.BeginInvokeOnMainThread(() => { page.FillFormFromPage(result.html); });
                 }
                 else
                     Device.BeginInvokeOnMainThread(loadFailedPlain ?? (loadFailedPlain = OnLoadFailedPlain));
@@ -271,9 +271,9 @@ namespace BoxMovies.Views
             internal void Load1251()
             {
                 var result = Data.ReadUrlPage(urlFilm, Encoding.GetEncoding(1251));
-                if (result.Item2 != null)
+                if (result.resp != null)
                 {
-                    Device.BeginInvokeOnMainThread(() => { page.Complite(result.Item1); });
+                    Device.BeginInvokeOnMainThread(() => { page.FillFormFromPage(result.html); });
                 }
                 else
                     Device.BeginInvokeOnMainThread(loadFailed1251 ?? (loadFailed1251 = OnLoadFailed1251));
@@ -290,19 +290,19 @@ namespace BoxMovies.Views
             internal void LoadFilmWithCaptcha()
             {
                 var result = Data.ReadUrlPage(Data.UrlFilm, Encoding.GetEncoding("utf-8"));
-                if (result.Item2 != null)
+                if (result.resp != null)
                 {
                     Device.BeginInvokeOnMainThread(async () => {
-                        if (result.Item2.ResponseUri.AbsolutePath == "/showcaptcha")
+                        if (result.resp.ResponseUri.AbsolutePath == "/showcaptcha")
                         {
                             page.LoadProgress(false);
-                            Data.capthaOK = false;
-                            YaCaphaPage yr = new YaCaphaPage(result.Item2.ResponseUri.AbsoluteUri);
+                            Data.captchaOK = false;
+                            YaCaphaPage yr = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
                             yr.Disappearing += filmCaptchaClosed ?? (filmCaptchaClosed = OnFilmCaptchaClosed);
                             await page.Navigation.PushModalAsync(yr);
                         }
                         else
-                            page.Complite(result.Item1);
+                            page.FillFormFromPage(result.html);
                     });
                 }
                 else
@@ -310,7 +310,7 @@ namespace BoxMovies.Views
             }
             internal void OnFilmCaptchaClosed(object sender, EventArgs e)
             {
-                if (Data.capthaOK)
+                if (Data.captchaOK)
                     page.LoadInfoFilm(Data.UrlFilm);
             }
             internal void OnFilmLoadFailed()
@@ -338,7 +338,7 @@ namespace BoxMovies.Views
                 handler.loader = this;
                 string url = Regex.Match(Data.UrlFilm, @"(.+)/").Groups[1].ToString() + "/fullcredits?ref_=tt_ov_st_sm";
                 handler.result = Data.ReadUrlPage(url, Encoding.GetEncoding("utf-8"));
-                if (handler.result.Item2 != null)
+                if (handler.result.resp != null)
                 {
                     Device.BeginInvokeOnMainThread(handler.Apply);
                 }
@@ -359,7 +359,7 @@ namespace BoxMovies.Views
                 // goes to the bare host address.
                 string url = "https://www.kinonews.ru" + Regex.Match(html, "<a href=\"(.+?)\" title=\"Полный список персон\" class=\"red\">").Groups[1].ToString();
                 handler.result = Data.ReadUrlPage(url, Encoding.GetEncoding("utf-8"));
-                if (handler.result.Item2 != null)
+                if (handler.result.resp != null)
                 {
                     Device.BeginInvokeOnMainThread(handler.Apply);
                 }
@@ -377,7 +377,7 @@ namespace BoxMovies.Views
                 // Assumes Data.UrlFilm ends with a slash, so "cast/" forms a sub-path.
                 string url = Data.UrlFilm + "cast/";
                 handler.result = Data.ReadUrlPage(url, Encoding.GetEncoding("utf-8"));
-                if (handler.result.Item2 != null)
+                if (handler.result.resp != null)
                 {
                     Device.BeginInvokeOnMainThread(handler.Apply);
                 }

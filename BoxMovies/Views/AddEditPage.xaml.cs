@@ -22,7 +22,7 @@ namespace BoxMovies.Views
         List<string> _quality;
         List<string> _resolution;
 
-        double widhScreen;
+        double screenWidth;
         double density;
 
         string type;
@@ -44,7 +44,7 @@ namespace BoxMovies.Views
         {
             // The screen width is read from the main page before this page is laid out, so the
             // main page must already have a measured width.
-            widhScreen = Application.Current.MainPage.Width;
+            screenWidth = Application.Current.MainPage.Width;
             var mainDisplayInfo = DeviceDisplay.MainDisplayInfo;
             density = mainDisplayInfo.Density;
 
@@ -68,14 +68,14 @@ namespace BoxMovies.Views
 
             // Column count for the frame gallery: how many 120-unit columns fit across the screen
             // width. For example, a width of 400 gives 3 columns.
-            double tmpWidthFrame = Math.Floor(widhScreen / 120); // В одном фрейме не менее 120 px
+            double tmpWidthFrame = Math.Floor(screenWidth / 120); // В одном фрейме не менее 120 px
             // A screen narrower than 120 would give zero columns and a division by zero below, so
             // at least one column is kept.
             if (tmpWidthFrame == 0)
                 tmpWidthFrame = 1;
             // Each frame gets an equal share of the width minus 2 units per column. For example,
             // 400 / 3 - 6 ≈ 127.3.
-            widhFrame = widhScreen / tmpWidthFrame - (tmpWidthFrame * 2);
+            frameWidth = screenWidth / tmpWidthFrame - (tmpWidthFrame * 2);
 
             LoadFilterWord();   // Грузим фильтры
 

@@ -279,17 +279,17 @@ namespace BoxMovies.Views
 
             // The query is evaluated here, once, into a fresh collection that becomes the list's
             // binding context.
-            filmsFiler = new ObservableCollection<Film>(sortFilm);
-            listView_films.BindingContext = filmsFiler;
+            filteredFilms = new ObservableCollection<Film>(sortFilm);
+            listView_films.BindingContext = filteredFilms;
 
-            int countFilmsFiler = filmsFiler.Count();
+            int countFilteredFilms = filteredFilms.Count();
             int countFilms = films.Count();
             // The match counter is shown only when the filter actually removed films; an
             // unfiltered list hides it and resets the text to "0".
-            if (countFilmsFiler != countFilms)
+            if (countFilteredFilms != countFilms)
             {
                 labelSW.IsVisible = true;
-                lbCountSearchFilms.Text = countFilmsFiler.ToString();
+                lbCountSearchFilms.Text = countFilteredFilms.ToString();
             }
             else
             {
@@ -396,16 +396,16 @@ namespace BoxMovies.Views
         {
             // The tapped compact entry is remembered so that edits in the large overlay entry can
             // be copied back into it.
-            eFilterConmpact = sender as Entry;
-            eFilterConmpact.Unfocus();
+            eFilterCompact = sender as Entry;
+            eFilterCompact.Unfocus();
 
             // The filter panel slides away before the overlay fades in, and the overlay takes
             // focus only after its fade has finished.
             await ShowHidePanelFilterAsync(false);
 
             gFilter.Opacity = 0;
-            eFilter.Placeholder = eFilterConmpact.Placeholder;
-            eFilter.Text = eFilterConmpact.Text;
+            eFilter.Placeholder = eFilterCompact.Placeholder;
+            eFilter.Text = eFilterCompact.Text;
             gFilter.IsVisible = true;
             await gFilter.FadeTo(1, 100, Easing.Linear);
             eFilter.Focus();
@@ -415,7 +415,7 @@ namespace BoxMovies.Views
         {
             // Writing to the compact entry raises its TextChanged, which re-filters on every
             // keystroke typed in the overlay.
-            eFilterConmpact.Text = eFilter.Text;
+            eFilterCompact.Text = eFilter.Text;
         }
 
         private async void eFilter_Unfocused(object sender, FocusEventArgs e)
@@ -531,10 +531,10 @@ namespace BoxMovies.Views
         {
             // Scrolling to the first film shown needs a non-empty list; with none, the tap does
             // nothing.
-            if (filmsFiler != null && filmsFiler.Count > 0)
+            if (filteredFilms != null && filteredFilms.Count > 0)
             {
                 timerScrollButton.Stop();
-                listView_films.ScrollTo(filmsFiler.FirstOrDefault(), ScrollToPosition.Start, false);
+                listView_films.ScrollTo(filteredFilms.FirstOrDefault(), ScrollToPosition.Start, false);
                 await gridScrollUp.FadeTo(0, 1000);
                 gridScrollUp.IsVisible = false;
             }

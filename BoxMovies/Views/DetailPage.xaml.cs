@@ -43,7 +43,7 @@ namespace BoxMovies.Views
         bool stopFilter = false;
         private int tempRating = 0;
 
-        Entry eFilterConmpact;
+        Entry eFilterCompact;
 
         Double FilterHeight = 0.0;
         /// <summary>
@@ -89,7 +89,7 @@ namespace BoxMovies.Views
         /// lookups run in memory instead of as queries. Each call replaces the collections
         /// wholesale.
         /// </summary>
-        public void loadCGDAtoColect(SQLiteConnection db)
+        public void loadCGDAtoCollection(SQLiteConnection db)
         {
             dbActors = new ObservableCollection<ActorsData>();
             foreach (var item in db.Table<Actors>())
@@ -330,7 +330,7 @@ namespace BoxMovies.Views
                     // location of each row is resolved from dbLinksLocated and dbLocated.
                     LoadFilterWord(db);
                     // Считываем данные
-                    loadCGDAtoColect(db);
+                    loadCGDAtoCollection(db);
 
                     // filter is empty, so every row of Movies is read.
                     var filter = "";
@@ -390,7 +390,7 @@ namespace BoxMovies.Views
             }
         }
 
-        public static ObservableCollection<Film> filmsFiler { get; set; }
+        public static ObservableCollection<Film> filteredFilms { get; set; }
 
         private void OnMenuOpen(object sender, EventArgs args)
         {
@@ -600,7 +600,7 @@ namespace BoxMovies.Views
             Filter();
         }
 
-        private void OnFilerReset(object sender, EventArgs args)
+        private void OnFilterReset(object sender, EventArgs args)
         {
             ResetFilter();
             Filter();

@@ -66,7 +66,7 @@ namespace BoxMovies.Views
                     c.View = item.Viewed;
                 }
 
-                DetailPage.Film f = DetailPage.filmsFiler.FirstOrDefault(i => i.Id == Data.SelectFilmID);
+                DetailPage.Film f = DetailPage.filteredFilms.FirstOrDefault(i => i.Id == Data.SelectFilmID);
                 if (f != null)
                 {
                     f.View = item.Viewed;
@@ -106,7 +106,7 @@ namespace BoxMovies.Views
                     c.Fav = item.Favorites;
                 }
 
-                DetailPage.Film f = DetailPage.filmsFiler.FirstOrDefault(i => i.Id == Data.SelectFilmID);
+                DetailPage.Film f = DetailPage.filteredFilms.FirstOrDefault(i => i.Id == Data.SelectFilmID);
                 if (f != null)
                 {
                     f.Fav = item.Favorites;
@@ -178,8 +178,7 @@ namespace BoxMovies.Views
             // second time.
             if (slRating.TranslationX == 0)
             {
-                var screenWidth = bvSlider.Width;
-                await slRating.TranslateTo(screenWidth, 0, 400, Easing.CubicInOut);
+                await slRating.TranslateTo(bvSlider.Width, 0, 400, Easing.CubicInOut);
 
                 // The elapsed event of System.Timers.Timer is raised off the main thread, so the
                 // visibility change is marshalled back to it.
@@ -229,8 +228,7 @@ namespace BoxMovies.Views
             {
                 timerRating.Stop();
 
-                var screenWidth = bvSlider.Width;
-                await slRating.TranslateTo(screenWidth, 0, 400, Easing.CubicInOut);
+                await slRating.TranslateTo(bvSlider.Width, 0, 400, Easing.CubicInOut);
                 slRating.IsVisible = false;
             }
             else
@@ -275,7 +273,7 @@ namespace BoxMovies.Views
                     c.Rating = MyRating.Text;
                 }
 
-                DetailPage.Film f = DetailPage.filmsFiler.FirstOrDefault(i => i.Id == Data.SelectFilmID);
+                DetailPage.Film f = DetailPage.filteredFilms.FirstOrDefault(i => i.Id == Data.SelectFilmID);
                 if (f != null)
                 {
                     f.Rating = MyRating.Text;
@@ -386,7 +384,7 @@ namespace BoxMovies.Views
         }
 
         // Жанры
-        private async void Genry_Tapped(object sender, EventArgs e)
+        private async void Genres_Tapped(object sender, EventArgs e)
         {
             string result = await DisplayActionSheet("Показать фильмы жанра:", "Отмена", null, txtGenry.Text.Split(',').Select(x => x.Trim()).ToArray());
 

@@ -15,12 +15,12 @@ namespace BoxMovies.Views {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class InfoFilmPage : ContentPage {
         private System.Timers.Timer timerRating;
-        private double widhScreen;
-        private double widhFrame;
+        private double screenWidth;
+        private double frameWidth;
         private double density;
         private Dictionary<string, byte[]> framesDict;
         private bool openAddEditPage;
-        public static bool editAply;
+        public static bool editApplied;
         private string urlTrailer;
         private string urlFilmToK;
         private string urlFilmToI;
@@ -30,7 +30,7 @@ namespace BoxMovies.Views {
         private string qualityFilm;
 
         public InfoFilmPage() {
-            widhScreen = Application.Current.MainPage.Width;
+            screenWidth = Application.Current.MainPage.Width;
             DisplayInfo mainDisplayInfo = DeviceDisplay.MainDisplayInfo;
             density = mainDisplayInfo.Density;
             urlTrailer = "";
@@ -49,10 +49,10 @@ namespace BoxMovies.Views {
             timerRating.Interval = 5000;
             timerRating.Elapsed += new ElapsedEventHandler(this.HideSliderRating);
 
-            double count = Math.Floor(widhScreen / 120);
+            double count = Math.Floor(screenWidth / 120);
 
             if (count == 0) count = 1;
-            widhFrame = widhScreen / count - (count * 2);
+            frameWidth = screenWidth / count - (count * 2);
 
             cvImages.ItemTemplate = CreateImagesTemplate();
             cvImages.IsVisible = false;
@@ -345,7 +345,7 @@ namespace BoxMovies.Views {
                             } else {
                                 var imgData = item.Value.ResizeImage(0, 100 * (float)density);
                                 if (imgData.img != null) {
-                                    double w = widhFrame;
+                                    double w = frameWidth;
                                     if (imgData.height > imgData.width)
                                         w = imgData.width / density;
 
@@ -424,10 +424,10 @@ namespace BoxMovies.Views {
                 DetailPage.films.Remove(film);
             }
 
-            //Обновим данные на главном окне (filmsFiler)
-            DetailPage.Film film2 = DetailPage.filmsFiler.FirstOrDefault(i => i.Id == Data.SelectFilmID);
+            //Обновим данные на главном окне (filteredFilms)
+            DetailPage.Film film2 = DetailPage.filteredFilms.FirstOrDefault(i => i.Id == Data.SelectFilmID);
             if (film2 != null) {
-                DetailPage.filmsFiler.Remove(film2);
+                DetailPage.filteredFilms.Remove(film2);
             }
 
             DetailPage.Instance.ShowCountFilmToPanel();
@@ -482,8 +482,8 @@ namespace BoxMovies.Views {
 
             page.Disappearing += (a, b) => {
                 openAddEditPage = false;
-                if (editAply) {
-                    editAply = false;
+                if (editApplied) {
+                    editApplied = false;
                     slSeries.Children.Clear();
                     this.ShowInfoFilm();
                 }

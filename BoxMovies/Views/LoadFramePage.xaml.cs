@@ -17,7 +17,7 @@ namespace BoxMovies.Views
     public partial class LoadFramePage : ContentPage
     {
         private double density = DeviceDisplay.MainDisplayInfo.Density;
-        private double widhScreen = Application.Current.MainPage.Width;
+        private double screenWidth = Application.Current.MainPage.Width;
         /// <summary>
         /// The dictionary is static, so it is shared by every instance of the page and keeps
         /// entries after the page closes. That is why new keys come from the uniqueness helper.
@@ -77,9 +77,9 @@ namespace BoxMovies.Views
                 // Columns are the screen width divided by 120 and floored, with at least one
                 // column. Each poster is 1.5 times as tall as its cell is wide: a 360-wide screen
                 // gives 3 columns, 120-wide cells and 180-high posters.
-                int column = (int)Math.Floor(widhScreen / 120);
+                int column = (int)Math.Floor(screenWidth / 120);
                 if (column == 0) { column = 1; };
-                heightFrame = (1.5) * (widhScreen / column);
+                heightFrame = (1.5) * (screenWidth / column);
                 cvFrames.ItemsLayout = new GridItemsLayout(column, ItemsLayoutOrientation.Vertical);
             }
             LoadImageFilm(siteName, url);
@@ -135,26 +135,26 @@ namespace BoxMovies.Views
                             urlK = Data.UrlFilm + "gallery/poster/";
                         }
                         (string html, HttpWebResponse response) = Data.ReadUrlPage(urlK, System.Text.Encoding.GetEncoding("utf-8"));
-                        // Parsing is posted to the main thread because urlList sets the binding
+                        // Parsing is posted to the main thread because DownloadFrames sets the binding
                         // context and the progress bar.
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             // Only markup after the gallery wrapper is searched, so data-photo
                             // attributes earlier on the page are ignored.
                             html = Regex.Match(html, "<div class=\"gallery_wra.+?\">(.+)", RegexOptions.Singleline).Groups[1].ToString();
-                            Match mathKinorium = Regex.Match(html, "data-photo='(.+?)'");
+                            Match photoMatch = Regex.Match(html, "data-photo='(.+?)'");
                             List<string> list = new List<string>();
                             int count = 0;
-                            while (mathKinorium.Groups[1].Success)
+                            while (photoMatch.Groups[1].Success)
                             {
                                 count += 1;
                                 // The counter is raised before the check, so at most 100 URLs are
                                 // kept.
                                 if (count > limit) { break; };
-                                list.Add(mathKinorium.Groups[1].ToString().Trim());
-                                mathKinorium = mathKinorium.NextMatch();
+                                list.Add(photoMatch.Groups[1].ToString().Trim());
+                                photoMatch = photoMatch.NextMatch();
                             }
-                            urlList(list);
+                            DownloadFrames(list);
                         });
                     });
                     break;
@@ -170,19 +170,19 @@ namespace BoxMovies.Views
                         (string html, _) = Data.ReadUrlPage(urlK, System.Text.Encoding.GetEncoding("utf-8"));
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            Match mathFilmImg = Regex.Match(html, "__typename\":\"Image\",\".+?\":\"(.+?)\"");
+                            Match imageMatch = Regex.Match(html, "__typename\":\"Image\",\".+?\":\"(.+?)\"");
                             List<string> list = new List<string>();
                             int count = 0;
-                            while (mathFilmImg.Groups[1].Success)
+                            while (imageMatch.Groups[1].Success)
                             {
                                 count += 1;
                                 if (count > limit) { break; };
                                 // The captured value has no scheme, so "https:" is added in front,
                                 // and "/orig" is added after it.
-                                list.Add("https:" + mathFilmImg.Groups[1].ToString().Trim() + "/orig");
-                                mathFilmImg = mathFilmImg.NextMatch();
+                                list.Add("https:" + imageMatch.Groups[1].ToString().Trim() + "/orig");
+                                imageMatch = imageMatch.NextMatch();
                             }
-                            urlList(list);
+                            DownloadFrames(list);
                          });
                     });
                     break;
@@ -197,17 +197,17 @@ namespace BoxMovies.Views
                          (string html, _) = Data.ReadUrlPage("http://www.imdb.com/title/" + idRegex.Groups[1].ToString().Trim() + "/mediaviewer/", System.Text.Encoding.GetEncoding("utf-8"));
                          Device.BeginInvokeOnMainThread(() =>
                          {
-                             Match mathFilmImg = Regex.Match(html, "\"node\":{\"id\":\".+?\",\"url\":\"(.+?)\"");
+                             Match imageMatch = Regex.Match(html, "\"node\":{\"id\":\".+?\",\"url\":\"(.+?)\"");
                              List<string> list = new List<string>();
                              int count = 0;
-                             while (mathFilmImg.Groups[1].Success)
+                             while (imageMatch.Groups[1].Success)
                              {
                                  count += 1;
                                  if (count > limit) { break; };
-                                 list.Add(mathFilmImg.Groups[1].ToString().Trim());
-                                 mathFilmImg = mathFilmImg.NextMatch();
+                                 list.Add(imageMatch.Groups[1].ToString().Trim());
+                                 imageMatch = imageMatch.NextMatch();
                              }
-                             urlList(list);
+                             DownloadFrames(list);
                          });
                      }); 
                      break;
@@ -228,19 +228,19 @@ namespace BoxMovies.Views
                         (string html, _) = Data.ReadUrlPage(urlK, System.Text.Encoding.GetEncoding(1251));
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            Match mathFilmImg = Regex.Match(html, "<div class=\"main_movies\"><a.+?><img src=\"(.+?)\"");
+                            Match imageMatch = Regex.Match(html, "<div class=\"main_movies\"><a.+?><img src=\"(.+?)\"");
                             List<string> list = new List<string>();
                             int count = 0;
-                            while (mathFilmImg.Groups[1].Success)
+                            while (imageMatch.Groups[1].Success)
                             {
                                 count += 1;
                                 if (count > limit) { break; };
                                 // Removing "thumbs/" turns a thumbnail path into the full-size
                                 // image path.
-                                list.Add("https://www.kinonews.ru" + Regex.Replace(mathFilmImg.Groups[1].ToString().Trim(), "thumbs/", ""));
-                                mathFilmImg = mathFilmImg.NextMatch();
+                                list.Add("https://www.kinonews.ru" + Regex.Replace(imageMatch.Groups[1].ToString().Trim(), "thumbs/", ""));
+                                imageMatch = imageMatch.NextMatch();
                             }
-                            urlList(list);
+                            DownloadFrames(list);
                         });
                     });
                     break;
@@ -251,7 +251,7 @@ namespace BoxMovies.Views
 
         //загружаем миниатюры и полноразмерные изображения с указанного сайта
         bool loadFrame;
-        private void urlList(List<string> list)
+        private void DownloadFrames(List<string> list)
         {
             loadFrame = true;
             frame = new ObservableCollection<Frame>();
@@ -338,7 +338,7 @@ namespace BoxMovies.Views
                 {
                     //вычисляем размер фрейма
                     //Если высота миниатюры больше ее ширины, то ширина фрейма берется по ширине миниатюры
-                    double widthF = AddEditPage.widhFrame;
+                    double widthF = AddEditPage.frameWidth;
                     (byte[] img, float width, float height) = Byte.ResizeImage(framesDict[v.Key], 0, 100 * (float)density);
                     // For a portrait image, the frame width is the thumbnail's pixel width turned
                     // back into units. A 150 px wide thumbnail at density 2 gives 75.

@@ -66,8 +66,8 @@ namespace BoxMovies.Views
                         var result = Data.ReadUrlPage("https://www.kinopoisk.ru/s/type/film/list/1/find/" + Uri.EscapeDataString(enSearch.Text), System.Text.Encoding.GetEncoding("utf-8"));
                         // A null response means the site could not be reached; the indicator is
                         // stopped and a three-second message is shown, and lbInfo stays hidden
-                        // because Complite is never called.
-                        if (result.Item2 == null)
+                        // because FillSearchResults is never called.
+                        if (result.resp == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
                                 ai.IsRunning = false;
@@ -80,26 +80,26 @@ namespace BoxMovies.Views
                                 // /showcaptcha has no results in its body, so the captcha page is
                                 // shown instead of parsing. Only this site is checked for that
                                 // redirect.
-                                if (result.Item2.ResponseUri.AbsolutePath == "/showcaptcha")
+                                if (result.resp.ResponseUri.AbsolutePath == "/showcaptcha")
                                 {
                                     ai.IsRunning = false;
                                     // Cleared before the captcha page opens, so a stale true from
                                     // an earlier captcha cannot trigger a repeat search when the
                                     // user closes this one without solving it.
-                                    Data.capthaOK = false;
-                                    YaCaphaPage page = new YaCaphaPage(result.Item2.ResponseUri.AbsoluteUri);
+                                    Data.captchaOK = false;
+                                    YaCaphaPage page = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
                                     page.Disappearing += (object sender, EventArgs e) =>
                                     {
                                         // The search is repeated only when the captcha page has
-                                        // set Data.capthaOK to true; closing it any other way
+                                        // set Data.captchaOK to true; closing it any other way
                                         // leaves the list empty and the indicator stopped.
-                                        if (Data.capthaOK)
+                                        if (Data.captchaOK)
                                             SearchFilm(site);
                                     };
                                     await Navigation.PushModalAsync(page);
                                 }
                                 else
-                                    Complite(result.Item1, searchFilms);
+                                    FillSearchResults(result.html, searchFilms);
                             });
                     });
                     break;
@@ -108,13 +108,13 @@ namespace BoxMovies.Views
                     Task.Factory.StartNew(() =>
                     {
                         var result = Data.ReadUrlPage("https://www.imdb.com/find?s=tt&q=" + Uri.EscapeDataString(enSearch.Text), System.Text.Encoding.GetEncoding("utf-8"));
-                        if (result.Item2 == null)
+                        if (result.resp == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
                                 ai.IsRunning = false;
                                 Xamarin.Forms.DependencyService.Get<IOsAndroid>().ShowMessage("Не удалось подключится к сайту.", 3000);
                             });
-                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1, searchFilms));
+                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => FillSearchResults(result.html, searchFilms));
                     });
                     break;
 
@@ -127,13 +127,13 @@ namespace BoxMovies.Views
                         // code page as well; the other sites escape the entry text as UTF-8.
                         var Name = System.Web.HttpUtility.UrlEncode(enSearch.Text, System.Text.Encoding.GetEncoding(1251));
                         var result = Data.ReadUrlPage("https://www.kinonews.ru/search.php?pattern=" + Name, System.Text.Encoding.GetEncoding(1251));
-                        if (result.Item2 == null)
+                        if (result.resp == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
                                 ai.IsRunning = false;
                                 Xamarin.Forms.DependencyService.Get<IOsAndroid>().ShowMessage("Не удалось подключится к сайту.", 3000);
                             });
-                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1, searchFilms));
+                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => FillSearchResults(result.html, searchFilms));
                     });
                     break;
 
@@ -143,13 +143,13 @@ namespace BoxMovies.Views
                     Task.Factory.StartNew(() =>
                     {
                         var result = Data.ReadUrlPage("https://ru.kinorium.com/search/?q=" + Uri.EscapeDataString(enSearch.Text), System.Text.Encoding.GetEncoding("utf-8"));
-                        if (result.Item2 == null)
+                        if (result.resp == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
                                 ai.IsRunning = false;
                                 Xamarin.Forms.DependencyService.Get<IOsAndroid>().ShowMessage("Не удалось подключится к сайту.", 3000);
                             });
-                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Complite(result.Item1, searchFilms));
+                        else Xamarin.Forms.Device.BeginInvokeOnMainThread(() => FillSearchResults(result.html, searchFilms));
                     });
                     break;
             }
@@ -161,7 +161,7 @@ namespace BoxMovies.Views
         /// leaves its field as an empty string instead of failing, and the list stops at the first
         /// block that does not match.
         /// </summary>
-        private void Complite(string pageHtml, ObservableCollection<Film> searchFilms)
+        private void FillSearchResults(string pageHtml, ObservableCollection<Film> searchFilms)
         {
             // A search started again while this one loaded has bound a new list: this page is
             // dropped, so its films never join the new results.

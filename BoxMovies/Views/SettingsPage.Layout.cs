@@ -81,7 +81,7 @@ namespace BoxMovies.Views
             items.Children.Add(CreateMenuItem("\uF1C0", Color.FromHex("#5F14AC"), "База", "Оптимизация базы фильмов", Base_Tapped));
             items.Children.Add(CreateMenuItem("\uF56D", Color.FromHex("#3BB215"), "Загрузка данных", "Получение информации о фильмах с сайтов", Load_Tapped));
             items.Children.Add(CreateMenuItem("\uF7A2", Color.FromHex("#1465AC"), "Страны", "Редактировать страны", Country_Tapped));
-            items.Children.Add(CreateMenuItem("\uF630", Color.FromHex("#CC4D08"), "Жанры", "Редактировать жанры", Genry_Tapped));
+            items.Children.Add(CreateMenuItem("\uF630", Color.FromHex("#CC4D08"), "Жанры", "Редактировать жанры", Genres_Tapped));
             items.Children.Add(CreateMenuItem("\uF03D", Color.FromHex("#393E3E"), "Режиссёры", "Редактировать режиссёров", Directed_Tapped));
             items.Children.Add(CreateMenuItem("\uF500", Color.FromHex("#0877D3"), "Актеры", "Редактировать актеров", Actors_Tapped));
             items.Children.Add(CreateMenuItem("\uF02C", Color.FromHex("#F9A10B"), "Теги", "Редактировать теги", Tags_Tapped));

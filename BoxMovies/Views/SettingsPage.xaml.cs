@@ -96,7 +96,7 @@ namespace BoxMovies.Views
             AnimateTap(sender as BoxView);
             OpenCGDAPage(0);
         }
-        void Genry_Tapped(object sender, EventArgs e)
+        void Genres_Tapped(object sender, EventArgs e)
         {
             AnimateTap(sender as BoxView);
             OpenCGDAPage(1);

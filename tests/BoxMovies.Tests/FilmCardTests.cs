@@ -111,7 +111,7 @@ namespace BoxMovies.Tests
                 var stored = db.Table<Movies>().Single();
                 Assert.Equal((true, true, "8"), (stored.Viewed, stored.Favorites, stored.Rating));
             }
-            Assert.Equal("True True 8", phone.Invoke(() => DetailPage.filmsFiler.Select(row => $"{row.View} {row.Fav} {row.Rating}").Single()));
+            Assert.Equal("True True 8", phone.Invoke(() => DetailPage.filteredFilms.Select(row => $"{row.View} {row.Fav} {row.Rating}").Single()));
 
             Assert.DoesNotContain("slRating", Do("wait 6", "show"));
         }
