@@ -44,17 +44,16 @@ namespace BoxMovies.Views
                 ShowView(film.Viewed);
                 fav = film.Favorites;
                 ShowFav(film.Favorites);
-                string rating = film.Rating;
-                ShowRating(rating);
+                ShowRating(film.Rating);
                 string description = film.Description.Replace("\u0097", "");
                 description = Regex.Replace(description, @"\s{2,}", " ");
                 enDesc.Text = description;
                 var m = Regex.Match(film.LinksFilm, @"(\['(.+?)':'(.+?)'\])");
                 while (m.Success)
                 {
-                    string VarParam = m.Groups[2].ToString();
+                    string site = m.Groups[2].ToString();
                     string url = m.Groups[3].ToString();
-                    switch (VarParam)
+                    switch (site)
                     {
                         case "kinopoisk.ru":
                             enUrlK.Text = url;
@@ -161,15 +160,15 @@ namespace BoxMovies.Views
                                 continue;
                             }
                             var tupleData = Byte.ResizeImage(img.Value, 0, 100 * (float)density);
-                            double WidhImgFrame = frameWidth;
+                            double thumbWidth = frameWidth;
                             if (tupleData.height > tupleData.width)
                             {
-                                WidhImgFrame = (tupleData.width / density);
+                                thumbWidth = (tupleData.width / density);
                             }
                             var Img = new Frame
                             {
                                 CheckVisible = true,
-                                Width = WidhImgFrame,
+                                Width = thumbWidth,
                                 Key = img.Key,
                                 ImgThumb = ImageSource.FromStream(() => new MemoryStream(tupleData.img))
                             };
@@ -219,8 +218,8 @@ namespace BoxMovies.Views
                 if (pickerQuality.SelectedIndex != -1)
                     Quality = pickerQuality.SelectedItem.ToString();
 
-                // Rectangle Cropping
-                float width = 90, Hello = 126;
+                // Resize the cover to a thumbnail
+                float width = 90, height = 126;
                 byte[] coverThumbByte = null;
                 var image = framesDict.FirstOrDefault(i => i.Key == "cover");
                 if (image.Value != null)
@@ -232,23 +231,23 @@ namespace BoxMovies.Views
                         // портрет
                         if (y > x)
                         {
-                            float w = (float)y / ((float)x / width);
-                            if (w > 135)
-                                Hello = w;
+                            float scaledHeight = y / (x / width);
+                            if (scaledHeight > 135)
+                                height = scaledHeight;
                         }
                         else // альбом
                         {
-                            width = (float)x / ((float)y / Hello);
+                            width = x / (y / height);
                         }
                     }
-                    var scInfo = new SkiaSharp.SKImageInfo((int)width, (int)Hello);
+                    var scInfo = new SkiaSharp.SKImageInfo((int)width, (int)height);
                     using (var decodedBitmap = SkiaSharp.SKBitmap.Decode(image.Value))
                     using (var resizedBitmap = decodedBitmap.Resize(scInfo, SkiaSharp.SKBitmapResizeMethod.Lanczos3))
-                    using (var croppedBitmap = resizedBitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+                    using (var pngData = resizedBitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
                     {
                         using (MemoryStream mem = new MemoryStream())
                         {
-                            croppedBitmap.SaveTo(mem);
+                            pngData.SaveTo(mem);
                             coverThumbByte = mem.ToArray();
                         }
                     }
@@ -381,16 +380,16 @@ namespace BoxMovies.Views
                     }
                 }
                 // Update Object
-                var film_1 = films.Where(i => i.Id == Data.SelectFilmID).FirstOrDefault();
-                if (film_1 != null)
+                var listFilm = films.Where(i => i.Id == Data.SelectFilmID).FirstOrDefault();
+                if (listFilm != null)
                 {
                     string located = "";
                     var locatedLink = dbLinksLocated.Where(ll => ll.FilmID == film.id).FirstOrDefault();
                     if (locatedLink != null)
                     {
-                        var _located = dbLocated.Where(l => l.id == locatedLink.id).FirstOrDefault();
-                        if (_located != null)
-                            located = _located.Name;
+                        var locatedRow = dbLocated.Where(l => l.id == locatedLink.id).FirstOrDefault();
+                        if (locatedRow != null)
+                            located = locatedRow.Name;
                     }
                     string Info = "";
                     if (!string.IsNullOrEmpty(Year)) Info += Year + " г. / ";
@@ -398,10 +397,10 @@ namespace BoxMovies.Views
                     if (!string.IsNullOrEmpty(Quality)) Info += Quality + " / ";
                     if (!string.IsNullOrEmpty(located)) Info += located + " / ";
                     Info = Info.Trim().TrimEnd('/');
-                    film_1.Info = Info;
-                    film_1.Name = enName.Text;
-                    film_1.AltName = AltName;
-                    film_1.Cover = coverThumbByte == null ? ImageSource.FromFile("nocover.png") : ImageSource.FromStream(() => new MemoryStream(coverThumbByte));
+                    listFilm.Info = Info;
+                    listFilm.Name = enName.Text;
+                    listFilm.AltName = AltName;
+                    listFilm.Cover = coverThumbByte == null ? ImageSource.FromFile("nocover.png") : ImageSource.FromStream(() => new MemoryStream(coverThumbByte));
                 }
             }
             finally

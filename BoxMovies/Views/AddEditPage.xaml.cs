@@ -68,14 +68,14 @@ namespace BoxMovies.Views
 
             // Column count for the frame gallery: how many 120-unit columns fit across the screen
             // width. For example, a width of 400 gives 3 columns.
-            double tmpWidthFrame = Math.Floor(screenWidth / 120); // В одном фрейме не менее 120 px
+            double columns = Math.Floor(screenWidth / 120); // В одном фрейме не менее 120 px
             // A screen narrower than 120 would give zero columns and a division by zero below, so
             // at least one column is kept.
-            if (tmpWidthFrame == 0)
-                tmpWidthFrame = 1;
+            if (columns == 0)
+                columns = 1;
             // Each frame gets an equal share of the width minus 2 units per column. For example,
             // 400 / 3 - 6 ≈ 127.3.
-            frameWidth = screenWidth / tmpWidthFrame - (tmpWidthFrame * 2);
+            frameWidth = screenWidth / columns - (columns * 2);
 
             LoadFilterWord();   // Грузим фильтры
 
@@ -420,21 +420,21 @@ namespace BoxMovies.Views
                 case "kinopoisk.ru":
                     // Parsing runs on a background task that nothing awaits, so the page stays
                     // responsive and exceptions from the task are not observed here.
-                    Task task1 = Task.Factory.StartNew(() => LoadInfoFilmFromKinopoisk(urlFilm));
+                    Task.Factory.StartNew(() => LoadInfoFilmFromKinopoisk(urlFilm));
                     break;
 
                 case "imdb.com":
-                    Task task2 = Task.Factory.StartNew(() => LoadInfoFilmFromImdb(urlFilm));
+                    Task.Factory.StartNew(() => LoadInfoFilmFromImdb(urlFilm));
                     break;
 
                 case "kinonews.ru":
                 case "kinonews.ru (кадры)":
                 case "kinonews.ru (постеры)":
-                    Task task3 = Task.Factory.StartNew(() => LoadInfoFilmFromKinoNews(urlFilm));
+                    Task.Factory.StartNew(() => LoadInfoFilmFromKinoNews(urlFilm));
                     break;
                     
                 case "kinorium.com":
-                    Task task4 = Task.Factory.StartNew(() => LoadInfoFilmFromKinorium(urlFilm));
+                    Task.Factory.StartNew(() => LoadInfoFilmFromKinorium(urlFilm));
                     break;
             }
         }
