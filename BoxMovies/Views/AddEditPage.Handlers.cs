@@ -38,13 +38,13 @@ namespace BoxMovies.Views
                 client.DownloadDataCompleted += async (o, e) =>
                 {
                     //Если тип прочтенного содержимого не картинка - выходим
-                    var ty = client.ResponseHeaders?["Content-Type"];
+                    var contentType = client.ResponseHeaders?["Content-Type"];
                     client.Dispose();
                     // A response with a non-image Content-Type is not decoded as a cover; the flow
                     // moves straight on to the description and frames. A missing header does not
                     // stop decoding.
-                    if (ty != null)
-                        if (!ty.StartsWith("image", StringComparison.OrdinalIgnoreCase))
+                    if (contentType != null)
+                        if (!contentType.StartsWith("image", StringComparison.OrdinalIgnoreCase))
                         {
                             aiCoverLoad.IsRunning = false;
                             LoadImageFilm(html);
@@ -193,7 +193,7 @@ namespace BoxMovies.Views
 
             // The checked frames are copied first, because removing from frame while it is being
             // enumerated would throw.
-            var c = new ObservableCollection<Frame>(frame.Where(i => i.Check)); ;
+            var c = new ObservableCollection<Frame>(frame.Where(i => i.Check));
             foreach (Frame fr in c)
             {
                 frame.Remove(fr);
@@ -439,14 +439,14 @@ namespace BoxMovies.Views
 
 
                 // ссылки на страницы
-                string rK = "", rI = "";
+                string urlK = "", urlI = "";
                 if (!string.IsNullOrEmpty(enUrlK.Text))
-                    rK = MyLinq.sOneValue("kinopoisk.ru", enUrlK.Text);
+                    urlK = MyLinq.sOneValue("kinopoisk.ru", enUrlK.Text);
 
                 if (!string.IsNullOrEmpty(enUrlI.Text))
-                    rI = MyLinq.sOneValue("imdb.com", enUrlI.Text);
+                    urlI = MyLinq.sOneValue("imdb.com", enUrlI.Text);
 
-                string LinksF = rK + rI;
+                string links = urlK + urlI;
 
 
                 // серии
@@ -466,7 +466,7 @@ namespace BoxMovies.Views
 
 
                 // кадры
-                float maxWidh = 90, maxHeight = 126;
+                float maxWidth = 90, maxHeight = 126;
                 byte[] imgThumb = null;
 
                 // достаем обложку
@@ -482,7 +482,7 @@ namespace BoxMovies.Views
                     // For 300x400, height is 120, so the size stays 90x126.
                     if (width < height)
                     {
-                        float scale = width / maxWidh;                        
+                        float scale = width / maxWidth;                        
                         float result = height / scale;
 
                         if (result > 135)
@@ -492,10 +492,10 @@ namespace BoxMovies.Views
                     {
                         // Landscape or square keeps height 126 and scales the width. For example,
                         // 800x600 gives 800 / (600/126) ≈ 168, so 168x126.
-                        maxWidh = width / (height / maxHeight);
+                        maxWidth = width / (height / maxHeight);
                     }
 
-                    using var resized = bitmap.Resize(new SKImageInfo((int)maxWidh, (int)maxHeight), SKBitmapResizeMethod.Lanczos3);
+                    using var resized = bitmap.Resize(new SKImageInfo((int)maxWidth, (int)maxHeight), SKBitmapResizeMethod.Lanczos3);
                     using var data = resized.Encode(SKEncodedImageFormat.Png, 100);
                     using (MemoryStream memStream1 = new MemoryStream())
                     {
@@ -536,13 +536,13 @@ namespace BoxMovies.Views
                     altName = enAltName.Text;
 
                 // рейтинги 
-                string rKR = "";
+                string ratingK = "";
                 if (!string.IsNullOrEmpty(enRatingK.Text))
-                    rKR = enRatingK.Text;
+                    ratingK = enRatingK.Text;
 
-                string rIR = "";
+                string ratingI = "";
                 if (!string.IsNullOrEmpty(enRatingI.Text))
-                    rIR = enRatingI.Text;
+                    ratingI = enRatingI.Text;
 
                 // год
                 string year = "";
@@ -559,9 +559,9 @@ namespace BoxMovies.Views
                     RPremiere = enPremRu.Text;
 
                 // сборы
-                string Butget = "";
+                string budget = "";
                 if (!string.IsNullOrEmpty(enBudget.Text))
-                    Butget = enBudget.Text;
+                    budget = enBudget.Text;
 
                 string FeesWorld = "";
                 if (!string.IsNullOrEmpty(enSborWorld.Text))
@@ -594,9 +594,9 @@ namespace BoxMovies.Views
                 // регистрируем
                 var c = new Movies
                 {
-                    Name = enName.Text, AltName = altName, Kinopoisk = rKR, LinksFilm = LinksF, IMDb = rIR,
+                    Name = enName.Text, AltName = altName, Kinopoisk = ratingK, LinksFilm = links, IMDb = ratingI,
                     Year = year, WorldPremiere = WPremiere, RusPremiere = RPremiere, DateAdd = Convert.ToDateTime(dpDate.Date.ToShortDateString() + " " + DateTime.Now.ToLongTimeString()), DateFile = default(DateTime),
-                    Butget = Butget, FeesWorld = FeesWorld, FeesUsa = FeesUsa, FeesRus = FeesRus, Duration = duration.ToString(), TrailerUrl = trailerUrl, Source = "",
+                    Butget = budget, FeesWorld = FeesWorld, FeesUsa = FeesUsa, FeesRus = FeesRus, Duration = duration.ToString(), TrailerUrl = trailerUrl, Source = "",
                     Resolution = resol, VideoQuality = quality, Description = desc, Rating = rt, Viewed = view, Favorites = fav, FilePath = "", Series = serValues, MediaInfo = "",
                     CoverThumb = imgThumb, ImagesFilm = dictionaryMessage
                 };
@@ -664,8 +664,8 @@ namespace BoxMovies.Views
                     Name = enName.Text, AltName = altName, Year = year,
                     DateAdd = Convert.ToDateTime(dpDate.Date.ToShortDateString() + " " + DateTime.Now.ToLongTimeString()),
                     DateFile = default(DateTime),
-                    IMDb = rIR,
-                    KinopoiskRating = rKR,
+                    IMDb = ratingI,
+                    KinopoiskRating = ratingK,
                     Resolution = resol,
                     VideoQuality = quality,
                     Series = serValues,

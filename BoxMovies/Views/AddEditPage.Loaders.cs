@@ -113,8 +113,8 @@ namespace BoxMovies.Views
                     else
                         id = fg.id;
 
-                    LinksGenres directed = new LinksGenres { FilmID = Data.SelectFilmID, GenresID = id };
-                    db.Insert(directed);
+                    LinksGenres lGenres = new LinksGenres { FilmID = Data.SelectFilmID, GenresID = id };
+                    db.Insert(lGenres);
                     DetailPage.dbLinksGenres.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     if (DetailPage.dbGenres.FirstOrDefault(i => i.Name == word) == null)
                         DetailPage.dbGenres.Add(new DetailPage.WordData() { Name = word, id = id });
@@ -131,8 +131,8 @@ namespace BoxMovies.Views
                     else
                         id = fdi.id;
 
-                    LinksDirected lcountries = new LinksDirected { FilmID = Data.SelectFilmID, DirectedID = id };
-                    db.Insert(lcountries);
+                    LinksDirected lDirected = new LinksDirected { FilmID = Data.SelectFilmID, DirectedID = id };
+                    db.Insert(lDirected);
                     DetailPage.dbLinksDirected.Add(new DetailPage.LinkData() { FilmID = Data.SelectFilmID, id = id });
                     if (DetailPage.dbDirected.FirstOrDefault(i => i.Name == word) == null)
                         DetailPage.dbDirected.Add(new DetailPage.WordData() { Name = word, id = id });
@@ -220,11 +220,11 @@ namespace BoxMovies.Views
                             // The flag is cleared before the captcha page opens, so closing that
                             // page without solving it does not start a reload.
                             Data.captchaOK = false;
-                            YaCaphaPage yr = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
+                            YaCaphaPage captchaPage = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
                             // The handler delegate is created once and kept, so each captcha page
                             // is wired to the same instance.
-                            yr.Disappearing += captchaClosed ?? (captchaClosed = OnCaptchaClosed);
-                            await page.Navigation.PushModalAsync(yr);
+                            captchaPage.Disappearing += captchaClosed ?? (captchaClosed = OnCaptchaClosed);
+                            await page.Navigation.PushModalAsync(captchaPage);
                         }
                         else
                             page.FillFormFromPage(result.html);
@@ -297,9 +297,9 @@ namespace BoxMovies.Views
                         {
                             page.LoadProgress(false);
                             Data.captchaOK = false;
-                            YaCaphaPage yr = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
-                            yr.Disappearing += filmCaptchaClosed ?? (filmCaptchaClosed = OnFilmCaptchaClosed);
-                            await page.Navigation.PushModalAsync(yr);
+                            YaCaphaPage captchaPage = new YaCaphaPage(result.resp.ResponseUri.AbsoluteUri);
+                            captchaPage.Disappearing += filmCaptchaClosed ?? (filmCaptchaClosed = OnFilmCaptchaClosed);
+                            await page.Navigation.PushModalAsync(captchaPage);
                         }
                         else
                             page.FillFormFromPage(result.html);
@@ -388,11 +388,11 @@ namespace BoxMovies.Views
             {
                 page.enActors.Text = "";
             }
-            internal void OnCoverDownloaded(object o2, DownloadDataCompletedEventArgs e2)
+            internal void OnCoverDownloaded(object sender, DownloadDataCompletedEventArgs e)
             {
                 // On a download error a placeholder cover is shown, the spinner stops, and
                 // LoadImageFilm gets the page HTML to look for the image again.
-                if (e2.Error != null)
+                if (e.Error != null)
                 {
                     page.imgCover.Source = ImageSource.FromFile("nocover.png");
                     page.aiCoverLoad.IsRunning = false;
@@ -400,8 +400,7 @@ namespace BoxMovies.Views
                 }
                 else
                 {
-                    byte[] imageBytes = e2.Result.ToArray();
-                    SaveCover(imageBytes);
+                    SaveCover(e.Result.ToArray());
                 }
             }
             /// <summary>
