@@ -24,11 +24,11 @@ namespace BoxMovies.Views
         void staffKinopoisk()
         {
             // This uses the cast page for filmID.
-            string thirdUrl = "https://www.kinopoisk.ru/film/" + filmID + "/cast/";
-            var result = Data.ReadUrlPage(thirdUrl, Encoding.GetEncoding("utf-8"));
+            string castUrl = "https://www.kinopoisk.ru/film/" + filmID + "/cast/";
+            var result = Data.ReadUrlPage(castUrl, Encoding.GetEncoding("utf-8"));
             if (result.resp != null)
             {
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     var actors = "";
                     var actorsMatch = Regex.Match(
@@ -45,11 +45,11 @@ namespace BoxMovies.Views
                         if (actor != "...") actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                    enActors.Text = actors.Trim().TrimEnd(',');
                 });
                 return;
             }
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            Device.BeginInvokeOnMainThread(() =>
             {
                 enActors.Text = "";
             });
@@ -81,7 +81,7 @@ namespace BoxMovies.Views
                         actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    loader.page.enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                    loader.page.enActors.Text = actors.Trim().TrimEnd(',');
                 }
             }
             /// <summary>
@@ -108,7 +108,7 @@ namespace BoxMovies.Views
                         actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    loader.page.enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                    loader.page.enActors.Text = actors.Trim().TrimEnd(',');
                 }
             }
             /// <summary>
@@ -135,7 +135,7 @@ namespace BoxMovies.Views
                         if (actor != "...") actors += actor + ", ";
                         actorsMatch = actorsMatch.NextMatch();
                     }
-                    loader.page.enActors.Text = actors.Trim().TrimEnd(new char[] { ',' });
+                    loader.page.enActors.Text = actors.Trim().TrimEnd(',');
                 }
             }
         }
@@ -204,16 +204,15 @@ namespace BoxMovies.Views
                 string url = "https://www.kinopoisk.ru";
                 // The greedy ".+" takes the last "series/" or "film/" segment, and slashes are
                 // removed. For example, ".../film/301/" gives "301".
-                var filID = Regex.Match(Data.UrlFilm, @".+(series|film)/(.+)").Groups[2].ToString().Replace("/", "").Trim();
-                url += "/film/" + filID + "/stills/";
+                var filmId = Regex.Match(Data.UrlFilm, @".+(series|film)/(.+)").Groups[2].ToString().Replace("/", "").Trim();
+                url += "/film/" + filmId + "/stills/";
                 var result = Data.ReadUrlPage(url, Encoding.GetEncoding("utf-8"));
                 if (result.resp != null)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        var htmlFrame = result.html;
                         #region work html
-                        var match = Regex.Match(htmlFrame, "__typename\":\"Image\",\".+?\":\"(.+?)\"");
+                        var match = Regex.Match(result.html, "__typename\":\"Image\",\".+?\":\"(.+?)\"");
 
                         int counter = 0;
                         int countGet = SettingApp.CountAutoImage;
@@ -261,9 +260,8 @@ namespace BoxMovies.Views
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        var htmlFrame = result.html;
                         #region work grep html
-                        var match = Regex.Match(htmlFrame, "\"src\":\"(.+?)\"");
+                        var match = Regex.Match(result.html, "\"src\":\"(.+?)\"");
 
                         int counter = 0;
                         int countGet = SettingApp.CountAutoImage;
@@ -293,8 +291,8 @@ namespace BoxMovies.Views
             {
                 // The link is read from the "Все кадры" block. If it is missing, loading stops
                 // without a request.
-                string mainUrl = Regex.Match(html, "<div class=\"pers-all\"><a href=\"(.+?)\">Все кадры").Groups[1].ToString().Trim();
-                if (mainUrl.Length == 0)
+                string framesUrl = Regex.Match(html, "<div class=\"pers-all\"><a href=\"(.+?)\">Все кадры").Groups[1].ToString().Trim();
+                if (framesUrl.Length == 0)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -303,15 +301,14 @@ namespace BoxMovies.Views
                     });
                     return;
                 }
-                mainUrl = "https://www.kinonews.ru" + mainUrl;
-                var result = Data.ReadUrlPage(mainUrl, Encoding.GetEncoding(1251));
+                framesUrl = "https://www.kinonews.ru" + framesUrl;
+                var result = Data.ReadUrlPage(framesUrl, Encoding.GetEncoding(1251));
                 if (result.resp != null)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        var htmlFrame = result.html;
                         #region work grep html
-                        var match = Regex.Match(htmlFrame, "<div class=\"main_movies\"><a.+?><img src=\"(.+?)\"");
+                        var match = Regex.Match(result.html, "<div class=\"main_movies\"><a.+?><img src=\"(.+?)\"");
 
                         int counter = 0;
                         int countGet = SettingApp.CountAutoImage;
@@ -430,30 +427,30 @@ namespace BoxMovies.Views
                 var word = iter.Trim();
                 if (word.Length == 0)
                     continue;
-                int nameIndificate;
+                int wordId;
                 switch (nameTable)
                 {
                     case "Countries":
-                        var temdCountries =
+                        var existingCountry =
                             db.Query<Countries>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
-                        if (temdCountries == null)
+                        if (existingCountry == null)
                         {
-                            Countries temdCountries_n = new Countries
+                            Countries newCountry = new Countries
                             {
                                 Name = word
                             };
-                            db.Insert(temdCountries_n);
+                            db.Insert(newCountry);
                             // last_insert_rowid returns the rowid of the row just inserted on this
                             // connection, which is used as the new id.
-                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            wordId = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
-                        else nameIndificate = temdCountries.id;
+                        else wordId = existingCountry.id;
                         // A link row is inserted even when the word already existed, so the film
                         // is always tied to it.
                         LinksCountries linksCountries = new LinksCountries
                         {
                             FilmID = lastAddID,
-                            CountriesID = nameIndificate
+                            CountriesID = wordId
                         };
                         db.Insert(linksCountries);
                         // The in-memory link list is kept in step with the table, so DetailPage
@@ -461,7 +458,7 @@ namespace BoxMovies.Views
                         DetailPage.dbLinksCountries.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
-                            id = nameIndificate
+                            id = wordId
                         });
                         // The cached word list is matched by exact, case-sensitive name. A word
                         // found through LIKE under other casing is still added here.
@@ -469,131 +466,131 @@ namespace BoxMovies.Views
                             DetailPage.dbCountries.Add(new DetailPage.WordData
                             {
                                 Name = word,
-                                id = nameIndificate
+                                id = wordId
                             });
                         break;
                     case "Genres":
-                        var temdGenres =
+                        var existingGenre =
                             db.Query<Genres>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
-                        if (temdGenres == null)
+                        if (existingGenre == null)
                         {
-                            Genres temdGenres_n = new Genres
+                            Genres newGenre = new Genres
                             {
                                 Name = word
                             };
-                            db.Insert(temdGenres_n);
-                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(newGenre);
+                            wordId = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
-                        else nameIndificate = temdGenres.id;
+                        else wordId = existingGenre.id;
                         LinksGenres linksGenres = new LinksGenres
                         {
                             FilmID = lastAddID,
-                            GenresID = nameIndificate
+                            GenresID = wordId
                         };
                         db.Insert(linksGenres);
                         DetailPage.dbLinksGenres.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
-                            id = nameIndificate
+                            id = wordId
                         });
                         if (DetailPage.dbGenres.FirstOrDefault(i => i.Name == word) == null)
                             DetailPage.dbGenres.Add(new DetailPage.WordData
                             {
                                 Name = word,
-                                id = nameIndificate
+                                id = wordId
                             });
                         break;
                     case "Directed":
-                        var temdDirected =
+                        var existingDirector =
                             db.Query<Directed>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
-                        if (temdDirected == null)
+                        if (existingDirector == null)
                         {
-                            Directed temdDirected_n = new Directed
+                            Directed newDirector = new Directed
                             {
                                 Name = word
                             };
-                            db.Insert(temdDirected_n);
-                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(newDirector);
+                            wordId = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
-                        else nameIndificate = temdDirected.id;
+                        else wordId = existingDirector.id;
                         LinksDirected linksDirected = new LinksDirected
                         {
                             FilmID = lastAddID,
-                            DirectedID = nameIndificate
+                            DirectedID = wordId
                         };
                         db.Insert(linksDirected);
                         DetailPage.dbLinksDirected.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
-                            id = nameIndificate
+                            id = wordId
                         });
                         if (DetailPage.dbDirected.FirstOrDefault(i => i.Name == word) == null)
                             DetailPage.dbDirected.Add(new DetailPage.WordData
                             {
                                 Name = word,
-                                id = nameIndificate
+                                id = wordId
                             });
                         break;
                     case "Actors":
-                        var temdActors =
+                        var existingActor =
                             db.Query<Actors>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
-                        if (temdActors == null)
+                        if (existingActor == null)
                         {
-                            Actors temdActors_n = new Actors
+                            Actors newActor = new Actors
                             {
                                 Name = word
                             };
-                            db.Insert(temdActors_n);
-                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(newActor);
+                            wordId = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
-                        else nameIndificate = temdActors.id;
+                        else wordId = existingActor.id;
                         LinksActors linksActors = new LinksActors
                         {
                             FilmID = lastAddID,
-                            ActorsID = nameIndificate
+                            ActorsID = wordId
                         };
                         db.Insert(linksActors);
                         DetailPage.dbLinksActors.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
-                            id = nameIndificate
+                            id = wordId
                         });
                         if (DetailPage.dbActors.FirstOrDefault(i => i.Name == word) == null)
                             DetailPage.dbActors.Add(new DetailPage.ActorsData
                             {
                                 Name = word,
-                                id = nameIndificate
+                                id = wordId
                             });
                         break;
                     case "Tags":
-                        var temdTags =
+                        var existingTag =
                             db.Query<Tags>($"SELECT * FROM {nameTable} WHERE Name LIKE ?", word.Replace("'", "_").Replace("[", "_").Replace("]", "_")).FirstOrDefault();
-                        if (temdTags == null)
+                        if (existingTag == null)
                         {
-                            Tags temdTags_n = new Tags
+                            Tags newTag = new Tags
                             {
                                 Name = word
                             };
-                            db.Insert(temdTags_n);
-                            nameIndificate = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
+                            db.Insert(newTag);
+                            wordId = db.ExecuteScalar<int>("SELECT last_insert_rowid()");
                         }
-                        else nameIndificate = temdTags.id;
+                        else wordId = existingTag.id;
                         LinksTags linkstags = new LinksTags
                         {
                             FilmID = lastAddID,
-                            TagsID = nameIndificate
+                            TagsID = wordId
                         };
                         db.Insert(linkstags);
                         DetailPage.dbLinksTags.Add(new DetailPage.LinkData
                         {
                             FilmID = lastAddID,
-                            id = nameIndificate
+                            id = wordId
                         });
                         if (DetailPage.dbTags.FirstOrDefault(i => i.Name == word) == null)
                             DetailPage.dbTags.Add(new DetailPage.WordData
                             {
                                 Name = word,
-                                id = nameIndificate
+                                id = wordId
                             });
                         break;
                 }
