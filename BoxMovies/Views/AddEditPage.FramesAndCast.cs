@@ -204,8 +204,8 @@ namespace BoxMovies.Views
                 string url = "https://www.kinopoisk.ru";
                 // The greedy ".+" takes the last "series/" or "film/" segment, and slashes are
                 // removed. For example, ".../film/301/" gives "301".
-                var filmId = Regex.Match(Data.UrlFilm, @".+(series|film)/(.+)").Groups[2].ToString().Replace("/", "").Trim();
-                url += "/film/" + filmId + "/stills/";
+                var kinopoiskId = Regex.Match(Data.UrlFilm, @".+(series|film)/(.+)").Groups[2].ToString().Replace("/", "").Trim();
+                url += "/film/" + kinopoiskId + "/stills/";
                 var result = Data.ReadUrlPage(url, Encoding.GetEncoding("utf-8"));
                 if (result.resp != null)
                 {
