@@ -31,8 +31,8 @@ namespace BoxMovies.Views
             {
                 // Strips the ".bm3" extension for display, e.g. "Films.bm3" becomes "Films";
                 // Replace removes every occurrence, not only a trailing one.
-                var base_file = Path.GetFileName(SettingApp.ActiveBasePath).Replace(".bm3", "");
-                Instance.infoOpenBase.Text = string.Format("{0} / {1}", base_file, Data.NumToStringFormat(new FileInfo(SettingApp.ActiveBasePath).Length));
+                var baseName = Path.GetFileName(SettingApp.ActiveBasePath).Replace(".bm3", "");
+                Instance.infoOpenBase.Text = string.Format("{0} / {1}", baseName, Data.NumToStringFormat(new FileInfo(SettingApp.ActiveBasePath).Length));
 
                 // The film count is updated only once DetailPage.films is loaded; until then the
                 // label keeps its previous count.
@@ -47,9 +47,8 @@ namespace BoxMovies.Views
             // the tap is ignored and the menu stays open.
             if (DependencyService.Get<IOsAndroid>().GetPermissions())
             {
-                var mp = Application.Current.MainPage as MasterDetailPage;
                 // Closing the flyout first keeps the menu from staying open behind the modal page.
-                mp.IsPresented = false;
+                (Application.Current.MainPage as MasterDetailPage).IsPresented = false;
 
                 await Navigation.PushModalAsync(new SelectBasePage());
             }
@@ -57,8 +56,7 @@ namespace BoxMovies.Views
 
         private async void OpenAbout_Clicked(object sender, EventArgs e)
         {
-            var mp = Application.Current.MainPage as MasterDetailPage;
-            mp.IsPresented = false;
+            (Application.Current.MainPage as MasterDetailPage).IsPresented = false;
             await Navigation.PushModalAsync(new AboutPage());
         }
 
@@ -75,21 +73,18 @@ namespace BoxMovies.Views
         private void SharedBase_Tapped(object sender, EventArgs e)
         {
 
-            var mp = Application.Current.MainPage as MasterDetailPage;
-            mp.IsPresented = false;
+            (Application.Current.MainPage as MasterDetailPage).IsPresented = false;
         }
 
         private async void Settings_Tapped(object sender, EventArgs e)
         {
-            var mp = Application.Current.MainPage as MasterDetailPage;
-            mp.IsPresented = false;
+            (Application.Current.MainPage as MasterDetailPage).IsPresented = false;
             await Navigation.PushModalAsync(new SettingsPage());
         }
 
         private void Buy_Clicked(object sender, EventArgs e)
         {
-            var mp = Application.Current.MainPage as MasterDetailPage;
-            mp.IsPresented = false;         
+            (Application.Current.MainPage as MasterDetailPage).IsPresented = false;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace BoxMovies.Views
         /// Static and replaced on every LoadListBase call, so any reference taken earlier points at
         /// a stale collection.
         /// </summary>
-        public static ObservableCollection<BaseFile> baseFile { get; set; }
+        public static ObservableCollection<BaseFile> baseFiles { get; set; }
 
         public SelectBasePage()
         {
@@ -104,11 +104,11 @@ namespace BoxMovies.Views
                     BtnOpenTr = 0,
                     Active = act
                 };
-                baseFile.Add(bf);
+                baseFiles.Add(bf);
             }
-            baseFile = new ObservableCollection<BaseFile>();
+            baseFiles = new ObservableCollection<BaseFile>();
             // Must be rebound each time because a new collection instance is created above.
-            listView_base.BindingContext = baseFile;
+            listView_base.BindingContext = baseFiles;
             if (!Directory.Exists(SettingApp.localPath))
             {
                 Directory.CreateDirectory(SettingApp.localPath);
@@ -121,7 +121,7 @@ namespace BoxMovies.Views
             {
                 if (File.Exists(p)) addListBase(p, false);
             }
-            if (baseFile == null || baseFile.Count == 0)
+            if (baseFiles == null || baseFiles.Count == 0)
             {
                 slInfo.IsVisible = true;
                 return;
@@ -194,9 +194,9 @@ namespace BoxMovies.Views
                                 // at the await and reach the catch below.
                                 await Task.Factory.StartNew(() =>
                                 {
-                                    using (FileStream file_stream = new FileStream(path, FileMode.Create))
+                                    using (FileStream fileStream = new FileStream(path, FileMode.Create))
                                     {
-                                        file.stream.CopyTo(file_stream);
+                                        file.stream.CopyTo(fileStream);
                                     }
                                     Device.BeginInvokeOnMainThread(() =>
                                     {
@@ -239,10 +239,10 @@ namespace BoxMovies.Views
         /// </summary>
         private void itemOpen_Tapped(object sender, EventArgs e)
         {
-            BaseFile items = listView_base.SelectedItem as BaseFile;
-            if (items != null)
+            BaseFile item = listView_base.SelectedItem as BaseFile;
+            if (item != null)
             {
-                SettingApp.ActiveBasePath = items.Path;
+                SettingApp.ActiveBasePath = item.Path;
             }
             SettingApp.Save();
             Navigation.PopModalAsync();
@@ -250,8 +250,8 @@ namespace BoxMovies.Views
         }
         private async void itemRemove_Tapped(object sender, EventArgs e)
         {
-            BaseFile items = listView_base.SelectedItem as BaseFile;
-            if (items == null) return;
+            BaseFile item = listView_base.SelectedItem as BaseFile;
+            if (item == null) return;
 
             void updateOpen(string path)
             {
@@ -263,25 +263,25 @@ namespace BoxMovies.Views
             }
             // Linked entries are only unlinked, without confirmation and leaving the file in
             // place; only device-local files are deleted from disk, after confirmation.
-            string lbd = SettingApp.ListBD.FirstOrDefault(i => i == items.Path);
-            if (lbd != null)
+            string linkedPath = SettingApp.ListBD.FirstOrDefault(i => i == item.Path);
+            if (linkedPath != null)
             {
-                SettingApp.ListBD.Remove(lbd);
-                baseFile.Remove(items);
+                SettingApp.ListBD.Remove(linkedPath);
+                baseFiles.Remove(item);
                 // If the removed base was active, the active path is cleared and the film list is
                 // refreshed so it stops showing the removed base.
-                updateOpen(lbd);
+                updateOpen(linkedPath);
                 SettingApp.Save();
             }
-            else if (File.Exists(items.Path))
+            else if (File.Exists(item.Path))
             {
                 if (!await DisplayAlert("Информация", "Вы действительно хотите удалить эту базу с устройства?", "Удалить", "Отмена")) return;
-                File.Delete(items.Path);
-                baseFile.Remove(items);
-                updateOpen(items.Path);
+                File.Delete(item.Path);
+                baseFiles.Remove(item);
+                updateOpen(item.Path);
                 SettingApp.Save();
             }
-            if (baseFile != null && baseFile.Count == 0)
+            if (baseFiles != null && baseFiles.Count == 0)
             {
                 slInfo.IsVisible = true;
             }
@@ -294,11 +294,11 @@ namespace BoxMovies.Views
         /// </summary>
         private void PanGestureRecognizer_PanUpdated(object sender, PanUpdatedEventArgs e)
         {
-            BaseFile rows = listView_base.SelectedItem as BaseFile;
-            if (rows == null) return;
+            BaseFile row = listView_base.SelectedItem as BaseFile;
+            if (row == null) return;
 
-            int otst = 50;
-            if (e.TotalX < otst * -1 & rows.BtnOpenTr == 100)
+            int swipeThreshold = 50;
+            if (e.TotalX < swipeThreshold * -1 & row.BtnOpenTr == 100)
             {
                 // Animates on a worker thread by stepping the bound offset with about 1 ms sleeps;
                 // the final assignment pins the end value.
@@ -306,22 +306,22 @@ namespace BoxMovies.Views
                 {
                     for (int i = 0; i < 100; i++)
                     {
-                        rows.BtnOpenTr = 100 - i;
+                        row.BtnOpenTr = 100 - i;
                         System.Threading.Thread.Sleep(1);
                     }
-                    rows.BtnOpenTr = 0;
+                    row.BtnOpenTr = 0;
                 });
             }
-            else if (e.TotalX > otst & rows.BtnOpenTr == 0)
+            else if (e.TotalX > swipeThreshold & row.BtnOpenTr == 0)
             {
                 Task.Factory.StartNew(() =>
                 {
                     for (int i = 0; i < 100; i++)
                     {
-                        rows.BtnOpenTr = i;
+                        row.BtnOpenTr = i;
                         System.Threading.Thread.Sleep(1);
                     }
-                    rows.BtnOpenTr = 100;
+                    row.BtnOpenTr = 100;
                 });
             }
         }
@@ -332,32 +332,32 @@ namespace BoxMovies.Views
         /// </summary>
         private async void listView_base_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
-            BaseFile rows = listView_base.SelectedItem as BaseFile;
-            if (rows == null) return;
+            BaseFile row = listView_base.SelectedItem as BaseFile;
+            if (row == null) return;
 
-            BaseFile lv = baseFile.Where(i => i.BtnGridVis).FirstOrDefault();
-            if (lv != null)
+            BaseFile openRow = baseFiles.Where(i => i.BtnGridVis).FirstOrDefault();
+            if (openRow != null)
             {
                 await Task.Factory.StartNew(() =>
                 {
                     for (int i = 0; i < 50; i++)
                     {
-                        lv.BtnGridTr = i * 2;
+                        openRow.BtnGridTr = i * 2;
                         System.Threading.Thread.Sleep(1);
                     }
-                    lv.BtnGridVis = false;
-                    lv.BtnGridTr = 100;
-                    lv.BtnOpenTr = 0;
+                    openRow.BtnGridVis = false;
+                    openRow.BtnGridTr = 100;
+                    openRow.BtnOpenTr = 0;
                 });
             }
             await Task.Factory.StartNew(() =>
             {
-                rows.BtnGridTr = 100;
-                rows.BtnOpenTr = 0;
-                rows.BtnGridVis = true;
+                row.BtnGridTr = 100;
+                row.BtnOpenTr = 0;
+                row.BtnGridVis = true;
                 for (int i = 0; i < 100; i++)
                 {
-                    rows.BtnGridTr = 100 - i;
+                    row.BtnGridTr = 100 - i;
                     System.Threading.Thread.Sleep(1);
                 }
             });
