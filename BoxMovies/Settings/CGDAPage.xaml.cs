@@ -72,7 +72,7 @@ namespace BoxMovies.Settings
         }
 
 
-        private async void btnClose_Clicked(object sender, EventArgs e) => await base.Navigation.PopModalAsync();
+        private async void btnClose_Clicked(object sender, EventArgs e) => await Navigation.PopModalAsync();
 
       
 
@@ -166,17 +166,15 @@ namespace BoxMovies.Settings
         /// </summary>
         private async void lvList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
-            //#1
             var item = lvList.SelectedItem as Item;
 
             if (item == null) return;
 
             // At most one row is expected to be open, so only the first open row is closed.
-            var itemOc = items.Where(i => i.Visible == true).FirstOrDefault();
+            var openItem = items.Where(i => i.Visible == true).FirstOrDefault();
 
 
-            //#3
-            if (itemOc != null)
+            if (openItem != null)
                 await Task.Factory.StartNew(() =>
                 {
                     // This slides the open panel outward: TX goes 0, 2, …, 98 over 50 frames.
@@ -184,15 +182,14 @@ namespace BoxMovies.Settings
                     // starts from off-screen.
                     for (int i = 0; i < 50; i++)
                     {
-                        itemOc.TX = i * 2;
+                        openItem.TX = i * 2;
                         System.Threading.Thread.Sleep(1);
                     }
-                    itemOc.Visible = false;
-                    itemOc.TX = 100;
+                    openItem.Visible = false;
+                    openItem.TX = 100;
                 });
             
 
-            //#2
             await Task.Factory.StartNew(() =>
             {
                 // TX is set to 100 before the panel is made visible, so it appears off-screen and
@@ -353,9 +350,7 @@ namespace BoxMovies.Settings
 
 
             // Cancelling the confirmation leaves both the database and the list unchanged.
-            bool isDel = await this.DisplayAlert("Удаление "+item.Name, delText, "Удалить", "Отмена");
-
-            if (isDel == false) return;
+            if (!await DisplayAlert("Удаление "+item.Name, delText, "Удалить", "Отмена")) return;
 
 
             using (SQLite.SQLiteConnection conn = new SQLite.SQLiteConnection(SettingApp.ActiveBasePath))
@@ -464,9 +459,9 @@ namespace BoxMovies.Settings
                         // The case of each branch below: LIKE with no '%' compares the whole name,
                         // and SQLite's LIKE ignores case only for ASCII letters. If a match
                         // exists, nothing is inserted and no message is shown.
-                        var updName = conn.Query<Countries>("SELECT * FROM Countries WHERE Name LIKE ?", insName).FirstOrDefault();
+                        var existingCountry = conn.Query<Countries>("SELECT * FROM Countries WHERE Name LIKE ?", insName).FirstOrDefault();
 
-                        if (updName == null)
+                        if (existingCountry == null)
                         {
                             var newCountries = new Countries { Name = result };
                             conn.Insert(newCountries);
@@ -481,9 +476,9 @@ namespace BoxMovies.Settings
                         break;
 
                     case 1:
-                        var upGenres = conn.Query<Genres>("SELECT * FROM Genres WHERE Name LIKE ?", insName).FirstOrDefault();
+                        var existingGenre = conn.Query<Genres>("SELECT * FROM Genres WHERE Name LIKE ?", insName).FirstOrDefault();
 
-                        if (upGenres == null)
+                        if (existingGenre == null)
                         {
                             var newGenres = new Genres { Name = result };
                             conn.Insert(newGenres);
@@ -495,9 +490,9 @@ namespace BoxMovies.Settings
                         }
                         break;
                     case 2:
-                        var upDirect = conn.Query<Directed>("SELECT * FROM Directed WHERE Name LIKE ?", insName).FirstOrDefault();
+                        var existingDirector = conn.Query<Directed>("SELECT * FROM Directed WHERE Name LIKE ?", insName).FirstOrDefault();
 
-                        if (upDirect == null)
+                        if (existingDirector == null)
                         {
                             var newDirected = new Directed { Name = result };
                             conn.Insert(newDirected);
@@ -509,9 +504,9 @@ namespace BoxMovies.Settings
                         }
                         break;
                     case 3:
-                        var upActors = conn.Query<Actors>("SELECT * FROM Actors WHERE Name LIKE ?", insName).FirstOrDefault();
+                        var existingActor = conn.Query<Actors>("SELECT * FROM Actors WHERE Name LIKE ?", insName).FirstOrDefault();
 
-                        if (upActors == null)
+                        if (existingActor == null)
                         {
                             var newActors = new Actors { Name = result };
                             conn.Insert(newActors);
@@ -523,9 +518,9 @@ namespace BoxMovies.Settings
                         }
                         break;
                     case 4:
-                        var upTags = conn.Query<Tags>("SELECT * FROM Tags WHERE Name LIKE ?", insName).FirstOrDefault();
+                        var existingTag = conn.Query<Tags>("SELECT * FROM Tags WHERE Name LIKE ?", insName).FirstOrDefault();
 
-                        if (upTags == null)
+                        if (existingTag == null)
                         {
                             // New tags start with an empty Color, matching what a rename sets.
                             var newTags = new Tags { Name = result, Color = "" };
@@ -538,12 +533,12 @@ namespace BoxMovies.Settings
                         }
                         break;
                     case 5:
-                        var upLocated = conn.Query<Located>("SELECT * FROM Located WHERE Name LIKE ?", insName).FirstOrDefault();
+                        var existingLocation = conn.Query<Located>("SELECT * FROM Located WHERE Name LIKE ?", insName).FirstOrDefault();
 
-                        if (upLocated == null)
+                        if (existingLocation == null)
                         {
-                            var upNew = new Located { Name = result };
-                            conn.Insert(upNew);
+                            var newLocated = new Located { Name = result };
+                            conn.Insert(newLocated);
 
 
                             newId = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");

@@ -36,17 +36,17 @@ namespace BoxMovies.Settings
 
 
             StatFs stat = new StatFs(Android.OS.Environment.DataDirectory.Path);
-            long bytesAvailable = (long)stat.BlockSize;
+            long blockSize = stat.BlockSize;
             // Casting to long before multiplying keeps large volumes from overflowing. For
             // example, 4096-byte blocks × 500000 free blocks = 2048000000 bytes.
-            double megAvailable = (long)stat.AvailableBlocks * bytesAvailable;
-            lbFreeSize.Text = Data.NumToStringFormat(megAvailable);
+            double freeBytes = (long)stat.AvailableBlocks * blockSize;
+            lbFreeSize.Text = Data.NumToStringFormat(freeBytes);
 
 
             // VACUUM rebuilds the database into a copy before replacing it, so this requires free
             // space of at least twice the file size. For example, a 300 MB base needs more than
             // 600 MB free, or the button is hidden and the warning is shown instead.
-            if (baseLength * 2 > megAvailable)
+            if (baseLength * 2 > freeBytes)
             {
                 btnOptimize.IsVisible = false;
                 slProcessEnd.IsVisible = true;
@@ -87,7 +87,7 @@ namespace BoxMovies.Settings
                 {
                     try
                     {
-                        db.Execute("VACUUM;", new object[] { });
+                        db.Execute("VACUUM;");
                     }
                     catch (Exception ex)
                     {
@@ -116,8 +116,7 @@ namespace BoxMovies.Settings
 
                 // The file is read again after compacting so the label shows the new, smaller
                 // size.
-                double newSize = new FileInfo(SettingApp.ActiveBasePath).Length;
-                lbSizeBase.Text = Data.NumToStringFormat(newSize);
+                lbSizeBase.Text = Data.NumToStringFormat(new FileInfo(SettingApp.ActiveBasePath).Length);
 
             });
 
