@@ -17,7 +17,7 @@ namespace BoxMovies.Views
             labelVersionApp.Text = "Версия " + Data.VersionApp();
         }
 
-        private async void CloseBasePage_Clicked(object sender, EventArgs args)
+        private async void Close_Clicked(object sender, EventArgs args)
         {
             // Assumes the page was opened with PushModalAsync; pops only the top modal page.
             await Navigation.PopModalAsync();
@@ -25,12 +25,12 @@ namespace BoxMovies.Views
         /// <summary>
         /// Wired to the tap on the website label in the XAML, not to a button.
         /// </summary>
-        private async void  Button_Clicked(object sender, EventArgs e)
+        private async void Site_Tapped(object sender, EventArgs e)
         {
             await Launcher.OpenAsync("https://app-site.example/");
         }
 
-        private async void Button_Clicked_1(object sender, EventArgs e)
+        private async void Feedback_Tapped(object sender, EventArgs e)
         {
             await Launcher.OpenAsync("mailto:feedback@app-site.example");
         }

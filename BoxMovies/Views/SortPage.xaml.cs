@@ -28,12 +28,12 @@ namespace BoxMovies.Views
             ShowSortASC_DESC(SettingApp.SortASC_DESC);
         }
 
-        void ShowSelectSort(string type)
+        void ShowSelectSort(string sortField)
         {
             // Hides every check mark first so that at most one is visible; an unrecognised key
             // leaves none shown.
             NameCheck.Opacity     = AltNameCheck.Opacity      = YearCheck.Opacity         = DateAddCheck.Opacity      = IDMbCheck.Opacity         = KinoCheck.Opacity = 0;
-            switch (type)
+            switch (sortField)
             {
                 case "Name":        NameCheck.Opacity        = 1; break;
                 case "AltName":     AltNameCheck.Opacity     = 1; break;
@@ -52,7 +52,7 @@ namespace BoxMovies.Views
         
         private void DateAdd_Tapped(object sender, EventArgs e) { SelectSort("DateAdd"); }
 
-        private void IDMb_Tapped(object sender, EventArgs e) { SelectSort("IMDb"); }
+        private void IMDb_Tapped(object sender, EventArgs e) { SelectSort("IMDb"); }
 
         private void Kinopoisk_Tapped(object sender, EventArgs e) { SelectSort("Kinopoisk"); }
 
@@ -73,9 +73,9 @@ namespace BoxMovies.Views
         /// Unknown values keep whatever icon and text are already shown, which at first display is
         /// the ascending default from the markup.
         /// </summary>
-        void ShowSortASC_DESC(string type)
+        void ShowSortASC_DESC(string direction)
         {
-            switch (type)
+            switch (direction)
             {
                 case "ASC":
                     sortIcon.Text = "\uf884";
@@ -88,13 +88,13 @@ namespace BoxMovies.Views
             }
         }
 
-        async void SelectSort(string select)
+        async void SelectSort(string sortField)
         {
             // Tapping the option that is already selected does nothing and leaves the dialog open;
             // only a change is saved and closes it.
-            if (SettingApp.Sort != select)
+            if (SettingApp.Sort != sortField)
             {
-                SettingApp.Sort = select;
+                SettingApp.Sort = sortField;
                 ShowSelectSort(SettingApp.Sort);
                 await SaveAndCloseAsync();
             }
