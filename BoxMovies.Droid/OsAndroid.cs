@@ -12,7 +12,7 @@ namespace BoxMovies.Droid
 {
     public class OsAndroid : IOsAndroid
     {
-        static readonly string[] storage = { Manifest.Permission.ReadExternalStorage, Manifest.Permission.WriteExternalStorage };
+        static readonly string[] storagePermissions = { Manifest.Permission.ReadExternalStorage, Manifest.Permission.WriteExternalStorage };
 
         // True when the storage permissions are granted; otherwise asks the user for them and returns
         // false, and the caller's action can be repeated once they are given.
@@ -23,11 +23,11 @@ namespace BoxMovies.Droid
                 return true;
             }
             MainActivity activity = MainActivity.Instance;
-            if (storage.All(p => activity.CheckSelfPermission(p) == Permission.Granted))
+            if (storagePermissions.All(p => activity.CheckSelfPermission(p) == Permission.Granted))
             {
                 return true;
             }
-            activity.RequestPermissions(storage, MainActivity.PermissionsId);
+            activity.RequestPermissions(storagePermissions, MainActivity.PermissionsId);
             return false;
         }
 

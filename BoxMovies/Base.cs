@@ -21,7 +21,7 @@ namespace BoxMovies
 
                 db.CreateTable<Countries>();
                 {
-                    var Countries = new List<Countries>();
+                    var countries = new List<Countries>();
                     string[] arrayLine = new string[]{
                         "США",
                         "ЮАР",
@@ -85,19 +85,19 @@ namespace BoxMovies
                     };
                     foreach (var name in arrayLine)
                     {
-                        Countries.Add(new Countries
+                        countries.Add(new Countries
                         {
                             Name = name
                         });
                     }
-                    db.InsertAll(Countries, runInTransaction: true);
+                    db.InsertAll(countries, runInTransaction: true);
                 }
 
                 db.CreateTable<Directed>();
 
                 db.CreateTable<Genres>();
                 {
-                    var Genres = new List<Genres>();
+                    var genres = new List<Genres>();
                     string[] arrayLine = new string[]{
                         "Вестерн",
                         "Детектив",
@@ -129,12 +129,12 @@ namespace BoxMovies
                     };
                     foreach (var name in arrayLine)
                     {
-                        Genres.Add(new Genres
+                        genres.Add(new Genres
                         {
                             Name = name
                         });
                     }
-                    db.InsertAll(Genres, runInTransaction: true);
+                    db.InsertAll(genres, runInTransaction: true);
                 }
 
                 db.CreateTable<Tags>();
@@ -145,7 +145,7 @@ namespace BoxMovies
                 db.CreateTable<LinksTags>();
                 db.CreateTable<Located>();
                 {
-                    var Locations = new List<Located>();
+                    var locations = new List<Located>();
                     string[] arrayLine = new string[]{
                         "HDD",
                         "USB",
@@ -154,12 +154,12 @@ namespace BoxMovies
                     };
                     foreach (var name in arrayLine)
                     {
-                        Locations.Add(new Located
+                        locations.Add(new Located
                         {
                             Name = name
                         });
                     }
-                    db.InsertAll(Locations, runInTransaction: true);
+                    db.InsertAll(locations, runInTransaction: true);
                 }
                 db.CreateTable<LinksLocated>();
                 return true;

@@ -11,13 +11,13 @@ namespace BoxMovies
 		public static byte[] Compress(byte[] input)
 		{
 			byte[] result;
-			using (MemoryStream r = new MemoryStream())
+			using (MemoryStream output = new MemoryStream())
 			{
-				using (GZipStream gZip = new GZipStream(r, CompressionMode.Compress))
+				using (GZipStream gZip = new GZipStream(output, CompressionMode.Compress))
 				{
 					gZip.Write(input, 0, input.Length);
 				}
-				result = r.ToArray();
+				result = output.ToArray();
 			}
 			return result;
 		}
@@ -119,8 +119,7 @@ namespace BoxMovies
 					{
 						bitmap.Compress(Bitmap.CompressFormat.Jpeg, 85, memoryStream);
 						bitmap.Recycle();
-						byte[] dataNew = memoryStream.ToArray();
-						return dataNew;
+						return memoryStream.ToArray();
 					}
 				}
 				catch { return data; }

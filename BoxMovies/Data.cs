@@ -59,10 +59,10 @@ namespace BoxMovies
 				try
 				{
 					response = ((HttpWebRequest)result.AsyncState).EndGetResponse(result) as HttpWebResponse;
-					var stream = new StreamReader(response.GetResponseStream(), enc);
-					html = stream.ReadToEnd();
-					stream.Close();
-					stream.Dispose();
+					var reader = new StreamReader(response.GetResponseStream(), enc);
+					html = reader.ReadToEnd();
+					reader.Close();
+					reader.Dispose();
 				}
 				catch { }
 

@@ -58,7 +58,7 @@ namespace BoxMovies
             }
 
 
-            ((Application.Current.MainPage as MasterDetailPage) as FlyoutPage).IsPresented = false;
+            (Application.Current.MainPage as MasterDetailPage).IsPresented = false;
 
 
             if (!Directory.Exists(SettingApp.localPath))

@@ -12,9 +12,9 @@ namespace BoxMovies
             Encoding utf8 = Encoding.GetEncoding("utf-8");
             Encoding win1251 = Encoding.GetEncoding(1251);
 
-            byte[] utf8Bytes = win1251.GetBytes(source);
-            byte[] win1251Bytes = Encoding.Convert(win1251, utf8, utf8Bytes);
-            source = utf8.GetString(win1251Bytes);
+            byte[] win1251Bytes = win1251.GetBytes(source);
+            byte[] utf8Bytes = Encoding.Convert(win1251, utf8, win1251Bytes);
+            source = utf8.GetString(utf8Bytes);
 
             return source;
         }

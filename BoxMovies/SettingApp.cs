@@ -116,9 +116,9 @@ namespace BoxMovies
 
 		public static void Save()
 		{
-			xDocument.Root.Element("ActiveBasePath").Value = ActiveBasePath.ToString();
-			xDocument.Root.Element("Sort").Value = Sort.ToString();
-			xDocument.Root.Element("SortASC_DESC").Value = SortASC_DESC.ToString();
+			xDocument.Root.Element("ActiveBasePath").Value = ActiveBasePath;
+			xDocument.Root.Element("Sort").Value = Sort;
+			xDocument.Root.Element("SortASC_DESC").Value = SortASC_DESC;
 			xDocument.Root.Element("CountAutoImage").Value = CountAutoImage.ToString();
 			xDocument.Root.Element("loadAllActors").Value = loadAllActors.ToString();
 			xDocument.Root.Element("loadAllActors_count").Value = loadAllActors_count.ToString();
