@@ -25,7 +25,7 @@ namespace BoxMovies.Views
 
             // Title search checks both the main and alternative names; an empty search string
             // matches every film because Contains("") is true.
-            IEnumerable<Film> sortFilm = films.Where(film => film.Name.ToLower().Contains(searchFilm) ||
+            IEnumerable<Film> matches = films.Where(film => film.Name.ToLower().Contains(searchFilm) ||
             film.AltName.ToLower().Contains(searchFilm));
 
             // Every picker filter runs only at index 1 or above, so the first item and the cleared
@@ -35,7 +35,7 @@ namespace BoxMovies.Views
                 // The placeholder text is stripped before matching, and StartsWith lets a short
                 // selection such as a decade prefix match every year that begins with it.
                 string year = pickerYear.SelectedItem.ToString().Replace("Любой год", "").ToLower().Trim();
-                sortFilm = sortFilm.Where(film => film.Year.ToLower().StartsWith(year));
+                matches = matches.Where(film => film.Year.ToLower().StartsWith(year));
             }
 
             if (pickerShow.SelectedIndex >= 1)
@@ -44,14 +44,14 @@ namespace BoxMovies.Views
                 // Index 1 selects true and any other index above it selects false, so the picker
                 // order must stay: placeholder, yes, no.
                 if (pickerShow.SelectedIndex == 1) view = true;
-                sortFilm = sortFilm.Where(film => film.View == view);
+                matches = matches.Where(film => film.View == view);
             }
 
             if (pickerFav.SelectedIndex >= 1)
             {
                 bool fav = false;
                 if (pickerFav.SelectedIndex == 1) fav = true;
-                sortFilm = sortFilm.Where(film => film.Fav == fav);
+                matches = matches.Where(film => film.Fav == fav);
             }
 
             if (swRating.IsToggled)
@@ -61,9 +61,9 @@ namespace BoxMovies.Views
                 // empty rating as well as "0".
                 int value = (int)Math.Round(slRating.Value);
                 if (value > 0)
-                    sortFilm = sortFilm.Where(film => film.Rating.Equals(value.ToString()));
+                    matches = matches.Where(film => film.Rating.Equals(value.ToString()));
                 else
-                    sortFilm = sortFilm.Where(film => string.IsNullOrEmpty(film.Rating) || film.Rating == "0");
+                    matches = matches.Where(film => string.IsNullOrEmpty(film.Rating) || film.Rating == "0");
             }
 
             if (pickerLocate.SelectedIndex >= 1)
@@ -72,14 +72,14 @@ namespace BoxMovies.Views
                 {
                     // Keeps only links that point at a place present in dbLocated, so each film
                     // with a valid place appears here, possibly more than once.
-                    var sortLocate = dbLinksLocated.Join(
+                    var locatedLinks = dbLinksLocated.Join(
                                                dbLocated,
                                                l => l.id,
                                                c => c.id,
                                                (lc, c) => new { FilmID = lc.FilmID });
 
-                    var t = sortFilm.Join(
-                                                 sortLocate,
+                    var filmsWithLocation = matches.Join(
+                                                 locatedLinks,
                                                  f => f.Id,
                                                  c => c.FilmID,
                                                  (f, c) => f).Distinct();
@@ -87,16 +87,14 @@ namespace BoxMovies.Views
                     // Films with no link to any known place are kept by removing, from the current
                     // result, every film that has at least one place link; the join with dbLocated
                     // drops links whose place id no longer exists.
-                    var tQuery = sortFilm;
-                    tQuery = tQuery.Except(t);
-                    sortFilm = tQuery;
+                    matches = matches.Except(filmsWithLocation);
                 }
                 else
                 {
-                    WordData locatedID = dbLocated.FirstOrDefault(l => l.Name == pickerLocate.SelectedItem.ToString());
-                    if (locatedID != null)
+                    WordData locatedWord = dbLocated.FirstOrDefault(l => l.Name == pickerLocate.SelectedItem.ToString());
+                    if (locatedWord != null)
                     {
-                        IEnumerable<WordData> located = dbLocated.Where(l => l.id == locatedID.id);
+                        IEnumerable<WordData> located = dbLocated.Where(l => l.id == locatedWord.id);
 
                         var NewQuery = dbLinksLocated.Join(
                                                    located,
@@ -104,7 +102,7 @@ namespace BoxMovies.Views
                                                    c => c.id,
                                                    (lc, c) => new { FilmID = lc.FilmID });
 
-                        sortFilm = sortFilm.Join(
+                        matches = matches.Join(
                                                  NewQuery,
                                                  f => f.Id,
                                                  c => c.FilmID,
@@ -115,30 +113,30 @@ namespace BoxMovies.Views
 
             if (pickerResolution.SelectedIndex >= 1)
             {
-                string VideoFormat = pickerResolution.SelectedItem.ToString().Replace("Нестандартное разрешение", "");
-                sortFilm = sortFilm.Where(film => film.Resolution.ToLower().Equals(VideoFormat.ToLower()));
+                string resolution = pickerResolution.SelectedItem.ToString().Replace("Нестандартное разрешение", "");
+                matches = matches.Where(film => film.Resolution.ToLower().Equals(resolution.ToLower()));
             }
 
             if (pickerQuality.SelectedIndex >= 1)
             {
-                string QVideo = pickerQuality.SelectedItem.ToString().Replace("Неопределенно", "");
-                sortFilm = sortFilm.Where(film => film.VideoQuality.ToLower().Equals(QVideo.ToLower()));
+                string quality = pickerQuality.SelectedItem.ToString().Replace("Неопределенно", "");
+                matches = matches.Where(film => film.VideoQuality.ToLower().Equals(quality.ToLower()));
             }
 
             if (pickerCountry.SelectedIndex >= 1)
             {
-                string Contry = pickerCountry.SelectedItem.ToString().Replace("Все страны", "");
-                IEnumerable<WordData> Query = dbCountries.Where(c => c.Name.ToLower().StartsWith(Contry.ToLower()));
+                string country = pickerCountry.SelectedItem.ToString().Replace("Все страны", "");
+                IEnumerable<WordData> countries = dbCountries.Where(c => c.Name.ToLower().StartsWith(country.ToLower()));
 
                 var NewQuery = dbLinksCountries.Join(
-                                           Query,
+                                           countries,
                                            l => l.id,
                                            c => c.id,
                                            (lc, c) => new { FilmID = lc.FilmID });
 
                 // A film with several links matching the country would be joined once per link;
                 // Distinct collapses those repeats to one entry.
-                sortFilm = sortFilm.Join(
+                matches = matches.Join(
                                          NewQuery,
                                          f => f.Id,
                                          c => c.FilmID,
@@ -147,16 +145,16 @@ namespace BoxMovies.Views
 
             if (pickerGenres.SelectedIndex >= 1)
             {
-                string Genres = pickerGenres.SelectedItem.ToString().Replace("Все жанры", "");
-                IEnumerable<WordData> Query = dbGenres.Where(g => g.Name.ToLower().StartsWith(Genres.ToLower()));
+                string genre = pickerGenres.SelectedItem.ToString().Replace("Все жанры", "");
+                IEnumerable<WordData> genres = dbGenres.Where(g => g.Name.ToLower().StartsWith(genre.ToLower()));
 
                 var NewQuery = dbLinksGenres.Join(
-                                           Query,
+                                           genres,
                                            l => l.id,
                                            g => g.id,
                                            (lg, g) => new { FilmID = lg.FilmID });
 
-                sortFilm = sortFilm.Join(
+                matches = matches.Join(
                                          NewQuery,
                                          f => f.Id,
                                          g => g.FilmID,
@@ -177,7 +175,7 @@ namespace BoxMovies.Views
                                            t => t.id,
                                            (lc, t) => new { FilmID = lc.FilmID });
 
-                    sortFilm = sortFilm.Join(
+                    matches = matches.Join(
                                              NewQuery,
                                              f => f.Id,
                                              t => t.FilmID,
@@ -195,7 +193,7 @@ namespace BoxMovies.Views
                                               t => t.id,
                                               (lc, t) => new { FilmID = lc.FilmID });
 
-                    sortFilm = sortFilm.Join(
+                    matches = matches.Join(
                                              NewQuery,
                                              f => f.Id,
                                              t => t.FilmID,
@@ -216,7 +214,7 @@ namespace BoxMovies.Views
                                                   d => d.id,
                                                   (ld, d) => new { FilmID = ld.FilmID });
 
-                    sortFilm = sortFilm.Join(
+                    matches = matches.Join(
                                              NewQuery,
                                              f => f.Id,
                                              d => d.FilmID,
@@ -232,7 +230,7 @@ namespace BoxMovies.Views
                                                   d => d.id,
                                                   (ld, d) => new { FilmID = ld.FilmID });
 
-                    sortFilm = sortFilm.Join(
+                    matches = matches.Join(
                                              NewQuery,
                                              f => f.Id,
                                              d => d.FilmID,
@@ -253,7 +251,7 @@ namespace BoxMovies.Views
                                            a => a.id,
                                            (la, a) => new { FilmID = la.FilmID });
 
-                    sortFilm = sortFilm.Join(
+                    matches = matches.Join(
                                              NewQuery,
                                              f => f.Id,
                                              a => a.FilmID,
@@ -269,7 +267,7 @@ namespace BoxMovies.Views
                                            a => a.id,
                                            (la, a) => new { FilmID = la.FilmID });
 
-                    sortFilm = sortFilm.Join(
+                    matches = matches.Join(
                                              NewQuery,
                                              f => f.Id,
                                              a => a.FilmID,
@@ -279,7 +277,7 @@ namespace BoxMovies.Views
 
             // The query is evaluated here, once, into a fresh collection that becomes the list's
             // binding context.
-            filteredFilms = new ObservableCollection<Film>(sortFilm);
+            filteredFilms = new ObservableCollection<Film>(matches);
             listView_films.BindingContext = filteredFilms;
 
             int countFilteredFilms = filteredFilms.Count();
@@ -340,12 +338,12 @@ namespace BoxMovies.Views
 
         private void slRating_ValueChanged(object sender, ValueChangedEventArgs e)
         {
-            int val1 = (int)Math.Round(slRating.Value);
-            // tempRating remembers the last whole value, so sliding within the same integer step
+            int rating = (int)Math.Round(slRating.Value);
+            // lastRoundedRating holds the last whole value, so sliding within the same integer step
             // does not re-run the filter.
-            if (tempRating != val1)
+            if (lastRoundedRating != rating)
             {
-                tempRating = val1;
+                lastRoundedRating = rating;
                 Filter();
                 ShowRating();
             }
@@ -353,10 +351,10 @@ namespace BoxMovies.Views
 
         private void ShowRating()
         {
-            int val1 = (int)Math.Round(slRating.Value);
+            int rating = (int)Math.Round(slRating.Value);
             // A toggled filter at zero hides the value label and greys the icon; when the switch
             // is off this method changes nothing.
-            if (val1 == 0 && swRating.IsToggled)
+            if (rating == 0 && swRating.IsToggled)
             {
                 lbIconRating.TextColor = Color.Default;
                 labelRating.IsVisible = false;
@@ -479,9 +477,9 @@ namespace BoxMovies.Views
             }
         }
 
-        private async Task ShowHidePanelFilterAsync(bool b)
+        private async Task ShowHidePanelFilterAsync(bool show)
         {
-            if (b)
+            if (show)
             {
                 await gridFilter.TranslateTo(0, 0, 500, Easing.CubicOut);
             }
@@ -527,7 +525,7 @@ namespace BoxMovies.Views
             }
         }
 
-        private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
+        private async void ScrollUp_Tapped(object sender, EventArgs e)
         {
             // Scrolling to the first film shown needs a non-empty list; with none, the tap does
             // nothing.

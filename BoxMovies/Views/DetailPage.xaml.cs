@@ -41,7 +41,7 @@ namespace BoxMovies.Views
         /// batch of assignments and clears it when done.
         /// </summary>
         bool stopFilter = false;
-        private int tempRating = 0;
+        private int lastRoundedRating = 0;
 
         Entry eFilterCompact;
 
@@ -267,22 +267,22 @@ namespace BoxMovies.Views
             pickerLocate.ItemsSource = locate;
 
             // Перечень качеств
-            List<string> Qualitys = new List<string>();
-            Qualitys.Add("Любое качество");
-            foreach (string source in new string[] { "Неопределенно", "Blu-Ray", "BDRemux", "HD DVD", "HD DVDRemux", "WEB-DL", "HDTV", "BDRip", "HD DVDRip", "WEB-DLRip", "HDTVRip", "HDRip", "DVD Custom", "DVD", "DVDRip", "PDTV и PDTVRip", "SATRip, DVBRip, DTVRip", "TVRip", "LDRip", "TC", "SCR (VHSScr) и DVDScr", "WP", "VHSRip", "TS", "CAMRip" })
+            List<string> qualities = new List<string>();
+            qualities.Add("Любое качество");
+            foreach (string quality in new string[] { "Неопределенно", "Blu-Ray", "BDRemux", "HD DVD", "HD DVDRemux", "WEB-DL", "HDTV", "BDRip", "HD DVDRip", "WEB-DLRip", "HDTVRip", "HDRip", "DVD Custom", "DVD", "DVDRip", "PDTV и PDTVRip", "SATRip, DVBRip, DTVRip", "TVRip", "LDRip", "TC", "SCR (VHSScr) и DVDScr", "WP", "VHSRip", "TS", "CAMRip" })
             {
-                Qualitys.Add(source);
+                qualities.Add(quality);
             }
-            pickerQuality.ItemsSource = Qualitys;
+            pickerQuality.ItemsSource = qualities;
 
             // Перечень разрешений
-            List<string> Resolution = new List<string>();
-            Resolution.Add("Любое разрешение");
-            foreach (string source in new string[] { "SD", "HD", "Full HD", "2k QHD", "4k UHD", "8k UHD", "Нестандартное разрешение" })
+            List<string> resolutions = new List<string>();
+            resolutions.Add("Любое разрешение");
+            foreach (string resolution in new string[] { "SD", "HD", "Full HD", "2k QHD", "4k UHD", "8k UHD", "Нестандартное разрешение" })
             {
-                Resolution.Add(source);
+                resolutions.Add(resolution);
             }
-            pickerResolution.ItemsSource = Resolution;
+            pickerResolution.ItemsSource = resolutions;
 
             // Перечень стран
             List<string> countries = new List<string>();
@@ -332,9 +332,7 @@ namespace BoxMovies.Views
                     // Считываем данные
                     loadCGDAtoCollection(db);
 
-                    // filter is empty, so every row of Movies is read.
-                    var filter = "";
-                    foreach (var film in db.Query<Movies>("SELECT id, Name, AltName, Year, FilePath, DateAdd, DateFile, IMDb, Kinopoisk, Favorites, Viewed, Rating, Resolution, Source, VideoQuality, Series, CoverThumb FROM Movies" + filter))
+                    foreach (var film in db.Query<Movies>("SELECT id, Name, AltName, Year, FilePath, DateAdd, DateFile, IMDb, Kinopoisk, Favorites, Viewed, Rating, Resolution, Source, VideoQuality, Series, CoverThumb FROM Movies"))
                     {
                         ImageSource cover;
                         // CoverThumb holds the image bytes. The stream factory builds a new
@@ -375,8 +373,7 @@ namespace BoxMovies.Views
                         // empty.
                         info = info.Trim().TrimEnd(new char[] { '/' });
 
-                        Film item = new Film() { Cover = cover, Id = film.id, pathFilm = film.FilePath, Name = film.Name, AltName = film.AltName, Year = film.Year, DateAdd = film.DateAdd, DateFile = film.DateFile, IMDb = film.IMDb, KinopoiskRating = film.Kinopoisk, Resolution = film.Resolution, VideoQuality = film.VideoQuality, Series = film.Series, Rating = film.Rating, View = film.Viewed, Fav = film.Favorites, Located = locatedName, Info = info };
-                        films.Add(item);
+                        films.Add(new Film() { Cover = cover, Id = film.id, pathFilm = film.FilePath, Name = film.Name, AltName = film.AltName, Year = film.Year, DateAdd = film.DateAdd, DateFile = film.DateFile, IMDb = film.IMDb, KinopoiskRating = film.Kinopoisk, Resolution = film.Resolution, VideoQuality = film.VideoQuality, Series = film.Series, Rating = film.Rating, View = film.Viewed, Fav = film.Favorites, Located = locatedName, Info = info });
                     }
 
                     SortFilms();
@@ -455,9 +452,9 @@ namespace BoxMovies.Views
         /// Sets a filter from another page. Picker choices are matched by exact text; an unknown
         /// value gives null, which clears that picker's choice.
         /// </summary>
-        public void FilterSelect(string name, string result, string more) {
+        public void FilterSelect(string filter, string result, string moreInfoField) {
 
-            switch (name)
+            switch (filter)
             {
                 case "Country":
                     pickerCountry.SelectedItem = pickerCountry.Items.FirstOrDefault(i => i == result);
@@ -480,7 +477,7 @@ namespace BoxMovies.Views
                     break;
                 
                 case "MoreInfo":
-                    switch (more)
+                    switch (moreInfoField)
                     {
                         case "year":
                             pickerYear.SelectedItem = pickerYear.Items.FirstOrDefault(i => i == result);
