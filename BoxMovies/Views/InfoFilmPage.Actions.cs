@@ -237,8 +237,7 @@ namespace BoxMovies.Views
                 // instead of failing the tap.
                 try
                 {
-                    int rating = Convert.ToInt32(MyRating.Text);
-                    slRating.Value = rating;
+                    slRating.Value = Convert.ToInt32(MyRating.Text);
                 }
                 catch { }
 

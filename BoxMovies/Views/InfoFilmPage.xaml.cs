@@ -31,8 +31,7 @@ namespace BoxMovies.Views {
 
         public InfoFilmPage() {
             screenWidth = Application.Current.MainPage.Width;
-            DisplayInfo mainDisplayInfo = DeviceDisplay.MainDisplayInfo;
-            density = mainDisplayInfo.Density;
+            density = DeviceDisplay.MainDisplayInfo.Density;
             urlTrailer = "";
             urlFilmToK = "";
             urlFilmToI = "";
@@ -107,8 +106,7 @@ namespace BoxMovies.Views {
                 StatusIconViewed(film.Viewed);
                 StatusIconFav(film.Favorites);
 
-                string rating = film.Rating;
-                ShowRating(rating);
+                ShowRating(film.Rating);
                 
                 string description = film.Description.Replace("\u0097", "");
                 description = Regex.Replace(description, @"\s{2,}", " ");
@@ -157,22 +155,22 @@ namespace BoxMovies.Views {
                 txtDateAdd.Text = film.DateAdd.ToLongDateString() + located + resolution + quality;
 
                 //Prem
-                string prem1 = film.WorldPremiere;
-                string prem2 = film.RusPremiere;
-                string premQ = "";
+                string worldPremiere = film.WorldPremiere;
+                string rusPremiere = film.RusPremiere;
+                string premiere = "";
 
-                if (prem1.Length > 0) prem1 = "Мир " + prem1;
-                if (prem2.Length > 0) prem2 = "РФ " + prem2;
+                if (worldPremiere.Length > 0) worldPremiere = "Мир " + worldPremiere;
+                if (rusPremiere.Length > 0) rusPremiere = "РФ " + rusPremiere;
 
-                if (prem1.Length > 0 && prem2.Length > 0) premQ = " / ";
+                if (worldPremiere.Length > 0 && rusPremiere.Length > 0) premiere = " / ";
 
-                premQ = prem1 + premQ + prem2;
+                premiere = worldPremiere + premiere + rusPremiere;
 
                 txtPrem.IsVisible = true;
-                if (String.IsNullOrEmpty(premQ))
+                if (String.IsNullOrEmpty(premiere))
                     txtPrem.IsVisible = false;
 
-                txtPrem.Text = premQ;
+                txtPrem.Text = premiere;
 
                 //Butget
                 txtButget.Text = film.Butget;
@@ -181,30 +179,30 @@ namespace BoxMovies.Views {
                     txtButget.IsVisible = false;
 
                 //Sbory
-                string feesOne = "";
-                string feesTwo = "";
-                string feesThree = "";
-                string txtQ = "";
+                string feesWorld = "";
+                string feesUsa = "";
+                string feesRus = "";
+                string separator = "";
 
                 if (film.FeesWorld.Length > 0) {
-                    feesOne = "Мир " + film.FeesWorld;
-                    txtQ = " / ";
+                    feesWorld = "Мир " + film.FeesWorld;
+                    separator = " / ";
                 }
 
                 if (film.FeesUsa.Length > 0) {
-                    feesTwo = txtQ + "США " + film.FeesUsa;
-                    txtQ = " / ";
+                    feesUsa = separator + "США " + film.FeesUsa;
+                    separator = " / ";
                 }
 
                 if (film.FeesRus.Length > 0) {
-                    feesThree = (txtQ + "РФ " + film.FeesRus);
+                    feesRus = (separator + "РФ " + film.FeesRus);
                 }
 
-                string txtSbory = feesOne + feesTwo + feesThree;
+                string feesText = feesWorld + feesUsa + feesRus;
 
-                txtFees.Text = txtSbory;
+                txtFees.Text = feesText;
                 txtFees.IsVisible = true;
-                if (String.IsNullOrEmpty(txtSbory))
+                if (String.IsNullOrEmpty(feesText))
                     txtFees.IsVisible = false;
 
                 //Страна
@@ -291,16 +289,16 @@ namespace BoxMovies.Views {
                 if (film.Series != null && film.Series.Length > 0) {
                     seriesItem = new ObservableCollection<SeriesItem>();
 
-                    int AllDuration = 0;
+                    int totalDuration = 0;
                     Match m2 = Regex.Match(film.Series, @"\['(.+?)':'(.+?)':'(.+?)'\]");
                     slSeries.IsVisible = true;
                     while (m2.Success) {
                         SeriesItem r = new SeriesItem();
-                        r.Name = $"{m2.Groups[1].ToString()}";
+                        r.Name = m2.Groups[1].ToString();
                         seriesItem.Add(r);
 
                         try {
-                            AllDuration += Convert.ToInt32($"{m2.Groups[3].ToString()}");
+                            totalDuration += Convert.ToInt32(m2.Groups[3].ToString());
                         } catch { }
 
                         m2 = m2.NextMatch();
@@ -308,8 +306,8 @@ namespace BoxMovies.Views {
 
                     this.ShowSeriesBlock(seriesItem.Count());
 
-                    if (AllDuration != 0) {
-                        TimeSpan ts = TimeSpan.FromMilliseconds(AllDuration);
+                    if (totalDuration != 0) {
+                        TimeSpan ts = TimeSpan.FromMilliseconds(totalDuration);
                         if (ts.Days > 0) {
                             txtDuration.Text = $"{ts.Days} д. {ts.Hours.ToString("D2")} ч. {ts.Minutes.ToString("D2")} мин.";
                         } else {
@@ -336,7 +334,6 @@ namespace BoxMovies.Views {
                         ms.Dispose();
 
                         foreach (KeyValuePair<string, byte[]> item in framesDict) {
-                            // imgData = (img, width, height)
                             if (item.Key == "cover") {
                                 var imgData = item.Value.ResizeImage(0, 150 * (float)density);
                                 if (imgData.img != null) {
@@ -349,13 +346,11 @@ namespace BoxMovies.Views {
                                     if (imgData.height > imgData.width)
                                         w = imgData.width / density;
 
-                                    Frame xFrame = new Frame() {
+                                    frame.Add(new Frame() {
                                         Width = w,
                                         Key = item.Key,
                                          ImgThumb = ImageSource.FromStream(() => new MemoryStream(imgData.img))
-                                    };
-
-                                    frame.Add(xFrame);
+                                    });
                                 }
                             }
                         }
@@ -372,10 +367,10 @@ namespace BoxMovies.Views {
             int rows = (int)Math.Round((double)count / 2, MidpointRounding.AwayFromZero);
             if (rows > 8) rows = 8;
 
-            Label ypr = new Label() {
+            Label seriesTitle = new Label() {
                 Text = string.Format("Список серий (всего {0}):", count)
             };
-            slSeries.Children.Add(ypr);
+            slSeries.Children.Add(seriesTitle);
 
             BoxView bv = new BoxView {
                 HeightRequest = 1,
@@ -441,12 +436,12 @@ namespace BoxMovies.Views {
                 //Ссылки на актеров, если есть и не на больше 1 фильме, то удаляем данные актера
                 var requestActors = DetailPage.dbLinksActors.Where(v => v.FilmID == Data.SelectFilmID);
                 foreach (var item in requestActors) {
-                    var la = DetailPage.dbLinksActors.Where(i => i.id == item.id);
-                    if (la.Count() == 1) {
+                    var linksOfActor = DetailPage.dbLinksActors.Where(i => i.id == item.id);
+                    if (linksOfActor.Count() == 1) {
                         db.Execute("DELETE FROM Actors WHERE id=?", item.id);
 
-                        var aa = DetailPage.dbActors.Where(i => i.id == item.id);
-                        DetailPage.dbActors.Remove(aa.FirstOrDefault());
+                        var actor = DetailPage.dbActors.Where(i => i.id == item.id);
+                        DetailPage.dbActors.Remove(actor.FirstOrDefault());
                     }
                 }
 
@@ -455,12 +450,12 @@ namespace BoxMovies.Views {
                 //Ссылки на режиссеров, если есть и не на больше 1 фильме, то удаляем данные режиссера
                 var requestDirected = DetailPage.dbLinksDirected.Where(v => v.FilmID == Data.SelectFilmID);
                 foreach (var item in requestDirected) {
-                    var la = DetailPage.dbLinksDirected.Where(i => i.id == item.id);
-                    if (la.Count() == 1) {
+                    var linksOfDirector = DetailPage.dbLinksDirected.Where(i => i.id == item.id);
+                    if (linksOfDirector.Count() == 1) {
                         db.Execute("DELETE FROM Directed WHERE id=?", item.id);
 
-                        var aa = DetailPage.dbDirected.Where(i => i.id == item.id);
-                        DetailPage.dbDirected.Remove(aa.FirstOrDefault());
+                        var director = DetailPage.dbDirected.Where(i => i.id == item.id);
+                        DetailPage.dbDirected.Remove(director.FirstOrDefault());
                     }
                 }
 
@@ -489,9 +484,7 @@ namespace BoxMovies.Views {
                 }
             };
 
-            bool initModal = openAddEditPage;
-
-            if (!initModal)
+            if (!openAddEditPage)
                 await Navigation.PushModalAsync(page);
         }
     }
