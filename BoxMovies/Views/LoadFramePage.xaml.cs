@@ -97,10 +97,10 @@ namespace BoxMovies.Views
         {
             // The dictionary key is stored in the image's AutomationId by the item template.
             string key = (sender as Image).AutomationId;
-            Dictionary<string, byte[]> frame = new Dictionary<string, byte[]>();
+            Dictionary<string, byte[]> tappedFrame = new Dictionary<string, byte[]>();
             // The viewer gets a one-entry dictionary holding only the tapped frame's bytes.
-            frame.Add(key, framesDict[key]);
-            await Navigation.PushModalAsync(new ShowFramePage(frame, key), false);
+            tappedFrame.Add(key, framesDict[key]);
+            await Navigation.PushModalAsync(new ShowFramePage(tappedFrame, key), false);
         }
 
         //Индикатор состояния
@@ -265,7 +265,7 @@ namespace BoxMovies.Views
             }
             // Each finished download adds an equal share to the progress bar. With 4 URLs each one
             // adds 0.25, so the bar reaches 1 only if none is cancelled.
-            double f = 1.0 / list.Count;
+            double progressStep = 1.0 / list.Count;
             int count = list.Count;
             foreach (string urlImg in list)
             {
@@ -277,13 +277,13 @@ namespace BoxMovies.Views
                 client.DownloadDataAsync(new Uri(urlImg));
                 client.DownloadProgressChanged += (o, e) =>
                 {
-                    //прерывание в обработке при смене страницы (вспомогательный метод для progressChanged)
+                    //прерывание в обработке при смене страницы (вспомогательный метод для DownloadProgressChanged)
                     if (!loadFrame) { client.CancelAsync(); };
                 };
                 client.DownloadDataCompleted += async (o, e) =>
                 {
                     client.Dispose();
-                    //прерывание в обработке при смене страницы (вспомогательный метод для progressChanged)
+                    //прерывание в обработке при смене страницы (вспомогательный метод для DownloadProgressChanged)
                     if (e.Cancelled) { return; };
                     if (e.Error == null)
                     {
@@ -321,7 +321,7 @@ namespace BoxMovies.Views
                         });
                     }
                     //гистограмма выполнения
-                    progress.Progress = progress.Progress + f;
+                    progress.Progress = progress.Progress + progressStep;
                     count--;
                 };
             }        
@@ -338,13 +338,13 @@ namespace BoxMovies.Views
                 {
                     //вычисляем размер фрейма
                     //Если высота миниатюры больше ее ширины, то ширина фрейма берется по ширине миниатюры
-                    double widthF = AddEditPage.frameWidth;
+                    double frameWidth = AddEditPage.frameWidth;
                     (byte[] img, float width, float height) = Byte.ResizeImage(framesDict[v.Key], 0, 100 * (float)density);
                     // For a portrait image, the frame width is the thumbnail's pixel width turned
                     // back into units. A 150 px wide thumbnail at density 2 gives 75.
                     if (height > width)
                     {
-                        widthF = (width / density);
+                        frameWidth = (width / density);
                     }
                     //создаем ключ в главном словаре
                     string keyDictionary = MyControl.uniqueKeyForDictionary(AddEditPage.framesDict, "frame");
@@ -355,7 +355,7 @@ namespace BoxMovies.Views
                     bind.Load = false;
                     bind.Key = keyDictionary;
                     bind.ImgThumb = ImageSource.FromStream(() => new System.IO.MemoryStream(img));
-                    bind.Width = widthF;
+                    bind.Width = frameWidth;
                     AddEditPage.frame.Add(bind);
                     //добавляем в основной словарь
                     AddEditPage.framesDict.Add(keyDictionary, framesDict[v.Key]);                        

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace BoxMovies.Views
 {
@@ -125,8 +124,8 @@ namespace BoxMovies.Views
                     {
                         // This site is read as Windows-1251, so the query is URL-encoded in that
                         // code page as well; the other sites escape the entry text as UTF-8.
-                        var Name = System.Web.HttpUtility.UrlEncode(enSearch.Text, System.Text.Encoding.GetEncoding(1251));
-                        var result = Data.ReadUrlPage("https://www.kinonews.ru/search.php?pattern=" + Name, System.Text.Encoding.GetEncoding(1251));
+                        var encodedQuery = System.Web.HttpUtility.UrlEncode(enSearch.Text, System.Text.Encoding.GetEncoding(1251));
+                        var result = Data.ReadUrlPage("https://www.kinonews.ru/search.php?pattern=" + encodedQuery, System.Text.Encoding.GetEncoding(1251));
                         if (result.resp == null)
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
@@ -168,24 +167,23 @@ namespace BoxMovies.Views
             if (searchFilms != films)
                 return;
             ai.IsRunning = false;
-            string sitecimenaname = site;
-            switch (sitecimenaname)
+            switch (site)
             {
                 case "kinopoisk.ru":
-                    var m = Regex.Match(pageHtml, "<p class=\"pic\">(.+?)<div class=\"clear\"></div>", RegexOptions.Singleline);
-                    while (m.Groups[1].Success)
+                    var kinopoiskMatch = Regex.Match(pageHtml, "<p class=\"pic\">(.+?)<div class=\"clear\"></div>", RegexOptions.Singleline);
+                    while (kinopoiskMatch.Groups[1].Success)
                     {
-                        var txt = m.Groups[1].ToString();
+                        var txt = kinopoiskMatch.Groups[1].ToString();
                         var name = Regex.Match(txt, "<p class=\"name\"><.+?data-type=\".+?\">(.+?)</a>");
                         var altname = Regex.Match(txt, "<span class=\"gray\">(.+?),.+?</span>");
-                        var ycar = Regex.Match(txt, "<span class=\"year\">(.+?)</span>");
+                        var yearMatch = Regex.Match(txt, "<span class=\"year\">(.+?)</span>");
                         var cover = Regex.Match(txt, "<img class='flap_img' src=\".+?\"  title=\"(.+?)\"");
                         var url = Regex.Match(txt, "data-url=\"(.+?)\"");
                         string _year = "";
                         // The year label is added only when a year was found, so films without one
                         // show an empty line rather than "год " alone.
-                        if (ycar.Groups[1].ToString().Trim().Length != 0)
-                            _year = "год " + WebUtility.HtmlDecode(ycar.Groups[1].ToString().Trim());
+                        if (yearMatch.Groups[1].ToString().Trim().Length != 0)
+                            _year = "год " + WebUtility.HtmlDecode(yearMatch.Groups[1].ToString().Trim());
                         Film film = new Film
                         {
                             Name = WebUtility.HtmlDecode(name.Groups[1].ToString().Trim()),
@@ -195,40 +193,40 @@ namespace BoxMovies.Views
                             Cover = "https://www.kinopoisk.ru" + cover.Groups[1].ToString().Trim()
                         };
                         films.Add(film);
-                        m = m.NextMatch();
+                        kinopoiskMatch = kinopoiskMatch.NextMatch();
                     }
                     break;
 
 
                 case "imdb.com":
-                    var ms1 = Regex.Match(pageHtml, "<tr class=\"findResult.+?\">(.+?)</tr>", RegexOptions.Singleline);
-                    while (ms1.Groups[1].Success)
+                    var imdbMatch = Regex.Match(pageHtml, "<tr class=\"findResult.+?\">(.+?)</tr>", RegexOptions.Singleline);
+                    while (imdbMatch.Groups[1].Success)
                     {
-                        var txt = ms1.Groups[1].ToString();
+                        var txt = imdbMatch.Groups[1].ToString();
                         var name = Regex.Match(txt, "<td class=\"result_text\"> <a.+?>(.+?)</a>");
                         var altname = Regex.Match(txt, "aka <i>\"(.+?)\"</i>");
                         // The year is taken from the four digits in parentheses after the title
                         // link, e.g. "(1999)" gives "год 1999".
-                        var ycar = Regex.Match(txt, "<td class=\"result_text\"> <a.+?>.+?</a>.+?\\((\\d\\d\\d\\d)\\)");
+                        var yearMatch = Regex.Match(txt, "<td class=\"result_text\"> <a.+?>.+?</a>.+?\\((\\d\\d\\d\\d)\\)");
                         var cover = Regex.Match(txt, "<td class=\"primary_photo\"> <a.+?><img src=\"(.+?)\"");
                         var url = Regex.Match(txt, "<td class=\"result_text\"> <a href=\"(.+?)\"");
                         string _year = "";
-                        if (ycar.Groups[1].ToString().Trim().Length != 0)
-                            _year = "год " + WebUtility.HtmlDecode(ycar.Groups[1].ToString().Trim());
+                        if (yearMatch.Groups[1].ToString().Trim().Length != 0)
+                            _year = "год " + WebUtility.HtmlDecode(yearMatch.Groups[1].ToString().Trim());
                         // Everything from "_V1_UX" to the end of the cover URL is replaced with
                         // fixed size and crop parameters, so every cover is requested at 160 by
                         // 220. A URL without "_V1_UX" is left as it is.
-                        var _cover = Regex.Replace(cover.Groups[1].ToString().Trim(), "_V1_UX.+", "_V1_UX160_CR0,0,160,220_AL_.jpg");
+                        var coverUrl = Regex.Replace(cover.Groups[1].ToString().Trim(), "_V1_UX.+", "_V1_UX160_CR0,0,160,220_AL_.jpg");
                         Film film = new Film
                         {
                             Name = WebUtility.HtmlDecode(name.Groups[1].ToString().Trim()),
                             AltName = WebUtility.HtmlDecode(altname.Groups[1].ToString().Trim()),
                             Year = _year,
                             Url = "https://www.imdb.com" + url.Groups[1].ToString().Trim(),
-                            Cover = _cover
+                            Cover = coverUrl
                         };
                         films.Add(film);
-                        ms1 = ms1.NextMatch();
+                        imdbMatch = imdbMatch.NextMatch();
                     }
                     break;
 
@@ -241,20 +239,20 @@ namespace BoxMovies.Views
                     // to the next games or persons heading. If neither heading follows, the
                     // section is empty and no films are listed.
                     var result = Regex.Match(pageHtml, "<h2 class=\"new\">Найдено фильмов.+?</h2>(.+?)(<h2 class=\"new\">Найдено игр|<h2 class=\"new\">Найдено персон)", RegexOptions.Singleline);
-                    var mm = Regex.Match(result.Groups[1].ToString(), "<tr><td style=\"width:.+?px;\">(.+?)</td></tr>", RegexOptions.Singleline);
-                    while (mm.Groups[1].Success)
+                    var kinonewsMatch = Regex.Match(result.Groups[1].ToString(), "<tr><td style=\"width:.+?px;\">(.+?)</td></tr>", RegexOptions.Singleline);
+                    while (kinonewsMatch.Groups[1].Success)
                     {
-                        var txt = mm.Groups[1].ToString();
+                        var txt = kinonewsMatch.Groups[1].ToString();
                         var name = Regex.Match(txt, "<a href=\".+?\" class=\"titlefilm\">(.+?)</a>");
                         // The alternative title is the first parenthesised text after the title
                         // link.
                         var altname = Regex.Match(txt, "<a href=\".+?\" class=\"titlefilm\">.+?</a.+?\\((.+?)\\)");
-                        var ycar = Regex.Match(txt, "<a href=\".+?\" class=\"titlefilm\">.+?, (\\d{4})<");
+                        var yearMatch = Regex.Match(txt, "<a href=\".+?\" class=\"titlefilm\">.+?, (\\d{4})<");
                         var cover = Regex.Match(txt, "<img src=\"(.+?)\" width=90");
                         var url = Regex.Match(txt, "<a href=\"(.+?)\" class=\"titlefilm\">");
                         string _year = "";
-                        if (ycar.Groups[1].ToString().Trim().Length != 0)
-                            _year = "год " + WebUtility.HtmlDecode(ycar.Groups[1].ToString().Trim());
+                        if (yearMatch.Groups[1].ToString().Trim().Length != 0)
+                            _year = "год " + WebUtility.HtmlDecode(yearMatch.Groups[1].ToString().Trim());
                         Film film = new Film
                         {
                             Name = WebUtility.HtmlDecode(name.Groups[1].ToString().Trim()),
@@ -264,7 +262,7 @@ namespace BoxMovies.Views
                             Cover = "https://www.kinonews.ru" + cover.Groups[1].ToString().Trim()
                         };
                         films.Add(film);
-                        mm = mm.NextMatch();
+                        kinonewsMatch = kinonewsMatch.NextMatch();
                     }
                     break;
 
@@ -276,13 +274,13 @@ namespace BoxMovies.Views
                     // not read as films. If that heading is missing, the page becomes empty and
                     // nothing is listed.
                     pageHtml = Regex.Match(pageHtml, "(.+)<h1 class='search-page__title-person'>", RegexOptions.Singleline).Groups[1].ToString();
-                    var mmm = Regex.Match(pageHtml, "<div class='item'>(.+?)<div class='clear'></div>", RegexOptions.Singleline);
-                    while (mmm.Groups[1].Success)
+                    var kinoriumMatch = Regex.Match(pageHtml, "<div class='item'>(.+?)<div class='clear'></div>", RegexOptions.Singleline);
+                    while (kinoriumMatch.Groups[1].Success)
                     {
-                        var txt = mmm.Groups[1].ToString();
+                        var txt = kinoriumMatch.Groups[1].ToString();
                         // The small caption holds the year before the first comma and the
                         // alternative title after it, e.g. "1999, The Matrix".
-                        var ycar = Regex.Match(txt, "<small class='cut_text'>(.+?),(.+?)</small>");
+                        var yearMatch = Regex.Match(txt, "<small class='cut_text'>(.+?),(.+?)</small>");
                         var cover = Regex.Match(txt, "<img src='(.+?)'");
                         var link = Regex.Match(txt, "<h3 class='search-page__item-title link-info-movie'.+?> <a href='(.+?)' class='search-page__title-link search-page__item-title-text'>(.+?)</a>");
                         var name = WebUtility.HtmlDecode(link.Groups[2].ToString().Trim());
@@ -290,18 +288,18 @@ namespace BoxMovies.Views
                         // decoding.
                         name = Regex.Replace(name, "<.+?>", "", RegexOptions.Singleline);
                         string year = "";
-                        if (ycar.Groups[1].ToString().Trim().Length != 0)
-                            year = "год " + WebUtility.HtmlDecode(ycar.Groups[1].ToString().Trim());
+                        if (yearMatch.Groups[1].ToString().Trim().Length != 0)
+                            year = "год " + WebUtility.HtmlDecode(yearMatch.Groups[1].ToString().Trim());
                         Film film = new Film
                         {
                             Name = name,
-                            AltName = WebUtility.HtmlDecode(ycar.Groups[2].ToString().Trim()),
+                            AltName = WebUtility.HtmlDecode(yearMatch.Groups[2].ToString().Trim()),
                             Year = year,
                             Url = "https://ru.kinorium.com" + link.Groups[1].ToString().Trim(),
                             Cover = cover.Groups[1].ToString().Trim()
                         };
                         films.Add(film);
-                        mmm = mmm.NextMatch();
+                        kinoriumMatch = kinoriumMatch.NextMatch();
                     }
                     break;
 
